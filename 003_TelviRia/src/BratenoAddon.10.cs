@@ -1,0 +1,566 @@
+using kOS;
+using kOS.AddOns;
+using kOS.Safe.Encapsulation;
+using kOS.Safe.Encapsulation.Suffixes;
+using kOS.Suffixed;
+using System;
+using System.Collections.Generic;
+using System.Threading;
+
+namespace TelviRia
+{
+	public partial class BratenoAddon: Addon
+	{
+		static void YjAxes(Vessel v, bool on)
+		{
+			if (on == false)
+			{
+				HoOff("YAWJETAXES");
+				AsdOff("YAWJETAXES");
+				O2dOff("YAWJETAXES");
+				yjCmd = 0d;
+				yjPilot = 0d;
+				yjTrim = 0d;
+				yjGmb = null;
+				for (int i = 0; i < 2; i++)
+				{
+					fbCmd[i] = 0d;
+					fbPilot[i] = 0d;
+					fbTrim[i] = 0d;
+					// Far-past stamps, so each channel reads as never set.
+					fbT[i] = -1e9;
+				}
+				fxT = -1e9;
+				fxPilot[0] = 0d;
+				fxPilot[1] = 0d;
+				fxPilot[2] = 0d;
+				fbGmb = null;
+				yjOrderLogged = false;
+				yjFixT = Double.NaN;
+				YjQuiet = 0;
+				// Unhook the fly-by-wire handler before dropping the vessel; once yjVessel is null
+				// it can no longer be detached.
+				if (yjVessel != null)
+				{
+					yjVessel.OnFlyByWire -= YjFbw;
+				}
+				yjVessel = null;
+				foreach (KeyValuePair<ModuleRCS, bool[]> kv in yjSaved)
+				{
+					// Unity's overloaded == reports destroyed parts as null, so jets lost since
+					// enabling are skipped rather than written to.
+					if (!(kv.Key == null))
+					{
+						ModuleRCS part = kv.Key;
+						bool[] axes = kv.Value;
+						part.enablePitch = axes[0];
+						part.enableRoll = axes[1];
+						part.enableX = axes[2];
+						part.enableY = axes[3];
+						part.enableZ = axes[4];
+					}
+				}
+				UnityEngine.Debug.Log("[TelviRia] yaw jets off: " + yjSaved.Count + " RCS parts' own axes back");
+				// Cleared only after restoring, so the next enable saves fresh axes rather than
+				// stale entries.
+				yjSaved.Clear();
+			}
+			else
+			{
+				if (v == null)
+				{
+					// A null vessel saves nothing and skips the log.
+					return;
+				}
+				// Payload RCS is never saved or cleared, so it keeps its own axes through the
+				// whole yaw-only period.
+				bool shuttle = PayloadRcs.IsShuttle(v);
+				foreach (Part p in v.parts)
+				{
+					foreach (PartModule m in p.Modules)
+					{
+						ModuleRCS r = m as ModuleRCS;
+						// ContainsKey keeps the first saved state: without it a second enable
+						// would save the already cleared axes, and disabling would then leave
+						// every jet's axes off.
+						if (!(r == null) && !yjSaved.ContainsKey(r) && !PayloadRcs.IsPayload(shuttle, p))
+						{
+							yjSaved[r] = new bool[]
+							{
+								r.enablePitch,
+								r.enableRoll,
+								r.enableX,
+								r.enableY,
+								r.enableZ
+							};
+							r.enablePitch = false;
+							r.enableRoll = false;
+							r.enableX = false;
+							r.enableY = false;
+							r.enableZ = false;
+						}
+					}
+				}
+				UnityEngine.Debug.Log("[TelviRia] yaw jets on: " + yjSaved.Count + " RCS parts on yaw only");
+				return;
+			}
+		}
+
+		public BratenoAddon(SharedObjects shared): base(shared)
+		{
+			AddSuffix("SETUP", new OneArgsSuffix<Lexicon>(Setup));
+			AddSuffix("FTS", new OneArgsSuffix<FtsHandle, Lexicon>(StartFts));
+			AddSuffix("READY", new Suffix<BooleanValue>(delegate()
+			{
+				// True only after a SETUP that completed without an exception.
+				return consts != null;
+			}));
+			AddSuffix("TGSETUP", new TwoArgsSuffix<BooleanValue, StringValue, StringValue>(TgSetup));
+			AddSuffix("TGREADY", new Suffix<BooleanValue>(delegate()
+			{
+				return tgm != null;
+			}));
+			AddSuffix("TGERROR", new Suffix<StringValue>(delegate
+			{
+				return new StringValue(tgErr);
+			}));
+			AddSuffix("TGCYCLE", new ThreeArgsSuffix<StringValue, Lexicon, Lexicon, ListValue>(TgCycle));
+			RegisterAl();
+			RegisterFam();
+			RegisterDap();
+			RegisterPeg();
+			RegisterPad();
+			RegisterAoa();
+			RegisterDeorbit();
+			RegisterAd();
+			RegisterEntry();
+			RegisterGrtls();
+			RegisterTd();
+			RegisterRtls();
+			RegisterTj();
+			RegisterEd();
+			RegisterTraj();
+			RegisterCape();
+			RegisterFar();
+			RegisterYawJet();
+			RegisterEngInd();
+			RegisterHoHold();
+			RegisterGrd();
+			RegisterHoHud();
+			RegisterAscCss();
+			RegisterAscDap();
+			RegisterRcsDv();
+			RegisterRw();
+			RegisterAscHud();
+			RegisterLever();
+			RegisterArm();
+			RegisterKeys();
+			RegisterPr();
+			RegisterOd();
+			RegisterO2Dap();
+			RegisterRails();
+			RegisterOmsLine();
+			RegisterO2Burn();
+			RegisterSnd();
+			RegisterFail();
+			RegisterRcsMap();
+			RegisterPaint();
+			RegisterWApply();
+			RegisterHudWin();
+			RegisterAscMeco();
+			RegisterProx();
+			RegisterScreen();
+			RegisterGuiScale();
+			RegisterDrain();
+		}
+
+		BooleanValue TgSetup(StringValue constText, StringValue atmText)
+		{
+			BooleanValue booleanValue;
+			try
+			{
+				Dictionary<string, object> d = KsConst.Parse(constText.ToString());
+				foreach (KeyValuePair<string, object> kv in KsConst.Parse(atmText.ToString()))
+				{
+					// Atmosphere keys overwrite constant keys of the same name.
+					d[kv.Key] = kv.Value;
+				}
+				tgm = new Taemg(d);
+				tgErr = "";
+				booleanValue = BooleanValue.True;
+			}
+			catch (Exception ex)
+			{
+				// On failure tgm is null, so TGREADY is false and TGCYCLE reports this error text
+				// until a setup succeeds.
+				tgm = null;
+				tgErr = ex.GetType().Name + ": " + ex.Message;
+				booleanValue = BooleanValue.False;
+			}
+			return booleanValue;
+		}
+
+		StringValue TgCycle(Lexicon tg, Lexicon st, ListValue gl)
+		{
+			StringValue stringValue;
+			try
+			{
+				if (tgm == null)
+				{
+					stringValue = new StringValue("TGSETUP first (" + tgErr + ")");
+				}
+				else
+				{
+					TaemgKos.Cycle(tgm, tg, st, gl);
+					stringValue = new StringValue("");
+				}
+			}
+			catch (Exception ex)
+			{
+				// A failed cycle keeps tgm, so later cycles still run; only the error text is
+				// replaced.
+				tgErr = ex.GetType().Name + ": " + ex.Message;
+				stringValue = new StringValue("error " + tgErr);
+			}
+			return stringValue;
+		}
+
+		public override BooleanValue Available()
+		{
+			return BooleanValue.True;
+		}
+
+		/// <summary>
+		/// A non-scalar value throws InvalidCastException.
+		/// </summary>
+		static double D(Lexicon l, string k)
+		{
+			return Convert.ToDouble(((ScalarValue)l[new StringValue(k)]).GetDoubleValue());
+		}
+
+		static double[] DL(Lexicon l, string k)
+		{
+			ListValue listValue3 = (ListValue)l[new StringValue(k)];
+			// An empty list gives an empty array; every element must be scalar.
+			double[] array = new double[((ListValue<Structure>)listValue3).Count];
+			for (int i = 0; i < ((ListValue<Structure>)listValue3).Count; i++)
+			{
+				array[i] = ((ScalarValue)((ListValue<Structure>)listValue3)[i]).GetDoubleValue();
+			}
+			return array;
+		}
+
+		static Vec3 VV(Structure s)
+		{
+			Vector3d v3d = ((Vector)s).ToVector3D();
+			return new Vec3(v3d.x, v3d.y, v3d.z);
+		}
+
+		void Setup(Lexicon l)
+		{
+			try
+			{
+				Setup1(l);
+			}
+			catch (Exception)
+			{
+				// Any failure leaves READY false and FTS refusing to start. Peg values assigned
+				// before the failing key stay changed.
+				consts = null;
+			}
+		}
+
+		private void Setup1(Lexicon l)
+		{
+			var fc = new FtsConsts();
+			foreach (var f in typeof(FtsConsts).GetFields())
+			{
+				var k = new StringValue("ASC_" + f.Name);
+				// Only double fields whose "ASC_" key is present are set; absent keys keep
+				// FtsConsts defaults.
+				if (f.FieldType == typeof(double) && l.ContainsKey(k))
+				{
+					f.SetValue(fc, D(l, "ASC_" + f.Name));
+				}
+			}
+			// These array keys and the Peg keys are required; a missing one aborts setup.
+			fc.LNRHO = DL(l, "ASC_ARD_LNRHO");
+			fc.AS = DL(l, "ASC_ARD_AS");
+			fc.CDM = DL(l, "ASC_ARD_CDM");
+			Peg.DTMAX = D(l, "ASC_DTMAX");
+			Peg.DTMIN = D(l, "ASC_DTMIN");
+			Peg.NSEG = D(l, "ASC_NSEG");
+			Peg.AL = D(l, "ASC_AL");
+			Peg.ETB = D(l, "ASC_ETB");
+			Peg.KMISS = D(l, "ASC_KMISS");
+			Peg.RHOMAG = D(l, "ASC_RHOMAG");
+			Peg.PHIDOT_MAX = D(l, "ASC_PHIDOT_MAX");
+			Peg.EPSTGO = D(l, "ASC_EPSTGO");
+			Peg.DTRD = D(l, "ASC_DTRD");
+			consts = fc;
+		}
+
+		static TalSite Site(Lexicon tl)
+		{
+			return new TalSite
+			{
+				Ef = VV(tl[new StringValue("ef")]),
+				W = D(tl, "w"),
+				A = DL(tl, "A"),
+				VMIN = D(tl, "VMIN"),
+				VMAX = D(tl, "VMAX"),
+				CRMAX = D(tl, "CRMAX"),
+				RDMAG = D(tl, "RDMAG"),
+				GAMD = D(tl, "GAMD")
+			};
+		}
+
+		/// <summary>
+		/// Kick off an FTS run. Expects the lexicon ONLY, with the TAL keys inside "tl".
+		/// </summary>
+		FtsHandle StartFts(Lexicon a)
+		{
+			var h = new FtsHandle();
+			try
+			{
+				return StartFts1(a, h);
+			}
+			catch (Exception ex)
+			{
+				// Errors go to the handle rather than the script, so the caller always gets a
+				// handle to poll.
+				h.Fail(ex.Message); // construction can throw before the pool even starts
+				return h;
+			}
+		}
+		private FtsHandle StartFts1(Lexicon a, FtsHandle h)
+		{
+			if (consts == null) throw new InvalidOperationException("ADDONS:BRATENO:SETUP first");
+			string md = ((StringValue)a[new StringValue("md")]).ToString();
+			// "tl" is read only for mode exactly "TAL"; other modes may omit it.
+			TalSite tal = md == "TAL" ? Site((Lexicon)a[new StringValue("tl")]) : null;
+			ListValue steer = (ListValue)a[new StringValue("steer")];
+			ListValue oo = (ListValue)a[new StringValue("o")];
+			// Any length other than two makes o null rather than an error.
+			var o = oo.Count == 2
+				? new double[] { ((ScalarValue)oo[0]).GetDoubleValue(), ((ScalarValue)oo[1]).GetDoubleValue() }
+				: null;
+			Lexicon m = (Lexicon)a[new StringValue("m")];
+			// "e" is truncated toward zero by the int cast, so 2.9 becomes 2.
+			var job = new FtsJob(consts, md, tal,
+				(int)D(a, "e"), D(a, "K"), D(a, "t"), VV(a[new StringValue("r")]), VV(a[new StringValue("v")]),
+				D(a, "et"), D(a, "mc"), D(a, "res"), VV(a[new StringValue("iy")]),
+				VV(steer[0]), VV(steer[1]), ((ScalarValue)steer[2]).GetDoubleValue(), o,
+				D(m, "f1"), D(m, "vex"));
+			job.ts = D(a, "ts");
+			// "dt" and "hf" are optional; absent ones keep the job's own values.
+			if (a.ContainsKey(new StringValue("dt"))) job.hstep = D(a, "dt"); // sampling step, optional
+			if (a.ContainsKey(new StringValue("hf"))) job.hfloor = D(a, "hf");
+			// The solve runs on a pool thread; the handle returns at once, before any result
+			// exists.
+			ThreadPool.QueueUserWorkItem(_ => h.Run(job));
+			return h;
+		}
+
+		void RegisterRcsDv()
+		{
+			// RCS ΔV tally: [dvx,dvy,dvz,ticks].
+			AddSuffix("RCSDV", new Suffix<ListValue>(delegate()
+			{
+				ListValue listValue = new ListValue();
+				((ListValue<Structure>)listValue).Add((Structure)ScalarValue.Create((object)RcsDv.Sum.x));
+				((ListValue<Structure>)listValue).Add((Structure)ScalarValue.Create((object)RcsDv.Sum.y));
+				((ListValue<Structure>)listValue).Add((Structure)ScalarValue.Create((object)RcsDv.Sum.z));
+				((ListValue<Structure>)listValue).Add((Structure)ScalarValue.Create((object)RcsDv.Ticks));
+				return listValue;
+			}));
+		}
+
+		static BooleanValue jz()
+		{
+			return new BooleanValue(AfbwThrottle.LeverLive);
+		}
+
+		ListValue kg(ListValue l, ScalarValue t)
+		{
+			return ArmCmd(l, t, false, null);
+		}
+
+		ListValue kh(ListValue l, ScalarValue t, ScalarValue b)
+		{
+			return ArmCmd(l, t, true, b);
+		}
+
+		static ListValue kj()
+		{
+			return ArmStateOf(true);
+		}
+
+		static BooleanValue kl()
+		{
+			ArmDriveKsp arm = ArmDriveKsp.Live;
+			if (arm != null)
+			{
+				// Each poll with a live arm also calls Alive on it.
+				arm.Alive();
+			}
+			return new BooleanValue(arm != null);
+		}
+
+		static StringValue km(StringValue w)
+		{
+			ArmDriveKsp arm = ArmDriveKsp.Live;
+			if (arm != null)
+			{
+				arm.Release("kOS: " + w);
+			}
+			// Returns an empty string whether or not an arm was live.
+			return new StringValue("");
+		}
+
+		StringValue lc(ListValue l)
+		{
+			return new StringValue(AsdArm(shared.Vessel, l));
+		}
+
+		static ScalarValue le(Direction d, ListValue l)
+		{
+			asdTgt = d.Rotation;
+			asdWff = AsdV(l, 0);
+			asdEff = AsdV(l, 1);
+			asdAff = AsdV(l, 2);
+			// Stamps when the target was set, in universal time.
+			asdTgtT = Planetarium.GetUniversalTime();
+			return ScalarValue.Create(0);
+		}
+
+		static BooleanValue lf()
+		{
+			AsdOff("ASCDAPOFF");
+			return new BooleanValue(true);
+		}
+
+		ListValue lg(ListValue l)
+		{
+			return AsdIhat(shared.Vessel, l);
+		}
+
+		static ListValue lh()
+		{
+			ListValue listValue4 = new ListValue();
+			((ListValue<Structure>)listValue4).Add((Structure)new BooleanValue(asdOn));
+			((ListValue<Structure>)listValue4).Add((Structure)ScalarValue.Create((object)asdEng));
+			((ListValue<Structure>)listValue4).Add((Structure)ScalarValue.Create((object)asd.Sat));
+			((ListValue<Structure>)listValue4).Add((Structure)new Vector(asd.E.x * 57.2958, asd.E.y * 57.2958, asd.E.z * 57.2958));
+			((ListValue<Structure>)listValue4).Add((Structure)new Vector(asd.W.x * 57.2958, asd.W.y * 57.2958, asd.W.z * 57.2958));
+			((ListValue<Structure>)listValue4).Add((Structure)new Vector(asd.U.x, asd.U.y, asd.U.z));
+			((ListValue<Structure>)listValue4).Add((Structure)ScalarValue.Create((object)asd.Ticks));
+			((ListValue<Structure>)listValue4).Add((Structure)new StringValue(asdWhy));
+			((ListValue<Structure>)listValue4).Add((Structure)ScalarValue.Create((object)asdMass));
+			return listValue4;
+		}
+
+		static StringValue lm(ListValue l)
+		{
+			return new StringValue(AmcSet(l));
+		}
+
+		static ScalarValue lq()
+		{
+			// A pending press wins and is consumed in one read; early counts then return 2 once
+			// per call, so amcEarly = 3 gives 2 three times, then 0.
+			if (amcPress > 0)
+			{
+				amcPress = 0;
+				return ScalarValue.Create((object)1);
+			}
+			if (amcEarly > 0)
+			{
+				amcEarly--;
+				return ScalarValue.Create((object)2);
+			}
+			return ScalarValue.Create((object)0);
+		}
+
+		static ListValue lr()
+		{
+			ListValue listValue4 = new ListValue();
+			((ListValue<Structure>)listValue4).Add((Structure)ScalarValue.Create((object)amcMode));
+			((ListValue<Structure>)listValue4).Add((Structure)new BooleanValue(amc.Limiting));
+			((ListValue<Structure>)listValue4).Add((Structure)ScalarValue.Create((object)amc.Cap));
+			((ListValue<Structure>)listValue4).Add((Structure)ScalarValue.Create((object)amc.Allowed));
+			((ListValue<Structure>)listValue4).Add((Structure)ScalarValue.Create((object)amc.ANow));
+			((ListValue<Structure>)listValue4).Add((Structure)ScalarValue.Create((object)amcFinal));
+			((ListValue<Structure>)listValue4).Add((Structure)ScalarValue.Create((object)amcLimitedTicks));
+			((ListValue<Structure>)listValue4).Add((Structure)new BooleanValue(amc.AtFloor));
+			((ListValue<Structure>)listValue4).Add((Structure)ScalarValue.Create((object)amc.ALimit));
+			((ListValue<Structure>)listValue4).Add((Structure)new BooleanValue(amc.Gate));
+			return listValue4;
+		}
+
+		static Vector3d ls(Structure s)
+		{
+			return ((Vector)s).ToVector3D();
+		}
+
+		static Structure lt(Vector3d v)
+		{
+			return new Vector(v);
+		}
+
+		string lu()
+		{
+			return FtGroundCols(shared.Vessel);
+		}
+
+		Structure lw(ListValue l)
+		{
+			return dapHost.Tick(shared.Cpu, l);
+		}
+
+		StringValue lz()
+		{
+			return new StringValue(dapHost.Error);
+		}
+
+		static BooleanValue me()
+		{
+			return BooleanValue.True;
+		}
+
+		ScalarValue mf()
+		{
+			return ScalarValue.Create((object)dapHost.Ticks);
+		}
+
+		ScalarValue mn(StringValue s, ScalarValue p)
+		{
+			return ScalarValue.Create((object)EiSet(shared.Vessel, ((object)s).ToString(), p.GetDoubleValue()));
+		}
+
+		static BooleanValue mo(BooleanValue a)
+		{
+			return new BooleanValue(OmsHold.Set(a));
+		}
+
+		static BooleanValue mp()
+		{
+			return new BooleanValue(OmsHold.Off());
+		}
+
+		Func<double, double> mw()
+		{
+			return PresTab.Of(shared.Vessel.mainBody);
+		}
+
+		static Vector3d nf(Structure s)
+		{
+			return ((Vector)s).ToVector3D();
+		}
+
+		static Structure ng(Vector3d v)
+		{
+			return new Vector(v);
+		}
+	}
+}
