@@ -110,11 +110,12 @@ namespace HoloHud
             pHz = Pool("pHz"); pRung = Pool("pRung"); pRnum = Pool("pRnum"); pRwy = Pool("pRwy");
             pAim = Pool("pAim"); pKtick = Pool("pKtick"); pAtick = Pool("pAtick"); pKnum = Pool("pKnum"); pAnum = Pool("pAnum");
             sBore = GS("sBore"); sFpm = GS("sFpm"); sKbox = GS("sKbox"); sAbox = GS("sAbox");
-            sSbScale = GS("sSbScale"); sSbAct = GS("sSbAct"); sSbCmd = GS("sbCmd");
+            sSbScale = GS("sSbScale"); sSbAct = GS("sSbAct"); sSbCmd = GS("sSbCmd");
             tKdig = GS("tKdig"); tAdig = GS("tAdig"); tArad = GS("tArad"); tCtl = GS("tCtl");
             // the pools must hold what the loops index by the constants
             if (pHz.Length < 2 * H_HZ_SEGS || pRung.Length < HD_RUNG_N || pRnum.Length < HD_RUNG_N || pRwy.Length < HD_RWY_N
-             || pAim.Length < 2 || pKtick.Length < HD_TAPE_N || pKnum.Length < HD_TAPE_N) throw new Exception("a slot pool is short");
+             || pAim.Length < 2 || pKtick.Length < HD_TAPE_N || pKnum.Length < HD_TAPE_N
+             || pAtick.Length < HD_TAPE_N || pAnum.Length < HD_TAPE_N) throw new Exception("a slot pool is short");
             if (hzTab.Length < 1 || rpTab.Length < 1 || rwyTab.Length != segL.Length) throw new Exception("a sprite table is short");
             try { hdNoDecl = GB("hdNoDecl"); } catch (Exception) { hdNoDecl = false; }  // default: off
             Ready = true;
@@ -162,7 +163,7 @@ namespace HoloHud
 
             triTab = Recs(E.G("hgTriTab"), "hgTriTab");
             Lexicon sp = E.G("hgSp") as Lexicon;
-            if (sp == null) throw new Exception("hdgSp is not a LEXICON");
+            if (sp == null) throw new Exception("hgSp is not a LEXICON");
             Func<string, HRec> pk = n => new HRec((Structure)sp[new StringValue(n)]);
             gFd = pk("fd"); gDia = pk("diamond"); gGsi = pk("gsi"); gTriL = pk("flare_tri_l"); gTriR = pk("flare_tri_r");
             gDcScale = pk("decel_scale"); gDcPl = pk("decel_ptr_l"); gDcPr = pk("decel_ptr_r");
@@ -368,7 +369,7 @@ namespace HoloHud
         private double hdRwyW(double hr, double hb)
         {
             double hi = GD("HD_RWY_RA_HI_FT");
-            double w = GD("") * Math.Max(0, Math.Min(1, (hi - hr / H_FTM) / (hi - GD("HD_RWY_RA_LO_FT"))));
+            double w = GD("HD_RWY_RA_W") * Math.Max(0, Math.Min(1, (hi - hr / H_FTM) / (hi - GD("HD_RWY_RA_LO_FT"))));
             return hb + w * (hr - hb);
         }
         public void State(ListValue inp)
@@ -970,14 +971,14 @@ namespace HoloHud
             hdAzOn = GB("hdAzOn");
             if (hdAzOn)
             {
-                hdAzN = vin(E.G(""));
+                hdAzN = vin(E.G("hdAzN"));
                 hdAzPit = GD("hdAzPit");
                 hdAzRoll = GB("hdAzRoll");
             }
-            double sb = GD("hdSb"), sbc = GD("");
-            hdSpdMode = GD("");
-            hdSpdV = GD("");
-            string ctl = E.G("").ToString();
+            double sb = GD("hdSb"), sbc = GD("hdSbc");
+            hdSpdMode = GD("hdSpdMode");
+            hdSpdV = GD("hdSpdV");
+            string ctl = E.G("hdCtlTxt").ToString();
             bool decl = hdWow && !hdNoDecl, gnd = hdWong && !hdNoDecl;
             bool tapes = !decl && (hdNoDecl || sHft > H_DECL);
             double fu = H_U0, fv = H_FDV;

@@ -52,7 +52,7 @@ public class HudHost {
 		"pHz", "pRung", "pRnum", "pRwy", "pAim", "pKtick", "pAtick", "pKnum", "pAnum",
 		"sBore", "sFpm", "sKbox", "sAbox", "sSbScale", "sSbAct", "sSbCmd", "tKdig", "tAdig",
 		"tArad", "tCtl", "sgFd", "sgDia", "sgGsi", "pgTri", "sgDcS", "sgDcT", "sgDcA",
-		"tgNz", "tgPh", "tgZoom", "tgMsg", "tgDm"
+		"tgNz", "tgPh", "tgZoom", "tgMsg", "tgDm", "sgQaS", "sgQaT", "sgQaA", "tgQa", "sgYaw"
 	};
 
 	public HudHost(ICpu c, Func<Structure, Vector3d> vi, Func<Vector3d, Structure> vo, Func<bool> fail) {

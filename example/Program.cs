@@ -1,0 +1,40 @@
+// The start: dotnet run --project example -- <script file> [--root DIR] [--craft FILE] [--log]
+// Boots the game stand-in with the parts loaded, puts the craft in flight with one kOS
+// processor on it, and runs the script there.
+using System;
+using System.IO;
+
+namespace Example
+{
+    public static class Program
+    {
+        public static int Main(string[] args)
+        {
+            string script = null, root = "run", craft = Path.Combine(AppContext.BaseDirectory, "ship.craft");
+            bool log = false;
+            for (int i = 0; i < args.Length; i++)
+            {
+                if (args[i] == "--root" && i + 1 < args.Length) root = args[++i];
+                else if (args[i] == "--craft" && i + 1 < args.Length) craft = args[++i];
+                else if (args[i] == "--log") log = true;
+                else script = args[i];
+            }
+            if (script == null)
+            {
+                Console.Error.WriteLine("usage: dotnet run --project example -- <script.ks> [--root DIR] [--craft FILE] [--log]");
+                return 2;
+            }
+            if (!File.Exists(script))
+            {
+                Console.Error.WriteLine("no such script: " + script);
+                return 2;
+            }
+            var host = new Host(root);
+            if (log) host.LogEcho = Console.Out;
+            host.Boot(craft);
+            new Script(host, Console.Out).Run(File.ReadAllText(script));
+            Console.Out.Flush();
+            return 0;
+        }
+    }
+}
