@@ -172,8 +172,8 @@ namespace TelviRia
 
         // The family comes from kOS lists instead of a file. Each member
         // is LIST(bank, vs, ds, ss, rg, bk, ...); every option that is not
-        // a job setting goes into the header, numbers as doubles and all
-        // else as its string.
+        // a job setting goes into the header under its key in lower case
+        // (kOS keys ignore case), numbers as doubles and all else as its string.
         public static TjBgHandle StartFam(string root, ListValue members,
                                           Lexicon opts)
         {
@@ -183,7 +183,7 @@ namespace TelviRia
                 var fam = new TjFamily();
                 foreach (var kv in opts)
                 {
-                    var k = kv.Key.ToString();
+                    var k = kv.Key.ToString().ToLowerInvariant();
                     if (k == "side" || k == "tpl" || k == "dmax" || k == "pngdir") continue;
                     var sv = kv.Value as ScalarValue;
                     if (sv != null) fam.Hdr[k] = sv.GetDoubleValue();
