@@ -89,7 +89,7 @@ namespace TelviRia
             r.omsSel = D(l, "omsSel"); r.guidSel = D(l, "guidSel");
             r.guidShow = l.ContainsKey(new StringValue("guidShow")) ? D(l, "guidShow") : r.guidSel;
             r.omsOn = B(l, "omsOn"); r.omsDim = IL(l, "omsDim"); r.gdim = IL(l, "gdim");
-            r.gwhy = SL(l, ""); r.burnTxt = S(l, "burnTxt"); r.srcNames = SL(l, "");
+            r.gwhy = SL(l, "gwhy"); r.burnTxt = S(l, "burnTxt"); r.srcNames = SL(l, "srcNames");
             r.massT = D(l, "massT"); r.typ = S(l, "typ");
             r.p8Ok = B(l, "p8Ok"); r.p8Aimt = D(l, "p8Aimt"); r.p8Miss = D(l, "p8Miss"); r.tvr = D(l, "tvr");
             r.dapOn = B(l, "dapOn"); r.attErr = D(l, "attErr");
@@ -100,7 +100,7 @@ namespace TelviRia
             r.gt = D(l, "gt"); r.tg = D(l, "tg"); r.burnt = B(l, "burnt");
             r.gdl = B(l, "gdl"); r.gb = DL(l, "gb"); r.raT = D(l, "raT"); r.rpT = D(l, "rpT");
             r.raC = D(l, "raC"); r.rpC = D(l, "rpC"); r.rct = B(l, "rct"); r.rb = DL(l, "rb");
-            r.armed = B(l, "armed"); r.msgTxt = SL(l, ""); r.msgCls = SL(l, "");
+            r.armed = B(l, "armed"); r.msgTxt = SL(l, "msgTxt"); r.msgCls = SL(l, "msgCls");
             return r;
         }
     }

@@ -133,8 +133,8 @@ namespace TelviRia
             i.tax = (int)Math.Round(D(l, "tax"));
             i.ttg = (int)Math.Round(D(l, "ttg"));
             i.dmode = (int)Math.Round(D(l, "dmode"));
-            i.taxWords = SL(l, "");
-            i.ttgWords = SL(l, "");
+            i.taxWords = SL(l, "taxWords");
+            i.ttgWords = SL(l, "ttgWords");
             i.tom = D(l, "tom");
             i.tr = D(l, "tr");
             i.tp = D(l, "tp");
@@ -149,8 +149,8 @@ namespace TelviRia
             i.dapEa = D(l, "dapEa");
             i.jets = B(l, "jets");
             i.seqOn = B(l, "seqOn");
-            i.msgTxt = SL(l, "");
-            i.msgCls = SL(l, "");
+            i.msgTxt = SL(l, "msgTxt");
+            i.msgCls = SL(l, "msgCls");
             if (i.at.Length != 3 || (i.tg.Length != 0 && (i.tg.Length != 3 || i.ec.Length != 3)))
                 throw new Exception("bad vector lengths");
             return i;

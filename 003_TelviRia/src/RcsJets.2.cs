@@ -190,13 +190,7 @@ namespace TelviRia {
         /// leaves the game's per tick behaviour, for a test.</summary>
         private static void InstallFxGuard(Harmony h) {
             if (fgTried) return; fgTried = true;
-            try {
-                // One source start per sound that plays, whoever's it is.
-                Type pf = typeof(Part).Assembly.GetType("AudioMultiPooledFX", false);
-                Type pm = pf == null ? null : pf.GetNestedType("PooledAudioSource", BindingFlags.Public | BindingFlags.NonPublic);
-                MethodInfo sp = pm == null ? null : pm.GetMethod("BorrowAndPlay", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static | BindingFlags.DeclaredOnly);
-                if (sp != null) h.Patch(sp, prefix: new HarmonyMethod(typeof(RcsJets).GetMethod("CountStart", BindingFlags.NonPublic | BindingFlags.Static)));
-            } catch (Exception e) { UnityEngine.Debug.Log("[TelviRia] T1248 audio start counter not installed: " + e.GetType().Name + ": " + e.Message); }
+            AudioGuard.Install();
             // With the variable set, fgOk stays false and the report shows the guard as off.
             if (System.Environment.GetEnvironmentVariable("BRATENO_NO_FXGUARD") == "1") { GuardError = "off (BRATENO_NO_FXGUARD=1)"; UnityEngine.Debug.Log("[TelviRia] T1248 stuck-on FX guard OFF by BRATENO_NO_FXGUARD=1"); return; }
             try {

@@ -16,7 +16,7 @@ public class KSPField : Attribute
     public bool advancedTweakable;
 }
 
-public class Part : MonoBehaviour
+public partial class Part : MonoBehaviour
 {
     public Vessel vessel;
     public AvailablePart partInfo;
@@ -80,7 +80,7 @@ public class PartModuleList : IEnumerable<PartModule>
     IEnumerator IEnumerable.GetEnumerator() { return list.GetEnumerator(); }
 }
 
-public class PartModule : MonoBehaviour
+public partial class PartModule : MonoBehaviour
 {
     public enum StartState { None = 0, Editor = 1, PreLaunch = 2, Landed = 4, Docked = 8, Flying = 16, Splashed = 32, SubOrbital = 64, Orbital = 128 }
     public Part part;
@@ -145,6 +145,8 @@ public class Rigidbody : Component
     public void AddForce(Vector3 f) { AddForceAtPosition(f, worldCenterOfMass); }
     public void AddTorque(Vector3 t) { var p = gameObject.GetComponent<Part>(); if (p != null) p.AddTorque(t); }
     public void AddForceAtPosition(Vector3 f, Vector3 pos) { var p = gameObject.GetComponent<Part>(); if (p != null) p.AddForceAtPosition(f, pos); }
+    public void AddForce(Vector3 f, ForceMode m) { AddForce(m == ForceMode.Acceleration || m == ForceMode.VelocityChange ? f * mass : f); }
+    public void AddForceAtPosition(Vector3 f, Vector3 pos, ForceMode m) { AddForceAtPosition(m == ForceMode.Acceleration || m == ForceMode.VelocityChange ? f * mass : f, pos); }
     public Vector3 GetPointVelocity(Vector3 p) { return velocity + Vector3.Cross(angularVelocity, p - worldCenterOfMass); }
 }
 
@@ -165,7 +167,7 @@ public class FlightCtrlState
 
 public delegate void FlightInputCallback(FlightCtrlState st);
 
-public class Vessel : MonoBehaviour
+public partial class Vessel : MonoBehaviour
 {
     public enum Situations { LANDED = 1, SPLASHED = 2, PRELAUNCH = 4, FLYING = 8, SUB_ORBITAL = 16, ORBITING = 32, ESCAPING = 64, DOCKED = 128 }
     public List<Part> parts = new List<Part>();
@@ -197,7 +199,7 @@ public class Vessel : MonoBehaviour
     public double GetTotalMass() { double m = 0; foreach (var p in parts) m += p.mass + p.resourceMass; return m; }
 }
 
-public class VesselModule : MonoBehaviour
+public partial class VesselModule : MonoBehaviour
 {
     public Vessel vessel;
     public Vessel Vessel { get { return vessel; } }
@@ -214,7 +216,7 @@ public class VesselModule : MonoBehaviour
     public void Save(ConfigNode n) { OnSave(n); }
 }
 
-public static class FlightGlobals
+public partial class FlightGlobals
 {
     public static Vessel ActiveVessel;
     public static readonly List<Vessel> Vessels = new List<Vessel>();

@@ -39,6 +39,8 @@ namespace kOS.Safe.Encapsulation
                 throw new KOSSuffixUseException("get", name, this);
             return s;
         }
+        /// <summary>With failOkay, a missing suffix gives null instead of throwing.</summary>
+        public ISuffix GetSuffix(string name, bool failOkay) { ISuffix s; return failOkay && !suffixes.TryGetValue(name, out s) ? null : GetSuffix(name); }
 
         public virtual bool SetSuffix(string name, object value)
         {

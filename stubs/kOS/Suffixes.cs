@@ -11,6 +11,8 @@ namespace kOS.Safe.Encapsulation.Suffixes
         string Description { get; }
         /// <summary>Calls the suffix with the script's arguments; the result is a Structure or null.</summary>
         Structure Invoke(IList<Structure> args);
+        /// <summary>What a get of the suffix gives: the suffix called with no arguments.</summary>
+        Structure Value { get; }
     }
 
     public interface ISetSuffix
@@ -32,6 +34,7 @@ namespace kOS.Safe.Encapsulation.Suffixes
         public string Description { get; private set; }
         protected SuffixBase(string description) { Description = description ?? ""; }
         public abstract Structure Invoke(IList<Structure> args);
+        public Structure Value { get { return Invoke(new List<Structure>()); } }
 
         protected static void Count(IList<Structure> args, int n)
         {

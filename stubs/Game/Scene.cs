@@ -1,0 +1,86 @@
+// Stand-in for the game's scene side: the flight camera, the bodies and their terrain (PQS),
+// the game's events, input locks, key bindings, pause and time warp's fixed step. Values held;
+// the host creates the flight camera and fires what the game would.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class FlightGlobals
+{
+    public static FlightGlobals fetch;
+    public static List<CelestialBody> Bodies = new List<CelestialBody>();
+}
+
+public class PQS : MonoBehaviour
+{
+    public Material surfaceMaterial, fallbackMaterial;
+}
+
+public class CelestialBody : MonoBehaviour
+{
+    public double Radius = 600000;
+    public PQS pqsController;
+    /// <summary>A point at that latitude, longitude (degrees) and altitude, the body at the origin, north along +y.</summary>
+    public Vector3d GetWorldSurfacePosition(double lat, double lon, double alt)
+    {
+        double la = lat * Math.PI / 180, lo = lon * Math.PI / 180, r = Radius + alt;
+        return (Vector3d)transform.position + new Vector3d(r * Math.Cos(la) * Math.Cos(lo), r * Math.Sin(la), r * Math.Cos(la) * Math.Sin(lo));
+    }
+}
+
+public class FlightCamera : MonoBehaviour
+{
+    public static FlightCamera fetch;
+    public Camera mainCamera;
+    float camera00DefaultNearClipPlane = 0.3f;
+    void Awake() { fetch = this; }
+    void OnDestroy() { if (fetch == this) fetch = null; }
+}
+
+public class EventData<T>
+{
+    readonly List<Action<T>> handlers = new List<Action<T>>();
+    public void Add(Action<T> h) { handlers.Add(h); }
+    public void Remove(Action<T> h) { handlers.Remove(h); }
+    public void Fire(T x) { foreach (var h in handlers.ToArray()) h(x); }
+}
+
+public static class GameEvents
+{
+    public static readonly EventData<Vessel> onVesselChange = new EventData<Vessel>();
+    public static readonly EventData<GameScenes> onGameSceneLoadRequested = new EventData<GameScenes>();
+}
+
+[Flags]
+public enum ControlTypes : ulong { None = 0, STAGING = 128, All = ulong.MaxValue }
+
+public static class InputLockManager
+{
+    public static readonly Dictionary<string, ControlTypes> lockStack = new Dictionary<string, ControlTypes>();
+    public static ControlTypes SetControlLock(ControlTypes c, string id) { lockStack[id] = c; return c; }
+    public static void RemoveControlLock(string id) { lockStack.Remove(id); }
+    public static ControlTypes GetControlLock(string id) { ControlTypes c; return lockStack.TryGetValue(id, out c) ? c : ControlTypes.None; }
+}
+
+public class KeyBinding
+{
+    public class Key { public KeyCode code; }
+    public readonly Key primary = new Key();
+    public KeyBinding(KeyCode k) { primary.code = k; }
+    public bool GetKeyDown(bool ignoreInputLock = false) { return Input.GetKeyDown(primary.code); }
+}
+
+public static class GameSettings
+{
+    public static KeyBinding LAUNCH_STAGES = new KeyBinding(KeyCode.None);
+}
+
+public static class FlightDriver
+{
+    public static bool Pause;
+}
+
+public static class TimeWarp
+{
+    public static float fixedDeltaTime { get { return Time.fixedDeltaTime; } }
+}
