@@ -111,11 +111,19 @@ namespace Example
             double m;
             if (double.TryParse(ap.partConfig.GetValue("mass") ?? "", NumberStyles.Float, CultureInfo.InvariantCulture, out m)) p.mass = m;
             p.rb.mass = (float)p.mass;
+            foreach (var rn in ap.partConfig.GetNodes("RESOURCE"))
+            {
+                var r = new PartResource { part = p, resourceName = rn.GetValue("name") ?? "", info = new PartResourceDefinition { name = rn.GetValue("name") ?? "", density = 0.004f } };
+                double.TryParse(rn.GetValue("amount") ?? "", NumberStyles.Float, CultureInfo.InvariantCulture, out r.amount);
+                double.TryParse(rn.GetValue("maxAmount") ?? "", NumberStyles.Float, CultureInfo.InvariantCulture, out r.maxAmount);
+                p.Resources.Add(r);
+            }
             var mods = ap.partConfig.GetNodes("MODULE");
             for (int i = 0; i < mods.Length; i++)
             {
                 string n = mods[i].GetValue("name");
-                var t = AssemblyLoader.FindByName(n);
+                // a module of a loaded part or mod, else one of the game's own
+                var t = AssemblyLoader.FindByName(n) ?? typeof(Part).Assembly.GetTypes().FirstOrDefault(x => x.Name == n);
                 if (t == null || !typeof(PartModule).IsAssignableFrom(t)) { UnityEngine.Debug.Log("[Host] " + ap.name + ": no module " + n + " loaded"); continue; }
                 var pm = (PartModule)go.AddComponent(t);
                 pm.part = p;
@@ -135,6 +143,13 @@ namespace Example
         {
             HighLogic.LoadedScene = scene;
             Loop.Clear();
+            Addons(startup);
+            for (int i = 0; i < frames; i++) Frame();
+        }
+
+        /// <summary>The scene's KSPAddons, each on a new GameObject.</summary>
+        void Addons(KSPAddon.Startup startup)
+        {
             foreach (var t in Types())
             {
                 if (!typeof(MonoBehaviour).IsAssignableFrom(t) || t.IsAbstract) continue;
@@ -144,25 +159,38 @@ namespace Example
                 onceRun.Add(t);
                 new GameObject(t.Name).AddComponent(t);
             }
-            for (int i = 0; i < frames; i++) Frame();
         }
 
         void Flight(string craftPath)
         {
             HighLogic.LoadedScene = GameScenes.FLIGHT;
             Loop.Clear();
-            Vessel = MakeVessel(ConfigNode.Load(craftPath));
+            var craftNode = ConfigNode.Load(craftPath);
+            Vessel = MakeVessel(craftNode);
             FlightGlobals.Vessels.Clear();
             FlightGlobals.Vessels.Add(Vessel);
             FlightGlobals.ActiveVessel = Vessel;
             FlightGlobals.ready = true;
+            // the flight camera, whose main camera the game renders (and culls) each frame
+            var cam = new GameObject("FlightCamera");
+            Camera.main = cam.AddComponent<Camera>();
+            cam.AddComponent<FlightCamera>().mainCamera = Camera.main;
+            // each vessel module, with its saved node from the craft's VESSELMODULES, if any
+            var saved = craftNode.GetNode("VESSELMODULES");
             foreach (var t in Types())
                 if (typeof(VesselModule).IsAssignableFrom(t) && !t.IsAbstract)
-                    ((VesselModule)Vessel.gameObject.AddComponent(t)).vessel = Vessel;
+                {
+                    var vm = (VesselModule)Vessel.gameObject.AddComponent(t);
+                    vm.vessel = Vessel;
+                    var n = saved != null ? saved.GetNode(t.Name) : null;
+                    if (n != null) vm.Load(n);
+                }
             var state = Vessel.situation == Vessel.Situations.PRELAUNCH ? PartModule.StartState.PreLaunch : PartModule.StartState.Flying;
             foreach (var p in Vessel.parts)
+                foreach (PartModule pm in p.Modules) pm.OnStartBeforePartAttachJoint(state);
+            foreach (var p in Vessel.parts)
                 foreach (PartModule pm in p.Modules) pm.OnStart(state);
-            Scene(GameScenes.FLIGHT, KSPAddon.Startup.Flight, 0);
+            Addons(KSPAddon.Startup.Flight);   // the flight scene's addons, beside its vessel (not a new scene)
             BootProcessor();
         }
 

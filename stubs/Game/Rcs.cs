@@ -37,6 +37,7 @@ public partial class ModuleRCS : PartModule
         for (int i = 0; i < jets; i++)
         {
             var go = new GameObject(thrusterTransformName);
+            go.transform.name = thrusterTransformName;
             go.transform.parent = part.transform;
             float a = 360f * i / jets;
             go.transform.rotation = part.transform.rotation * Quaternion.AngleAxis(a, Vector3.up) * Quaternion.AngleAxis(-90f, Vector3.forward);

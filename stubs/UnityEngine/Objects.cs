@@ -372,7 +372,7 @@ namespace UnityEngine
             Routines(true);
         }
 
-        /// <summary>One rendered frame: Update, coroutines, LateUpdate, OnGUI.</summary>
+        /// <summary>One rendered frame: Update, coroutines, LateUpdate, the main camera's cull, OnGUI (a Repaint).</summary>
         public static void Frame(float dt)
         {
             Starts();
@@ -382,7 +382,11 @@ namespace UnityEngine
             Each("Update");
             Routines(false);
             Each("LateUpdate");
+            var cull = Camera.onPreCull;
+            if (cull != null && Camera.main) cull(Camera.main);
+            Event.current = new Event { type = EventType.Repaint };
             Each("OnGUI");
+            Event.current = null;
         }
 
         /// <summary>Destroys every live behaviour (a scene change or the end of a run).</summary>
