@@ -1,5 +1,5 @@
 // Stand-in for the game's scene side: the flight camera, the bodies and their terrain (PQS),
-// the game's events, input locks, key bindings, pause and time warp's fixed step. Values held;
+// the game's events, input locks, key bindings, pause and time warp (its fixed step and rate requests). Values held;
 // the host creates the flight camera and fires what the game would.
 using System;
 using System.Collections.Generic;
@@ -83,4 +83,8 @@ public static class FlightDriver
 public static class TimeWarp
 {
     public static float fixedDeltaTime { get { return Time.fixedDeltaTime; } }
+    public static int CurrentRateIndex;
+    /// <summary>A warp request; BRATENO's rails gate patches it (parameters bound by name).</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    public static void SetRate(int rate_index, bool instant, bool postScreenMessage = true) { CurrentRateIndex = rate_index; }
 }
