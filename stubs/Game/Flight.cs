@@ -86,6 +86,7 @@ public class PartModule : MonoBehaviour
     public Part part;
     public string moduleName;
     public bool isEnabled = true;
+    public BaseFieldList Fields { get { return new BaseFieldList(this); } }
     public Vessel vessel { get { return part == null ? null : part.vessel; } }
 
     public virtual void OnAwake() { }
