@@ -115,7 +115,7 @@ namespace Example
             for (int i = 0; i < mods.Length; i++)
             {
                 string n = mods[i].GetValue("name");
-                var t = AssemblyLoader.FindByName(n);
+                var t = AssemblyLoader.FindByName(n) ?? typeof(PartModule).Assembly.GetType(n);   // the game's own modules too
                 if (t == null || !typeof(PartModule).IsAssignableFrom(t)) { UnityEngine.Debug.Log("[Host] " + ap.name + ": no module " + n + " loaded"); continue; }
                 var pm = (PartModule)go.AddComponent(t);
                 pm.part = p;
@@ -131,10 +131,10 @@ namespace Example
         }
 
         /// <summary>A scene: its KSPAddons built (once=true only the first time), then frames run.</summary>
-        public void Scene(GameScenes scene, KSPAddon.Startup startup, int frames)
+        public void Scene(GameScenes scene, KSPAddon.Startup startup, int frames, bool clear = true)
         {
             HighLogic.LoadedScene = scene;
-            Loop.Clear();
+            if (clear) Loop.Clear();
             foreach (var t in Types())
             {
                 if (!typeof(MonoBehaviour).IsAssignableFrom(t) || t.IsAbstract) continue;
@@ -162,7 +162,7 @@ namespace Example
             var state = Vessel.situation == Vessel.Situations.PRELAUNCH ? PartModule.StartState.PreLaunch : PartModule.StartState.Flying;
             foreach (var p in Vessel.parts)
                 foreach (PartModule pm in p.Modules) pm.OnStart(state);
-            Scene(GameScenes.FLIGHT, KSPAddon.Startup.Flight, 0);
+            Scene(GameScenes.FLIGHT, KSPAddon.Startup.Flight, 0, false);   // the vessel built above stays
             BootProcessor();
         }
 

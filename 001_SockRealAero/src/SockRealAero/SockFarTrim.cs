@@ -1184,6 +1184,99 @@ namespace SockRealAero
         }
 
         /// <summary>
+        /// One physics tick. The part lists are rebuilt when the part count changes, ourF and f2
+        /// start from zero, and the samplers run before the fixes so that their forces count.
+        /// ElevonFix comes before SubElev (efPlM), GroundTick before SubElev and GroundFix (gW),
+        /// ColFix after every force of the tick, and the tick row last.
+        /// </summary>
+        public void FixedUpdate()
+        {
+            if (!HighLogic.LoadedSceneIsFlight || vessel == null || !vessel.loaded || vessel.packed) return;
+            if (vessel.parts.Count != partCount) Rescan();
+            ourF = Vector3d.zero;
+            f2 = Vector3d.zero;
+            // The speedbrake is the first rudder's flap as FAR moves it, in degrees per panel;
+            // the two panels are drawn opening to either side.
+            sbCur = rud0 != null && fCur != null ? Convert.ToDouble(fCur.GetValue(rud0)) : 0.0;
+            visOn = visFix && rud0 != null && rud1 != null && fMov != null && fOrig != null;
+            if (visOn)
+            {
+                int sense = RudSense();
+                vis0 = sense * sbCur;
+                vis1 = -sense * sbCur;
+            }
+            AmTick();
+            Vector3d vel = vessel.srf_velocity;
+            double alpha = 0.0;
+            if (vel.magnitude > 1.0)
+                alpha = Math.Atan2(-Vector3d.Dot(vel, (Vector3d)(-part.transform.forward)), Vector3d.Dot(vel, (Vector3d)part.transform.up)) * R2D;
+            lastAlpha = (float)alpha;
+            lastMach = (float)vessel.mach;
+            lastQ = (float)(0.5 * vessel.atmDensity * vel.sqrMagnitude / 1000.0);
+            TableForces(alpha);
+            StallFix();
+            ElevonFix();
+            GroundTick(TimeWarp.fixedDeltaTime);
+            SubElev();
+            GearDrag();
+            GroundFix();
+            ColFix();
+            StackDrag();
+            TickDiag();
+        }
+
+        /// <summary>
+        /// 2.: the tables' lift, drag and pitch moment by Mach, alpha and altitude (q in kPa times
+        /// m^2 or m^3 gives kN or kN m), and 2.sb: the speedbrake's drag at its hinge. Both act at
+        /// refPoint in this part's frame, or at vessel.CoM without one; f2 holds their force.
+        /// </summary>
+        private void TableForces(double alpha)
+        {
+            lastDL = 0f;
+            lastDD = 0f;
+            lastDM = 0f;
+            lastSb = 0f;
+            if (!forces || tab == null || onStack) return;
+            Vector3d vel = vessel.srf_velocity;
+            double speed = vel.magnitude;
+            double rho = vessel.atmDensity;
+            if (speed < 1.0 || !(rho > 0.0)) return;
+            double q = 0.5 * rho * speed * speed / 1000.0;
+            Vector3d vn = vel / speed;
+            Transform tr = part.transform;
+            Vector3d nrm = (Vector3d)(-tr.forward);
+            Vector3d pitchAx = Vector3d.Cross((Vector3d)tr.up, nrm).normalized;
+            Vector3d liftDir = (nrm - Vector3d.Dot(nrm, vn) * vn).normalized;
+            Vector3d at = tab.haveRef ? (Vector3d)tr.TransformPoint(tab.refLocal) : (Vector3d)vessel.CoM;
+            int i, j;
+            double wi, wj;
+            Bracket(tab.mach, vessel.mach, out i, out wi);
+            Bracket(tab.alpha, alpha, out j, out wj);
+            double dL = q * Look3(tab.dL, i, wi, j, wj, vessel.altitude);
+            double dD = q * Look3(tab.dD, i, wi, j, wj, vessel.altitude);
+            double dM = q * Look3(tab.dM, i, wi, j, wj, vessel.altitude);
+            if (!double.IsNaN(dL + dD + dM) && !double.IsInfinity(dL + dD + dM) && !double.IsNaN(liftDir.sqrMagnitude))
+            {
+                Vector3d force = liftDir * dL - vn * dD;
+                part.AddForceAtPosition(force, at);
+                part.AddTorque(pitchAx * dM);
+                AmF(AM_T2, force, at);
+                AmT(AM_T2, pitchAx * dM);
+                f2 += force;
+                lastDL = (float)(dL * 1000.0);
+                lastDD = (float)(dD * 1000.0);
+                lastDM = (float)(dM * 1000.0);
+            }
+            if (!brakeFix) return;
+            double sb = q * SbDrag(sbCur, vessel.mach, alpha);
+            if (sb == 0.0 || double.IsNaN(sb) || double.IsInfinity(sb)) return;
+            part.AddForceAtPosition(-vn * sb, at);
+            AmF(AM_SB, -vn * sb, at);
+            f2 += -vn * sb;
+            lastSb = (float)(sb * 1000.0);
+        }
+
+        /// <summary>
         /// Rebuilds every part list; partCount records the part count it was built for.
         /// </summary>
         private void Rescan()
