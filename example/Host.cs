@@ -30,7 +30,7 @@ namespace Example
         public readonly List<string> Log = new List<string>();
         public TextWriter LogEcho;          // where log lines are echoed as they come, if anywhere
 
-        static readonly HashSet<Type> onceRun = new HashSet<Type>();
+        readonly HashSet<Type> onceRun = new HashSet<Type>();   // once=true addons: once per boot, a game session
 
         public Host(string root)
         {

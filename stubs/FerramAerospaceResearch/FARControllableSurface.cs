@@ -26,6 +26,7 @@ namespace ferram4
             movableSection = new GameObject(part.name + " movable").transform;
             movableSection.parent = part.transform;
             movableSection.localPosition = Vector3.zero;
+            movableSection.localRotation = Quaternion.identity;
             MovableOrig = movableSection.localRotation;
             MovableOrigReady = true;
         }
