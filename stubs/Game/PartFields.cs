@@ -46,8 +46,10 @@ public class BaseAction
 public class BaseFieldList
 {
     readonly List<BaseField> list = new List<BaseField>();
+    readonly object host;
     public BaseFieldList(object host)
     {
+        this.host = host;
         foreach (var f in host.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
         {
             var a = (KSPField)Attribute.GetCustomAttribute(f, typeof(KSPField));
@@ -56,6 +58,8 @@ public class BaseFieldList
     }
     public BaseField this[string n] { get { return list.Find(f => f.name == n); } }
     public int Count { get { return list.Count; } }
+    /// <summary>The value of the module's field of that name, or null when it has none.</summary>
+    public object GetValue(string n) { var f = this[n]; return f == null ? null : f.FieldInfo.GetValue(host); }
 }
 
 public class BaseEventList
