@@ -290,13 +290,13 @@ namespace TelviRia
                 b => { pxOrb = b.Value; return new StringValue(""); }));
         }
 
-        // conversions between KSP vectors and SkV
-        static SkV PxSk(Vector3d a) { return new SkV(a.x, a.y, a.z); }
-        static Vector3d PxV3(SkV a) { return new Vector3d(a.X, a.Y, a.Z); }
+        // conversions between KSP vectors and Vec3
+        static Vec3 PxSk(Vector3d a) { return new Vec3(a.x, a.y, a.z); }
+        static Vector3d PxV3(Vec3 a) { return new Vector3d(a.X, a.Y, a.Z); }
 
         // The vessel's body axes (its reference transform turned -90 degrees
         // about x) and its angular velocity in the same world frame.
-        static void PxAxes(Vessel x, out SkM basis, out SkV w)
+        static void PxAxes(Vessel x, out SkM basis, out Vec3 w)
         {
             UnityEngine.Quaternion kf = x.ReferenceTransform.rotation * UnityEngine.Quaternion.Euler(-90f, 0f, 0f);
             UnityEngine.Vector3 aw = x.angularVelocity;
@@ -305,16 +305,16 @@ namespace TelviRia
             UnityEngine.Vector3 b = kf * new UnityEngine.Vector3(aw.x, -aw.z, aw.y);
             basis = new SkM(PxSk(kf * UnityEngine.Vector3.right), PxSk(kf * UnityEngine.Vector3.up),
                             PxSk(kf * UnityEngine.Vector3.forward));
-            w = new SkV(b.x, b.y, b.z);
+            w = new Vec3(b.x, b.y, b.z);
         }
 
         // the vessel-to-target relative state, the target's axes and turn rate,
         // and the vessel's own axes, or false. name is the target vessel's name,
         // followed by the port's part title when the target is a docking port.
-        static bool PxRead(Vessel v, out SkV r, out SkV vel, out SkM B, out SkV wT,
+        static bool PxRead(Vessel v, out Vec3 r, out Vec3 vel, out SkM B, out Vec3 wT,
             out SkM Bd, out string name)
         {
-            r = vel = wT = new SkV(0, 0, 0); B = Bd = SkM.Identity; name = "";
+            r = vel = wT = new Vec3(0, 0, 0); B = Bd = SkM.Identity; name = "";
             ITargetable tg = FlightGlobals.fetch != null ? FlightGlobals.fetch.VesselTarget : null;
             if (v == null || tg == null) return false;
             Vessel tv = tg.GetVessel();
@@ -327,12 +327,12 @@ namespace TelviRia
             // target's centre of mass.
             Vector3d tp = port != null && port.nodeTransform != null
                 ? (Vector3d)port.nodeTransform.position : tv.CoMD;
-            SkV wV;
+            Vec3 wV;
             PxAxes(tv, out B, out wV);
             wT = wV;                                       // target's angular velocity
             // The target's velocity is taken at the port, as the centre-of-mass velocity plus ω ×
             // (port − CoM). The offset is zero when the target is the vessel itself.
-            SkV vTgtOrb = PxSk(tv.obt_velocity) + wV.Cross(PxSk(tp - tv.CoMD));
+            Vec3 vTgtOrb = PxSk(tv.obt_velocity) + wV.Cross(PxSk(tp - tv.CoMD));
             r = PxSk(v.CoMD - tp);                         // chaser relative to target port, inertial
             vel = PxSk(v.obt_velocity) - vTgtOrb;          // chaser relative to target at the port, inertial
             // wV is overwritten here and then dropped; only the chaser's axes are kept.
@@ -353,7 +353,7 @@ namespace TelviRia
                 // Once engaged, only the mode and idle count change; the target is not re-read.
                 // Pointing at a new target needs PROXSET 0 first.
                 if (pxOn) { pxC.CssMode = o; pxIdle = 0; return ""; }
-                SkV r, vel, wT; SkM B, Bd; string name;
+                Vec3 r, vel, wT; SkM B, Bd; string name;
                 if (!PxRead(v, out r, out vel, out B, out wT, out Bd, out name))
                     return "error no target in physics range";
                 O2Dap.TgtBasis = new[] { PxV3(B.C0), PxV3(B.C1), PxV3(B.C2) };

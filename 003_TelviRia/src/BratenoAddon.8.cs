@@ -104,8 +104,8 @@ public partial class BratenoAddon : kOS.Suffixed.Addon {
         bool fresh = now - fxT <= 0.5;
         // X and Z are negated to reach the core's axes. The write below negates them back, so the
         // two mappings must stay mirror images.
-        SkV fb = fresh ? new SkV(fxPilot[0], fxPilot[1], fxPilot[2]) : new SkV(-s.X, s.Y, -s.Z);
-        SkV c = pxC.Tick(dt, pxValid, pxR, pxV, pxB, pxWT, pxBd, fb);
+        Vec3 fb = fresh ? new Vec3(fxPilot[0], fxPilot[1], fxPilot[2]) : new Vec3(-s.X, s.Y, -s.Z);
+        Vec3 c = pxC.Tick(dt, pxValid, pxR, pxV, pxB, pxWT, pxBd, fb);
         if (pxC.Msg != pxMsgSeen) { pxMsgSeen = pxC.Msg; pxMsg = StationKeep.MsgText(pxC.Msg);
             UnityEngine.Debug.Log("[TelviRia] STKP: " + pxMsg); }
         // Phase 0 means the core has let go. Returning here leaves the control state untouched on

@@ -51,7 +51,7 @@ namespace TelviRia
     // Test-only failure hook: returns true -> Step fails exactly like a
     // config error. A null hook means no hook.
 
-    public Structure Setup(ListValue l)
+    public StringValue Setup(ListValue l)
     {
       try { ce = EntryGuid.Num(l[0]); d2r = EntryGuid.Num(l[1]); r2d = EntryGuid.Num(l[2]);
             return new StringValue(""); }

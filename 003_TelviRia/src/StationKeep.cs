@@ -2,28 +2,14 @@ using System;
 
 namespace TelviRia
 {
-    public struct SkV
-    {
-        public double X, Y, Z;
-        public SkV(double x, double y, double z) { X = x; Y = y; Z = z; }
-        public static SkV operator +(SkV a, SkV b) { return new SkV(a.X + b.X, a.Y + b.Y, a.Z + b.Z); }
-        public static SkV operator -(SkV a, SkV b) { return new SkV(a.X - b.X, a.Y - b.Y, a.Z - b.Z); }
-        public static SkV operator -(SkV a) { return new SkV(-a.X, -a.Y, -a.Z); }
-        public static SkV operator *(SkV a, double k) { return new SkV(a.X * k, a.Y * k, a.Z * k); }
-        public double Dot(SkV b) { return X * b.X + Y * b.Y + Z * b.Z; }
-        public SkV Cross(SkV b) { return new SkV(Y * b.Z - Z * b.Y, Z * b.X - X * b.Z, X * b.Y - Y * b.X); }
-        public double Mag { get { return Math.Sqrt(X * X + Y * Y + Z * Z); } }
-        public double this[int i] { get { return i == 0 ? X : (i == 1 ? Y : Z); } }
-    }
-
     public struct SkM
     {
-        public SkV C0, C1, C2;
-        public SkM(SkV c0, SkV c1, SkV c2) { C0 = c0; C1 = c1; C2 = c2; }
-        public static SkM Identity { get { return new SkM(new SkV(1, 0, 0), new SkV(0, 1, 0), new SkV(0, 0, 1)); } }
-        public SkV Mul(SkV v) { return C0 * v.X + C1 * v.Y + C2 * v.Z; }
-        public SkV MulT(SkV w) { return new SkV(C0.Dot(w), C1.Dot(w), C2.Dot(w)); }
-        public SkV Col(int i) { return i == 0 ? C0 : (i == 1 ? C1 : C2); }
+        public Vec3 C0, C1, C2;
+        public SkM(Vec3 c0, Vec3 c1, Vec3 c2) { C0 = c0; C1 = c1; C2 = c2; }
+        public static SkM Identity { get { return new SkM(new Vec3(1, 0, 0), new Vec3(0, 1, 0), new Vec3(0, 0, 1)); } }
+        public Vec3 Mul(Vec3 v) { return C0 * v.X + C1 * v.Y + C2 * v.Z; }
+        public Vec3 MulT(Vec3 w) { return new Vec3(C0.Dot(w), C1.Dot(w), C2.Dot(w)); }
+        public Vec3 Col(int i) { return i == 0 ? C0 : (i == 1 ? C1 : C2); }
     }
 
     // Local rendezvous station-keeping: a relative regulator about a set point captured
@@ -45,15 +31,15 @@ namespace TelviRia
         /// </summary>
         public const int M_NONE = 0, M_RANGE = 1, M_CLOSING = 2, M_TUMBLE = 3, M_LOST = 4, M_HOLD = 5, M_STEADY = 6;
         public int CssMode;                                           // written by the owner module
-        public SkV SetVel;
+        public Vec3 SetVel;
         public int Phase;                  // 0 NONE, 1 NULL, 2 STATION-KEEP
         public int Msg;
         public bool AttInrtl;              // true while holding the set point inertial (target rate over RateMaxDeg)
         public bool Firing;                // hysteresis: last resolved fire state
-        public SkV SetLocal, SetW;         // set point in the target frame / inertial set point
-        public SkV ErrP, ErrV;             // position error / rotating-frame velocity error
+        public Vec3 SetLocal, SetW;         // set point in the target frame / inertial set point
+        public Vec3 ErrP, ErrV;             // position error / rotating-frame velocity error
         public double Range, RDot;
-        public SkV ErrPb, ErrVb;           // same errors resolved in the body axes
+        public Vec3 ErrPb, ErrVb;           // same errors resolved in the body axes
         public double RangeMax = 200, ClosingMax = 1.0, RateMaxDeg = 0.5,
             RateBackDeg = 0.4,             // target-rate on/off band, deg/s
             VStop = 0.0015;                // disarm: residual velocity error
@@ -75,7 +61,7 @@ namespace TelviRia
         private double[] prevU = new double[3];
         private double[] lrnDv = new double[3], lrnU = new double[3], ditAcc = new double[3];
         private double nullT, moveT;
-        private SkV prevV; private bool havePrev;
+        private Vec3 prevV; private bool havePrev;
         private SkM prevBd; private double lrnT;
         public int AuthN;
 
@@ -89,7 +75,7 @@ namespace TelviRia
         }
 
         // Engage gate; enters Phase 1 (null the relative velocity) on accept.
-        public bool Engage(SkV r, SkV v, SkM B, SkV wT)
+        public bool Engage(Vec3 r, Vec3 v, SkM B, Vec3 wT)
         {
             double rg = r.Mag;
             if (rg > RangeMax) { Msg = 1; return false; }
@@ -116,15 +102,15 @@ namespace TelviRia
             for (int i = 0; i < 3; i++) { LastU[i] = 0; ditAcc[i] = 0; }
         }
 
-        public SkV Tick(double dt, bool valid, SkV r, SkV v, SkM B, SkV wT, SkM Bd)
+        public Vec3 Tick(double dt, bool valid, Vec3 r, Vec3 v, SkM B, Vec3 wT, SkM Bd)
         {
-            return Tick(dt, valid, r, v, B, wT, Bd, new SkV(0, 0, 0));
+            return Tick(dt, valid, r, v, B, wT, Bd, new Vec3(0, 0, 0));
         }
 
-        public SkV Tick(double dt, bool valid, SkV r, SkV v, SkM B, SkV wT, SkM Bd, SkV thc)
+        public Vec3 Tick(double dt, bool valid, Vec3 r, Vec3 v, SkM B, Vec3 wT, SkM Bd, Vec3 thc)
         {
-            if (Phase == 0) return new SkV(0, 0, 0);
-            if (!valid) { Disengage(); Msg = 4; return new SkV(0, 0, 0); }  // target lost
+            if (Phase == 0) return new Vec3(0, 0, 0);
+            if (!valid) { Disengage(); Msg = 4; return new Vec3(0, 0, 0); }  // target lost
             Range = r.Mag; RDot = Range > 1e-9 ? r.Dot(v) / Range : 0;
             Learn(dt, v);
             double cat = wT.Mag * 180.0 / 3.141592653589793;   // target rate, deg/s
@@ -133,12 +119,12 @@ namespace TelviRia
             // orthonormal B.
             if (!AttInrtl && cat > RateMaxDeg) { AttInrtl = true; SetW = B.Mul(SetLocal); Msg = 3; }   // over the limit: hold inertial
             else if (AttInrtl && cat < RateBackDeg) { AttInrtl = false; SetLocal = B.MulT(SetW); Msg = 6; }  // settled: back to the target frame
-            SkV wE = AttInrtl ? new SkV(0, 0, 0) : wT;      // frame rate used for the errors (zero on inertial hold)
-            SkV c;
+            Vec3 wE = AttInrtl ? new Vec3(0, 0, 0) : wT;      // frame rate used for the errors (zero on inertial hold)
+            Vec3 c;
             if (Phase == 1)
             {
-                SkV d = v - wE.Cross(r);   // rotating-frame relative velocity
-                ErrV = d; ErrP = new SkV(0, 0, 0);
+                Vec3 d = v - wE.Cross(r);   // rotating-frame relative velocity
+                ErrV = d; ErrP = new Vec3(0, 0, 0);
                 c = d * (-1.0 / TauN);                   // kill the remaining velocity where you are
                 // Any tick over VDb restarts the dwell, so NullHold must be continuous: 3 s at
                 // 0.02 s ticks is 150 ticks in a row.
@@ -148,16 +134,16 @@ namespace TelviRia
             }
             else
             {
-                SetVel = new SkV(0, 0, 0);
+                SetVel = new Vec3(0, 0, 0);
                 if (CssMode != OFF)
                 {
                     double amax = System.Math.Max(System.Math.Abs(thc.X),
                             System.Math.Max(System.Math.Abs(thc.Y), System.Math.Abs(thc.Z)));
                     bool sticked = amax > StickDet;
-                    SkV addL = new SkV(0, 0, 0);      // set-point offset this tick
+                    Vec3 addL = new Vec3(0, 0, 0);      // set-point offset this tick
                     if (CssMode == NULL && sticked)   // mode 1: the stick drives the set point at a steady rate
                     {
-                        SkV sv = Bd.Mul(thc * NormRate);
+                        Vec3 sv = Bd.Mul(thc * NormRate);
                         SetVel = sv;
                         addL = sv * dt;
                         Firing = true;
@@ -187,12 +173,12 @@ namespace TelviRia
                 }
                 // While moveT is positive the pull uses TauMove (4 s) instead of Tau (8 s).
                 if (moveT > 0) moveT -= dt;
-                SkV tgt = AttInrtl ? SetW : B.Mul(SetLocal);   // set point in the inertial frame
-                SkV E0 = r - tgt;                         // position error from the set point
-                SkV Et = v - wE.Cross(tgt);               // velocity error in the target's rotating frame
-                SkV setV = SetVel;                        // mode-1 stick set velocity
+                Vec3 tgt = AttInrtl ? SetW : B.Mul(SetLocal);   // set point in the inertial frame
+                Vec3 E0 = r - tgt;                         // position error from the set point
+                Vec3 Et = v - wE.Cross(tgt);               // velocity error in the target's rotating frame
+                Vec3 setV = SetVel;                        // mode-1 stick set velocity
                 ErrP = E0; ErrV = Et;
-                SkV vEE = Et - setV;
+                Vec3 vEE = Et - setV;
                 // Arm limits sit above disarm limits (0.2 vs 0.05 m, 0.01 vs 0.0015 m/s) so the
                 // jets do not chatter at the edge. Disarm tests the error net of the stick set
                 // velocity.
@@ -206,18 +192,18 @@ namespace TelviRia
                 if (Firing)
                 {
                     // A 2 m error with Tau 8 asks 0.25 m/s, which the cap cuts to 0.15 m/s.
-                    SkV cp = E0 * (-1.0 / (moveT > 0 ? TauMove : Tau));   // return to the set point...
+                    Vec3 cp = E0 * (-1.0 / (moveT > 0 ? TauMove : Tau));   // return to the set point...
                     double cm = cp.Mag;
                     if (cm > VMax) cp = cp * (VMax / cm);                 // ...at a capped speed
                     cp = cp + setV;                        // mode 1: add the stick set velocity
                     // On inertial hold wE is zero, so the feedforward term drops out.
                     c = (cp - Et) * (1.0 / TauV) + wE.Cross(wE.Cross(tgt));   // desired relative accel + centripetal feedforward
                 }
-                else c = new SkV(0, 0, 0);
+                else c = new Vec3(0, 0, 0);
             }
             // Per-axis command: scale by the learned authority, clamp, zero tiny commands
             // and dither sub-floor commands at the floor level.
-            SkV ss = new SkV(0, 0, 0);
+            Vec3 ss = new Vec3(0, 0, 0);
             double[] s = new double[3];
             // With dt of zero or less the dither still advances as if 0.02 s had passed.
             double dtd = dt > 0 ? dt : 0.02;
@@ -246,7 +232,7 @@ namespace TelviRia
                 else ditAcc[i] = 0;
                 s[i] = u;
             }
-            ss = new SkV(s[0], s[1], s[2]);
+            ss = new Vec3(s[0], s[1], s[2]);
             ErrPb = Bd.MulT(ErrP);
             ErrVb = Bd.MulT(ErrV);
             // prevU holds the clamped, dithered output, so Learn compares velocity change with
@@ -259,7 +245,7 @@ namespace TelviRia
         // Per-axis authority and disturbance learner: over each LearnWin window the velocity
         // change along each body axis is compared with the mean command; quiet windows update
         // the disturbance, active ones the authority.
-        private void Learn(double dt, SkV v)
+        private void Learn(double dt, Vec3 v)
         {
             // The first tick after Engage, or a zero dt, only empties the window.
             if (!havePrev || dt <= 0)
@@ -267,7 +253,7 @@ namespace TelviRia
                 lrnT = 0; for (int i = 0; i < 3; i++) lrnDv[i] = lrnU[i] = 0;
                 return;
             }
-            SkV v2 = v - prevV;
+            Vec3 v2 = v - prevV;
             lrnT += dt;
             for (int i = 0; i < 3; i++)
             {

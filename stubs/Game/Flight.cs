@@ -195,6 +195,10 @@ public class Vessel : MonoBehaviour
     public T FindVesselModuleImplementing<T>() where T : class { return GetComponent<T>(); }
     public string GetName() { return vesselName; }
     public double GetTotalMass() { double m = 0; foreach (var p in parts) m += p.mass + p.resourceMass; return m; }
+    public enum State { INACTIVE, ACTIVE, DEAD }
+    public State state = State.ACTIVE;
+    public Vector3d velocityD { get { return obt_velocity; } }
+    public Vector3d GetWorldPos3D() { return CoMD; }
 }
 
 public class VesselModule : MonoBehaviour

@@ -40,6 +40,13 @@ namespace kOS.Safe.Encapsulation
             return s;
         }
 
+        /// <summary>The suffix's value (its getter called with no arguments); a missing one is null when failOkay, else throws.</summary>
+        public virtual SuffixResult GetSuffix(string name, bool failOkay)
+        {
+            if (failOkay && !HasSuffix(name)) return null;
+            return new SuffixResult(GetSuffix(name).Invoke(new List<Structure>()));
+        }
+
         public virtual bool SetSuffix(string name, object value)
         {
             ISuffix s;
@@ -86,6 +93,12 @@ namespace kOS.Safe.Encapsulation
             if (o is StringValue) return o.ToString();
             return o;
         }
+    }
+
+    public class SuffixResult
+    {
+        public readonly Structure Value;
+        public SuffixResult(Structure value) { Value = value; }
     }
 
     public abstract class PrimitiveStructure : Structure

@@ -4,15 +4,19 @@ using System;
 using System.Collections.Generic;
 using kOS.Safe.Exceptions;
 
-namespace kOS.Safe.Encapsulation.Suffixes
+namespace kOS.Safe.Encapsulation
 {
+    // the code spells it kOS.Safe.Encapsulation.ISuffix (TelviRia2_FAM.cs); the others import both namespaces
     public interface ISuffix
     {
         string Description { get; }
         /// <summary>Calls the suffix with the script's arguments; the result is a Structure or null.</summary>
         Structure Invoke(IList<Structure> args);
     }
+}
 
+namespace kOS.Safe.Encapsulation.Suffixes
+{
     public interface ISetSuffix
     {
         void Set(Structure value);
