@@ -16,18 +16,6 @@ public class PQS : MonoBehaviour
     public Material surfaceMaterial, fallbackMaterial;
 }
 
-public class CelestialBody : MonoBehaviour
-{
-    public double Radius = 600000;
-    public PQS pqsController;
-    /// <summary>A point at that latitude, longitude (degrees) and altitude, the body at the origin, north along +y.</summary>
-    public Vector3d GetWorldSurfacePosition(double lat, double lon, double alt)
-    {
-        double la = lat * Math.PI / 180, lo = lon * Math.PI / 180, r = Radius + alt;
-        return (Vector3d)transform.position + new Vector3d(r * Math.Cos(la) * Math.Cos(lo), r * Math.Sin(la), r * Math.Cos(la) * Math.Sin(lo));
-    }
-}
-
 public class FlightCamera : MonoBehaviour
 {
     public static FlightCamera fetch;

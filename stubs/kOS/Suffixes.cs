@@ -4,8 +4,9 @@ using System;
 using System.Collections.Generic;
 using kOS.Safe.Exceptions;
 
-namespace kOS.Safe.Encapsulation.Suffixes
+namespace kOS.Safe.Encapsulation
 {
+    // the code spells it kOS.Safe.Encapsulation.ISuffix (TelviRia2_FAM.cs); the others import both namespaces
     public interface ISuffix
     {
         string Description { get; }
@@ -14,7 +15,10 @@ namespace kOS.Safe.Encapsulation.Suffixes
         /// <summary>What a get of the suffix gives: the suffix called with no arguments.</summary>
         Structure Value { get; }
     }
+}
 
+namespace kOS.Safe.Encapsulation.Suffixes
+{
     public interface ISetSuffix
     {
         void Set(Structure value);
