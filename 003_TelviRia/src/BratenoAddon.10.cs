@@ -11,6 +11,27 @@ namespace TelviRia
 {
 	public partial class BratenoAddon: Addon
 	{
+		// The yaw-jet / fly-by-wire channel: the controllers' pitch/roll (fb) and yaw (yj) commands
+		// with their UT stamps, the pilot's input as YjFbw last read it, and the RCS axes YAWJETAXES
+		// saved. A stamp far in the past reads as never set.
+		static Vessel yjVessel;
+		static readonly double[] fbCmd = new double[2], fbPilot = new double[2], fbTrim = new double[2];
+		static readonly double[] fbT = new double[] { -1e9, -1e9 };
+		static object fbGmb, yjGmb;
+		static double yjCmd, yjPilot, yjTrim, yjT = -1e9, yjFixT = Double.NaN;
+		static readonly double[] fxPilot = new double[3];
+		static double fxT = -1e9;
+		static readonly Dictionary<ModuleRCS, bool[]> yjSaved = new Dictionary<ModuleRCS, bool[]>();
+		static bool yjOrderLogged;
+		static int YjQuiet;
+		// A command older than this (s of UT) is stale and leaves the control state alone.
+		const double FB_FRESH = 0.5;
+
+		// SETUP's constants (null until a SETUP completes) and TGSETUP's guidance.
+		FtsConsts consts;
+		Taemg tgm;
+		string tgErr = "";
+
 		static void YjAxes(Vessel v, bool on)
 		{
 			if (on == false)
@@ -125,6 +146,8 @@ namespace TelviRia
 				return new StringValue(tgErr);
 			}));
 			AddSuffix("TGCYCLE", new ThreeArgsSuffix<StringValue, Lexicon, Lexicon, ListValue>(TgCycle));
+			AddSuffix("GRTG", new OneArgsSuffix<Structure, ListValue>(l => TgGrtls(l, false)));
+			AddSuffix("GRTGE5", new OneArgsSuffix<Structure, ListValue>(l => TgGrtls(l, true)));
 			RegisterAl();
 			RegisterFam();
 			RegisterDap();
@@ -223,6 +246,24 @@ namespace TelviRia
 				stringValue = new StringValue("error " + tgErr);
 			}
 			return stringValue;
+		}
+
+		/// <summary>
+		/// GRTG(list of 10) gives the GRTLS TAEM step's lexicon, GRTGE5(list of 4) the E5 number,
+		/// both on TGSETUP's guidance; a failure gives "error ..." as TGCYCLE does.
+		/// </summary>
+		Structure TgGrtls(ListValue a, bool e5)
+		{
+			try
+			{
+				if (tgm == null) return new StringValue("TGSETUP first (" + tgErr + ")");
+				return e5 ? (Structure)ScalarValue.Create(TaemgKos.GrtlsE5(tgm, a)) : TaemgKos.Grtls(tgm, a);
+			}
+			catch (Exception ex)
+			{
+				tgErr = ex.GetType().Name + ": " + ex.Message;
+				return new StringValue("error " + tgErr);
+			}
 		}
 
 		public override BooleanValue Available()
@@ -379,6 +420,128 @@ namespace TelviRia
 		static BooleanValue jz()
 		{
 			return new BooleanValue(AfbwThrottle.LeverLive);
+		}
+
+		// LEVERLIVE: whether the throttle lever reports a real position.
+		void RegisterLever()
+		{
+			AddSuffix("LEVERLIVE", new Suffix<BooleanValue>(jz));
+		}
+
+		// The fly-by-wire channel's suffixes: the RCS jets on yaw only, the vessel's authority per
+		// axis (FBWAUTH, deg/s^2), the pilot's stick as the channel last read it (FBWPILOT), and the
+		// stock-like surface authority of SockFarTrim (FBWAUTHS, the same units; FAR's own estimate
+		// when that is off, FBWAUTHSON false).
+		void RegisterYawJet()
+		{
+			AddSuffix("YAWJETAXES", new OneArgsSuffix<BooleanValue, BooleanValue>(delegate(BooleanValue on)
+			{
+				YjAxes(shared.Vessel, on.Value);
+				return new BooleanValue(yjSaved.Count > 0);
+			}));
+			AddSuffix("FBWAUTH", new Suffix<ListValue>(() => FbAuth(shared.Vessel)));
+			AddSuffix("FBWPILOT", new Suffix<ListValue>(delegate()
+			{
+				ListValue l = new ListValue();
+				l.Add(ScalarValue.Create(fbPilot[0]));
+				l.Add(ScalarValue.Create(fbPilot[1]));
+				l.Add(ScalarValue.Create(yjPilot));
+				return l;
+			}));
+			AddSuffix("FBWAUTHSON", new Suffix<BooleanValue>(() => new BooleanValue(FarTrimAuthOn(shared.Vessel))));
+			AddSuffix("FBWAUTHS", new Suffix<ListValue>(delegate()
+			{
+				Vessel v = shared.Vessel;
+				if (!FarTrimAuthOn(v)) return FbAuth(v);
+				PartModule m = FarTrim(v);
+				Vector3d t = (Vector3d)m.GetType().GetMethod("StockAuth").Invoke(m, null);
+				UnityEngine.Vector3 moi = v.MOI;
+				ListValue l = new ListValue();
+				// kN m over t m^2 is rad/s^2; an axis without inertia gives 0.
+				for (int i = 0; i < 3; i++) l.Add(ScalarValue.Create(moi[i] > 1e-06 ? t[i] / moi[i] * 180d / Math.PI : 0d));
+				return l;
+			}));
+		}
+
+		static bool FarTrimAuthOn(Vessel v)
+		{
+			PartModule m = FarTrim(v);
+			return m != null && (bool)m.GetType().GetMethod("StockAuthOn").Invoke(m, null);
+		}
+
+		/// <summary>
+		/// Mean of positive and negative torque magnitudes per axis over MOI, in deg/s², every torque
+		/// provider counted: x pitch, y roll, z yaw.
+		/// </summary>
+		static ListValue FbAuth(Vessel v)
+		{
+			UnityEngine.Vector3 pos = UnityEngine.Vector3.zero, neg = UnityEngine.Vector3.zero;
+			foreach (Part p in v.parts)
+				foreach (PartModule m in p.Modules)
+				{
+					ITorqueProvider tp = m as ITorqueProvider;
+					if (tp == null || !m.isEnabled) continue;
+					UnityEngine.Vector3 a, b;
+					// A provider that throws is left out of the sum.
+					try { tp.GetPotentialTorque(out a, out b); } catch (Exception) { continue; }
+					pos += new UnityEngine.Vector3(Math.Abs(a.x), Math.Abs(a.y), Math.Abs(a.z));
+					neg += new UnityEngine.Vector3(Math.Abs(b.x), Math.Abs(b.y), Math.Abs(b.z));
+				}
+			ListValue l = new ListValue();
+			for (int i = 0; i < 3; i++)
+			{
+				double t = 0.5 * (pos[i] + neg[i]), moi = v.MOI[i];
+				l.Add(ScalarValue.Create(moi > 1e-06 && !double.IsNaN(t) && !double.IsInfinity(t) ? t / moi * 180d / Math.PI : 0d));
+			}
+			return l;
+		}
+
+		static double FbClamp(double x)
+		{
+			return Math.Max(-1d, Math.Min(1d, x));
+		}
+
+		/// <summary>
+		/// Hooks YjFbw on the vessel, once, and off the previous vessel.
+		/// </summary>
+		static void FbHook(Vessel v)
+		{
+			if (yjVessel != null && yjVessel != v) yjVessel.OnFlyByWire -= YjFbw;
+			v.OnFlyByWire -= YjFbw;
+			v.OnFlyByWire += YjFbw;
+			yjVessel = v;
+		}
+
+		/// <summary>
+		/// The channel's fly-by-wire handler. It reads the pilot's input as it arrives, runs the
+		/// controllers that are on (hand-off hold, ascent DAP, OPS-2 DAP, station keeping), then puts
+		/// each fresh command on its axis; a stale axis keeps what it had. With every controller off
+		/// it unhooks itself.
+		/// </summary>
+		static void YjFbw(FlightCtrlState s)
+		{
+			double now = Planetarium.GetUniversalTime();
+			fbPilot[0] = s.pitch;
+			fbPilot[1] = s.roll;
+			yjPilot = s.yaw;
+			// The translation in the station-keeping core's axes: X and Z negated, as PxTick reads it.
+			fxPilot[0] = -s.X;
+			fxPilot[1] = s.Y;
+			fxPilot[2] = -s.Z;
+			fxT = now;
+			if (hoOn) HoTick(s, now);
+			if (asdOn) AsdTick(s, now);
+			if (o2dOn) O2dTick(s, now);
+			if (pxOn) PxPre(now);
+			if (pxOn) PxTick(s, now);
+			if (now - fbT[0] <= FB_FRESH) s.pitch = (float)fbCmd[0];
+			if (now - fbT[1] <= FB_FRESH) s.roll = (float)fbCmd[1];
+			if (now - yjT <= FB_FRESH) s.yaw = (float)yjCmd;
+			if (!hoOn && !asdOn && !o2dOn && !pxOn)
+			{
+				if (yjVessel != null) yjVessel.OnFlyByWire -= YjFbw;
+				yjVessel = null;
+			}
 		}
 
 		ListValue kg(ListValue l, ScalarValue t)

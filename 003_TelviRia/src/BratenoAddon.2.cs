@@ -10,6 +10,31 @@ namespace TelviRia
 {
     public partial class BratenoAddon : Addon
     {
+        // The home body's PQS city whose position CAPEGEO reads: the launch site.
+        const string CapeCity = "KSC";
+
+        // The ascent DAP: its core, gains [7], mass polynomial [12], inertia buffers, target and
+        // feed-forwards, its clocks and its CSV log.
+        static readonly AscDapCore asd = new AscDapCore();
+        static readonly double[] asdPar = new double[7], asdPoly = new double[12], asdI = new double[6], asdIk = new double[6];
+        static Quaternion asdTgt = Quaternion.identity;
+        static V3 asdWff, asdEff, asdAff, asdD;
+        static double asdTgtT, asdTb, asdT0, asdBhT, asdMass;
+        static bool asdOn;
+        static string asdWhy = "", asdLog;
+        static int asdEng, asdIState, asdBufN;
+        static readonly System.Text.StringBuilder asdBuf = new System.Text.StringBuilder();
+
+        HoloHud.HudHost ascHudHost;
+
+        // The manual MECO and its acceleration limiter.
+        static readonly AccelLimiter amc = new AccelLimiter();
+        static int amcMode, amcPress, amcEarly, amcLimitedTicks;
+        static bool amcHaveBase, amcAg, amcWasLimiting;
+        static double amcFinal, amcRefreshT;
+        static Vessel amcVessel;
+        static readonly System.Collections.Generic.List<ModuleEngines> amcEng = new System.Collections.Generic.List<ModuleEngines>();
+
         void RegisterCape()
         {
             AddSuffix("CAPEGEO", new Suffix<ListValue>(CapeGeo, ""));
@@ -335,9 +360,10 @@ namespace TelviRia
         // Lets AscHudReg add its HUD suffixes to this addon.
         void RegisterAscHud()
         {
-            ascHudHost = AscHudReg.Register(shared.Cpu,
+            ascHudHost = HoloHud.HudReg.Register(shared.Cpu,
                 delegate(string n, ISuffix s) { AddSuffix(n, s); },
-                delegate(Structure o) { return ((kOS.Suffixed.Vector)o).ToVector3D(); });
+                delegate(Structure o) { return ((kOS.Suffixed.Vector)o).ToVector3D(); },
+                v => new kOS.Suffixed.Vector(v), null);
         }
 
         void RegisterAscMeco()

@@ -12,6 +12,16 @@ namespace TelviRia
 {
     public partial class BratenoAddon : Addon
     {
+        // ENGIND's engines on their own throttle, and its keep-alive stamp and vessel.
+        static readonly List<ModuleEngines> eiMods = new List<ModuleEngines>();
+        static double eiT;
+        static Vessel eiVessel;
+
+        DapHost dapHost;
+        EdHost edHost;
+        EgHost egHost;
+        AdHost adHost;
+
         void RegisterDap()
         {
             dapHost = new DapHost(
@@ -193,6 +203,21 @@ namespace TelviRia
             egHost = EgReg.Register(shared.Cpu, AddSuffix,
                 (Structure o) => ((Vector)o).ToVector3D(),
                 (Vector3d v) => new Vector(v), null);
+        }
+        // A/L guidance and the alpha FCS: the coprocessor adds its own AL* and FC* suffixes.
+        void RegisterAl()
+        {
+            AlCoproc.Register(new AlCoproc(), AddSuffix);
+        }
+        // AOASOLVE(lexicon): the deorbit-burn search on its own thread; the handle is polled.
+        void RegisterAoa()
+        {
+            AddSuffix("AOASOLVE", new OneArgsSuffix<AoaHandle, Lexicon>(AoaHandle.Start));
+        }
+        // The ascent display pages.
+        void RegisterAd()
+        {
+            adHost = AdReg.Register(shared.Cpu, AddSuffix, (Structure o) => ((Vector)o).ToVector3D(), null);
         }
         void RegisterFail()
         {

@@ -15,6 +15,21 @@ namespace TelviRia
 {
     public partial class BratenoAddon : kOS.Suffixed.Addon
     {
+        // FAR's members, looked up once by reflection.
+        static bool farLooked;
+        static MethodInfo farCalc, farRefArea, farVoxValid, farRe, farCf;
+        static PropertyInfo farLength, farIsCustom;
+        static Type farVesselAeroType;
+        // FTGROUNDCOLS: SockFarTrim's ground-group fields in its tick row's order (t13_col, t19_gm,
+        // t14_gd, t14_gl, t10_sf, t19_w, mains), and the scale of each; those kept x1000 are read
+        // back in kN.
+        static readonly string[] ftGroundF = { "lastCol", "lastGM", "lastGD", "lastGL", "lastSF", "gW", "mainsDown" };
+        static readonly double[] ftGroundK = { 0.001, 0.001, 1, 1, 0.001, 1, 1 };
+
+        static Vessel gkVessel;
+        GrdHost grdHost;
+        GrHost grHost;
+
         /// <summary>SIMSTATE() - the store reply: [latched, level N, counter M, fired K, sparesUsed].</summary>
         ListValue SimState()
         {
@@ -377,6 +392,19 @@ namespace TelviRia
                 b.Append(",").Append(Dap.KStr(Math.Round(ObjNum(f.GetValue(m)) * ftGroundK[i], 3)));
             }
             return b.ToString();
+        }
+
+        /// <summary>
+        /// The vessel's first SockFarTrim module, matched on the short type name as FarChute does;
+        /// null when there is none.
+        /// </summary>
+        static PartModule FarTrim(Vessel v)
+        {
+            if (v == null) return null;
+            foreach (Part p in v.parts)
+                foreach (PartModule m in p.Modules)
+                    if (m != null && m.GetType().Name == "SockFarTrim") return m;
+            return null;
         }
 
         /// <summary>

@@ -10,6 +10,20 @@ namespace TelviRia
     // the O2 burn bridge and the O2 attitude autopilot.
     public partial class BratenoAddon : kOS.Suffixed.Addon
     {
+        // The hand-off HUD feed: the HOLO host it drives, its kOS inputs, rate, clocks and the
+        // runway's surface points.
+        static bool hhOn, hhBs, hhG;
+        static HoloHud.HudHost hhHost;
+        static int hhN, hhFrames;
+        static Vessel hhVessel;
+        static kOS.Safe.Execution.ICpu hhCpu;
+        static ListValue hhIn;
+        static Structure hhCam;
+        static string hhWhy = "";
+        static GameObject hhGo;
+        static double hhT0, hhTmax, hhNext, hhHz, hhAlt0, hhRad0;
+        static double[] hhBm, hhBmr, hhBnr, hhLat, hhLng, hhAlt;
+
         // One HUD frame: checks that the host, vessel and time budget still hold, paces
         // itself at hhHz, then hands state and world points to the host and applies what
         // it renders.

@@ -9,6 +9,22 @@ namespace TelviRia
 {
     public partial class BratenoAddon : Addon
     {
+        // The OPS-2 attitude DAP, its OMS gimbal machine and the wake gate.
+        const int O2D_AUTH_N = 25;
+        static readonly O2Dap o2dC = new O2Dap();
+        static readonly OmsGm o2dGm = new OmsGm();
+        static bool o2dOn, o2dStk, o2dGmOffGrp;
+        static Vessel o2dVes, o2dGmV;
+        static int o2dIdle, o2dLos, o2dN, o2dAuthN, o2dGmMode, o2dGmScan;
+        static double o2dT = -1, o2dDtMax, o2dSeedCnt;
+        static string o2dWhy = "";
+        static Vector3d o2dAu;
+        static readonly List<ModuleEngines> o2dGmEng = new List<ModuleEngines>();
+        static readonly List<ModuleRCS> o2dGmRcs = new List<ModuleRCS>(), o2dGmTouched = new List<ModuleRCS>();
+        static readonly List<bool> o2dGmSavP = new List<bool>(), o2dGmSavY = new List<bool>();
+        static double o2wT, o2wRate, o2wDt;
+        OdHost odHost;
+
         /// <summary>
         /// Each call from the flight script resets the idle count that O2dTick checks, which keeps
         /// the DAP running. Stick and LOS settings change only when the list holds at least two

@@ -14,6 +14,19 @@ namespace TelviRia
 {
     public partial class BratenoAddon : Addon
     {
+        bool pegReady;
+        string pegErr = "";
+        static BratenoSndOwner nearOwn;
+
+        // Station keeping: the last target read and the core's message.
+        static bool pxOn, pxValid, pxTgtFrame, pxOrb;
+        static int pxIdle, pxMsgSeen;
+        static double pxT = -1, pxGateT;
+        static string pxName = "", pxMsg = "";
+        static Vessel pxVes;
+        static Vec3 pxR, pxV, pxWT;
+        static SkM pxB, pxBd;
+
         void RegisterPaint()
         {
             AddSuffix("PAINTREG", new ThreeArgsSuffix<StringValue, StringValue, ListValue, ListValue>(
@@ -151,7 +164,7 @@ namespace TelviRia
         void RegisterPr()
         {
             // A null argument counts as false and gives the signature-only read.
-            AddSuffix("PRFPLN", new OneArgsSuffix<Lexicon, BooleanValue>(full => PrFplnRead(full != null && full.Value)));
+            AddSuffix("PRFPLN", new OneArgsSuffix<Structure, BooleanValue>(full => PrFplnRead(full != null && full.Value)));
             NbReg.Register((n, s) => AddSuffix(n, s));
             NbReg.Bodies = NbBodiesFromKsp;
             ShootReg.Register((n, s) => AddSuffix(n, s));
@@ -199,7 +212,7 @@ namespace TelviRia
             } catch (Exception) { return null; }
         }
 
-        static Lexicon PrFplnRead(bool full)
+        static Structure PrFplnRead(bool full)
         {
             var o = new KLex();
             // These defaults mean every early return still carries ok, why and sig.

@@ -9,6 +9,18 @@ namespace TelviRia {
 
 public partial class BratenoAddon : kOS.Suffixed.Addon {
 
+    // The rails stabiliser, the warp settle and the warp gate, with their event log.
+    static readonly RailsCore.Arm rlArm = new RailsCore.Arm();
+    static readonly RailsCore.Settle rlSet = new RailsCore.Settle();
+    static readonly RailsCore.WarpGate rlGate = new RailsCore.WarpGate();
+    static bool rlGateBypass, rlGateTried, rlWatch, rlSub, rlSettleOn, rlHavePack;
+    static RlEvents rlEvents;
+    static readonly List<string> rlLog = new List<string>();
+    static readonly IFormatProvider rlIC = System.Globalization.CultureInfo.InvariantCulture;
+    static int rlTraceN, rlPacks, rlUnpacks;
+    static double rlPackUT, rlPackRT;
+    static Quaternion rlPackRot = Quaternion.identity;
+
     static ListValue PxCyc()
     {
         // Each read from a script resets the idle count, and PxPre turns station keeping off after

@@ -10,6 +10,11 @@ namespace TelviRia
 {
     public partial class BratenoAddon : kOS.Suffixed.Addon
     {
+        static BratenoSndOwner sndOwn;
+        TdHost tdHost;
+        RtHost rtHost;
+        TjHost tjHost;
+
         /// <summary>
         /// Harmony prefix on TimeWarp.SetRate: returning true lets the game's SetRate run, false
         /// swallows the call. Every failure path returns true, so a fault here never blocks the

@@ -18,6 +18,17 @@ namespace TelviRia
     // arguments are body axis, around (right, forward, up).
     partial class BratenoAddon
     {
+        // The hand-off attitude hold: its parameters [18], integrators, authority, targets and
+        // capture timers, its clocks and its CSV log.
+        static bool hoOn, hoFly, hoCssP, hoCssR, hoHpOn, hoHrOn;
+        static readonly double[] hoPar = new double[18], hoI = new double[3], hoAuth = new double[3];
+        static Quaternion hoTgt = Quaternion.identity, hoHp = Quaternion.identity, hoHr = Quaternion.identity;
+        static Vector3d hoErrK, hoWK;
+        static double hoHpT = -1, hoHrT = -1, hoT, hoT0;
+        static int hoN, hoBufN;
+        static string hoWhy = "", hoLog;
+        static readonly System.Text.StringBuilder hoBuf = new System.Text.StringBuilder();
+
         // Arms the hold. Returns "" on success, otherwise "error <message>".
         // l: [fly, target direction, css pitch, css roll/yaw, integrator
         // seeds, 18 parameters, kOS error, kOS rate, log]. Re-arming

@@ -12,6 +12,8 @@ namespace TelviRia
 {
     public partial class BratenoAddon
     {
+        AscHost ascHost;
+
         private void RegisterArm()
         {
             // An empty mode only queries. Any answer starting with "ERROR:" is a failure, since

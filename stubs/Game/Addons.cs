@@ -56,11 +56,17 @@ public static class HighLogic
     public static bool LoadedSceneIsEditor { get { return LoadedScene == GameScenes.EDITOR; } }
 }
 
-public static class Planetarium
+public class Planetarium
 {
     /// <summary>The game's universal time, s; the host advances it each physics frame.</summary>
     public static double UT;
     public static double GetUniversalTime() { return UT; }
+    public static Planetarium fetch = new Planetarium();
+    /// <summary>The time warp's rate (1 off rails) and the inertial frame's reference direction.</summary>
+    public static double TimeScale = 1;
+    public static Vector3d right = new Vector3d(1, 0, 0);
+    public CelestialBody Sun, Home;
+    public double fixedDeltaTime { get { return UnityEngine.Time.fixedDeltaTime; } }
 }
 
 public static class KSPUtil

@@ -5,7 +5,13 @@ using UnityEngine;
 
 public class CelestialBody : MonoBehaviour
 {
-    public double Radius = 600000;
+    public double Radius = 600000, gravParameter = 3.5316e12;
+    public CelestialBody referenceBody;
+    /// <summary>The body's spin, rad/s about its axis (world frame).</summary>
+    public Vector3d angularVelocity;
+    public Vector3d position { get { return (Vector3d)transform.position; } }
+    /// <summary>Where the body is at that UT: here a body stays where it is.</summary>
+    public Vector3d getPositionAtUT(double ut) { return position; }
     public PQS pqsController;
     /// <summary>A point at that latitude, longitude (degrees) and altitude, the body at the origin, north along +y.</summary>
     public Vector3d GetWorldSurfacePosition(double lat, double lon, double alt)

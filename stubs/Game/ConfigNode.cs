@@ -147,6 +147,8 @@ public class GameDatabase
         ready = true;
     }
     public bool IsReady() { return ready; }
+    /// <summary>No sound files are loaded by the stand-in: every clip is missing.</summary>
+    public UnityEngine.AudioClip GetAudioClip(string url) { return null; }
     public ConfigNode[] GetConfigNodes(string type)
     {
         var l = new List<ConfigNode>();

@@ -36,6 +36,15 @@ public partial class ModuleRCS
 public class ModuleEngines : PartModule
 {
     [KSPField(isPersistant = true)] public bool EngineIgnited;
+    [KSPField] public float maxThrust = 100f, minThrust;
+    [KSPField] public bool throttleLocked;
+    [KSPField(isPersistant = true)] public bool independentThrottle;
+    [KSPField(isPersistant = true)] public float independentThrottlePercentage;
+    /// <summary>The throttle the engine runs at (0..1) and its thrust now, kN: what the craft or a test sets.</summary>
+    public float currentThrottle, finalThrust;
+    public bool isOperational = true, flameout;
+    public List<Transform> thrustTransforms = new List<Transform>();
+    public List<float> thrustTransformMultipliers = new List<float>();
     [KSPField] public bool allowRestart = true;
     [KSPField(isPersistant = true)] public float thrustPercentage = 100f;
     [KSPEvent(guiActive = true)] public void Activate() { EngineIgnited = true; }
@@ -49,6 +58,13 @@ public class ModuleGimbal : PartModule
 {
     [KSPField(isPersistant = true)] public bool gimbalLock;
     [KSPField(isPersistant = true)] public float gimbalLimiter = 100f;
+    [KSPField] public float gimbalRangeXP = 5f, gimbalRangeXN = 5f, gimbalRangeYP = 5f, gimbalRangeYN = 5f, xMult = 1f, yMult = 1f, minRollOffset;
+    [KSPField] public bool flipYZ;
+    [KSPField(isPersistant = true)] public bool enablePitch = true, enableYaw = true, enableRoll = true;
+    public bool moduleIsEnabled = true;
+    /// <summary>The nozzles' transforms and their rest rotations (local), in step.</summary>
+    public List<Transform> gimbalTransforms = new List<Transform>();
+    public List<Quaternion> initRots = new List<Quaternion>();
 }
 
 public class ModuleControlSurface : PartModule

@@ -9,6 +9,9 @@ public partial class FlightGlobals
 {
     public static FlightGlobals fetch;
     public static List<CelestialBody> Bodies = new List<CelestialBody>();
+    /// <summary>The target the player has set, if any.</summary>
+    public ITargetable VesselTarget;
+    public static CelestialBody GetHomeBody() { return Planetarium.fetch.Home; }
 }
 
 public class PQS : MonoBehaviour
@@ -25,6 +28,15 @@ public class FlightCamera : MonoBehaviour
     void OnDestroy() { if (fetch == this) fetch = null; }
 }
 
+public class EventVoid
+{
+    public delegate void OnEvent();
+    readonly List<OnEvent> handlers = new List<OnEvent>();
+    public void Add(OnEvent h) { handlers.Add(h); }
+    public void Remove(OnEvent h) { handlers.Remove(h); }
+    public void Fire() { foreach (var h in handlers.ToArray()) h(); }
+}
+
 public class EventData<T>
 {
     readonly List<Action<T>> handlers = new List<Action<T>>();
@@ -36,6 +48,8 @@ public class EventData<T>
 public static class GameEvents
 {
     public static readonly EventData<Vessel> onVesselChange = new EventData<Vessel>();
+    public static readonly EventData<Vessel> onVesselGoOnRails = new EventData<Vessel>(), onVesselGoOffRails = new EventData<Vessel>();
+    public static readonly EventVoid onGamePause = new EventVoid(), onGameUnpause = new EventVoid(), onTimeWarpRateChanged = new EventVoid();
     public static readonly EventData<GameScenes> onGameSceneLoadRequested = new EventData<GameScenes>();
 }
 
@@ -61,6 +75,7 @@ public class KeyBinding
 public static class GameSettings
 {
     public static KeyBinding LAUNCH_STAGES = new KeyBinding(KeyCode.None);
+    public static float MASTER_VOLUME = 1f, UI_VOLUME = 1f, UI_SCALE = 1f;
 }
 
 public static class FlightDriver
@@ -70,8 +85,11 @@ public static class FlightDriver
 
 public static class TimeWarp
 {
+    public enum Modes { HIGH, LOW }
+    public static Modes WarpMode = Modes.HIGH;
     public static float fixedDeltaTime { get { return Time.fixedDeltaTime; } }
     public static int CurrentRateIndex;
+    public static float CurrentRate = 1f;
     /// <summary>A warp request; BRATENO's rails gate patches it (parameters bound by name).</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public static void SetRate(int rate_index, bool instant, bool postScreenMessage = true) { CurrentRateIndex = rate_index; }

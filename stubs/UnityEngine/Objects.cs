@@ -108,6 +108,7 @@ namespace UnityEngine
         public T[] GetComponents<T>() where T : class { return gameObject.GetComponents<T>(); }
         public T GetComponentInChildren<T>() where T : class { return gameObject.GetComponentInChildren<T>(); }
         public T[] GetComponentsInChildren<T>() where T : class { return gameObject.GetComponentsInChildren<T>(); }
+        public T[] GetComponentsInChildren<T>(bool includeInactive) where T : class { return gameObject.GetComponentsInChildren<T>(); }
         internal override void DestroyNow()
         {
             if (destroyed) return;
@@ -230,6 +231,7 @@ namespace UnityEngine
         public Vector3 InverseTransformPoint(Vector3 v) { return Quaternion.Inverse(rotation) * (v - position); }
         public Vector3 TransformVector(Vector3 v) { return rotation * v; }
         public Vector3 InverseTransformVector(Vector3 v) { return Quaternion.Inverse(rotation) * v; }
+        public bool IsChildOf(Transform p) { for (var t = this; t != null; t = t.parentT) if (t == p) return true; return false; }
         public Transform Find(string n)
         {
             foreach (var c in children) if (c.name == n) return c;

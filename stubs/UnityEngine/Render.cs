@@ -55,5 +55,6 @@ namespace UnityEngine
     public static class Screen
     {
         public static int width = 1920, height = 1080;
+        public static bool fullScreen;
     }
 }

@@ -1,0 +1,80 @@
+// Stand-in for kOS's flight-side values that wrap the game's objects: Direction (a rotation)
+// and PartValue (a part of the vessel).
+using kOS.Safe.Encapsulation;
+using kOS.Safe.Encapsulation.Suffixes;
+using UnityEngine;
+
+namespace kOS.Suffixed
+{
+    [kOS.Safe.Utilities.KOSNomenclature("Direction")]
+    public class Direction : Structure
+    {
+        public Quaternion Rotation;
+        public Direction(Quaternion q)
+        {
+            Rotation = q;
+            AddSuffix("VECTOR", new Suffix<Vector>(() => new Vector(Rotation * Vector3.forward)));
+            AddSuffix("FOREVECTOR", new Suffix<Vector>(() => new Vector(Rotation * Vector3.forward)));
+            AddSuffix("TOPVECTOR", new Suffix<Vector>(() => new Vector(Rotation * Vector3.up)));
+            AddSuffix("STARVECTOR", new Suffix<Vector>(() => new Vector(Rotation * Vector3.right)));
+        }
+        public Vector3d Vector { get { return Rotation * Vector3d.forward; } }
+        public override string ToString()
+        {
+            var e = Rotation.eulerAngles;
+            return "R(" + e.x.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture) + "," + e.y.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture) + "," + e.z.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture) + ")";
+        }
+    }
+}
+
+namespace kOS.Suffixed.Part
+{
+    [kOS.Safe.Utilities.KOSNomenclature("Part")]
+    public class PartValue : Structure
+    {
+        public global::Part Part { get; private set; }
+        public PartValue(global::Part p)
+        {
+            Part = p;
+            AddSuffix("NAME", new Suffix<StringValue>(() => p.partInfo != null ? p.partInfo.name : p.name));
+            AddSuffix("TITLE", new Suffix<StringValue>(() => p.partInfo != null ? p.partInfo.title : p.name));
+            AddSuffix("UID", new Suffix<StringValue>(() => p.flightID.ToString()));
+        }
+        public override string ToString() { return "PART(" + (Part.partInfo != null ? Part.partInfo.name : Part.name) + ",uid=" + Part.flightID + ")"; }
+    }
+}
+
+namespace kOS.Suffixed
+{
+    [kOS.Safe.Utilities.KOSNomenclature("GeoCoordinates")]
+    public class GeoCoordinates : Structure
+    {
+        public double Latitude, Longitude;
+        public GeoCoordinates(double lat, double lng)
+        {
+            Latitude = lat; Longitude = lng;
+            AddSuffix("LAT", new Suffix<ScalarValue>(() => Latitude));
+            AddSuffix("LNG", new Suffix<ScalarValue>(() => Longitude));
+        }
+        public override string ToString() { return "LATLNG(" + Latitude.ToString(System.Globalization.CultureInfo.InvariantCulture) + ", " + Longitude.ToString(System.Globalization.CultureInfo.InvariantCulture) + ")"; }
+    }
+}
+
+namespace kOS.Module
+{
+    /// <summary>kOS's per-vessel module: which of its flight controls (steering, throttle ...) a script has locked.</summary>
+    public class kOSVesselModule : VesselModule
+    {
+        public class FlightControl { public bool Enabled; }
+        static readonly System.Collections.Generic.Dictionary<Vessel, kOSVesselModule> byVessel = new System.Collections.Generic.Dictionary<Vessel, kOSVesselModule>();
+        readonly System.Collections.Generic.Dictionary<string, FlightControl> controls = new System.Collections.Generic.Dictionary<string, FlightControl>(System.StringComparer.OrdinalIgnoreCase);
+        protected override void OnStart() { byVessel[vessel] = this; }
+        public static kOSVesselModule GetInstance(Vessel v) { kOSVesselModule m; return v != null && byVessel.TryGetValue(v, out m) ? m : null; }
+        public FlightControl GetFlightControlParameter(string name)
+        {
+            FlightControl c;
+            if (!controls.TryGetValue(name, out c)) controls[name] = c = new FlightControl();
+            return c;
+        }
+    }
+}
