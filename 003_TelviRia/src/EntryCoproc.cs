@@ -275,6 +275,16 @@ namespace TelviRia {
             throw new Exception("not a boolean: " + (s == null ? "null" : s.GetType().Name));
         }
         public static string T(Structure s) { if (s == null) throw new Exception("null text"); return s.ToString(); }
+        public static ListValue Ls(Structure s) { ListValue l = s as ListValue; if (l == null) throw new Exception("not a LIST"); return l; }
+        public static Lexicon Lx(Structure s) { Lexicon l = s as Lexicon; if (l == null) throw new Exception("not a LEXICON"); return l; }
+        /// <summary>
+        /// The bank readout: side and degrees to two places, "L45.25" or "R3.5". A reference bank
+        /// (the draw's 23rd value; -1e9 when the draw has none) follows after a slash, "L45.25/L40".
+        /// </summary>
+        public static string UBank(double bank, double bankRef) {
+            string s = (bank >= 0 ? "L" : "R") + Num(Math.Round(Math.Abs(bank), 2));
+            return bankRef > -1e8 ? s + "/" + (bankRef >= 0 ? "L" : "R") + Num(Math.Round(Math.Abs(bankRef))) : s;
+        }
 
         public static bool SEq(string a, string b) { return string.Equals(a, b, StringComparison.OrdinalIgnoreCase); }
 

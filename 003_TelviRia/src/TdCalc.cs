@@ -329,7 +329,7 @@ namespace TelviRia
 
         void BgV(string bg)
         {
-            if (!Tdm.SEq(bg, Tdm.T(E.G(""))))
+            if (!Tdm.SEq(bg, Tdm.T(E.G("tdBgV"))))
             {
                 StringValue v = new StringValue(bg);
                 Op(tdBoxV, OP_BG, v);
@@ -339,7 +339,7 @@ namespace TelviRia
 
         void BgH(string bg)
         {
-            if (!Tdm.SEq(bg, Tdm.T(E.G(""))))
+            if (!Tdm.SEq(bg, Tdm.T(E.G("tdBgH"))))
             {
                 StringValue v = new StringValue(bg);
                 Op(tdBoxH, OP_BG, v);
@@ -354,7 +354,7 @@ namespace TelviRia
         double[] EnNow(TdTg tg, Lexicon st)
         {
             // -> {drpred, en, eh, eow, hr}; per-cycle tail-trend extrapolation
-            Lexicon g = Lx(E.G(""));
+            Lexicon g = Lx(E.G("tdEnS"));
             bool live = Has(g, "t");
             if (cyc)
             {
@@ -644,8 +644,8 @@ namespace TelviRia
                 E.S("tdLastPh", tg["iphase"]);
             }
             string msg = "";
-            if (!Tdm.SEq(tg.S(""), "")) msg = tg.S("").Trim();
-            if (!Tdm.SEq(msg, Tdm.T(E.G(""))))
+            if (!Tdm.SEq(tg.S("dm_msg"), "")) msg = tg.S("dm_msg").Trim();
+            if (!Tdm.SEq(msg, Tdm.T(E.G("tdLastMsg"))))
             {
                 if (!Tdm.SEq(msg, "")) LogEvent(msg);
                 E.S("tdLastMsg", new StringValue(msg));
@@ -1123,7 +1123,7 @@ namespace TelviRia
         {
             double ph = KN(gr, "iphase");
             string phw = GrPhw(ph);
-            if (ph != Tdm.D(E.G("")))
+            if (ph != Tdm.D(E.G("tdGrPh")))
             {
                 LogEvent(phw);
                 E.S("tdGrPh", K(gr, "iphase"));

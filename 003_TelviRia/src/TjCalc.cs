@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using kOS.Safe.Encapsulation;
+// The guidance core's environment and conversions (EntryCoproc.cs) under the names used here.
+using TjEnv = TelviRia.TdEnv;
+using Tjm = TelviRia.Tdm;
 
 namespace TelviRia {
 
@@ -12,10 +15,10 @@ namespace TelviRia {
         public List<Structure> Ops = new List<Structure>();
         // sent ops, per widget then per field
         public readonly Dictionary<Structure, Dictionary<int, Structure>> Last =
-            new Dictionary<Structure, Dictionary<int, Structure>>(new TjRef<Structure>());
+            new Dictionary<Structure, Dictionary<int, Structure>>(new TdRef<Structure>());
         // queued this cycle, published only if the packet is accepted
         public readonly Dictionary<Structure, Dictionary<int, Structure>> Pend =
-            new Dictionary<Structure, Dictionary<int, Structure>>(new TjRef<Structure>());
+            new Dictionary<Structure, Dictionary<int, Structure>>(new TdRef<Structure>());
         public int NSkip, NOps;
 
         bool skip;
@@ -289,10 +292,11 @@ namespace TelviRia {
                 dirty = true;
             }
 
-            // the field rectangle and the flyer's clamp margins inside it
+            // the field rectangle and the flyer's clamp margins inside it; its vertical band
+            // scaled by TJ_V_SCALE, as Px scales the y it is tested against
             ListValue fpan = Tjm.Ls(K(TJ_D, "field_px"));
-            double fx0 = LD(fpan, 0), fy0 = LD(fpan, 1);
-            double fx1 = LD(fpan, 2), fx2 = LD(fpan, 3);
+            double fx0 = LD(fpan, 0), fy0 = LD(fpan, 1) * TJ_V_SCALE;
+            double fx1 = LD(fpan, 2), fx2 = LD(fpan, 3) * TJ_V_SCALE;
             double bugHalf0 = TJ_FIT_IN - TJ_BUG_OFF_X,
                    bugHalf1 = TJ_BUG_W + TJ_BUG_OFF_X + TJ_FIT_IN;
             double bugHalf2 = TJ_FIT_IN - TJ_BUG_OFF_Y,

@@ -1,5 +1,8 @@
 using System;
 using kOS.Safe.Encapsulation;
+// The guidance core's environment and conversions (EntryCoproc.cs) under the names used here.
+using TjEnv = TelviRia.TdEnv;
+using Tjm = TelviRia.Tdm;
 
 namespace TelviRia
 {

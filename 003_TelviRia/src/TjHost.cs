@@ -4,6 +4,9 @@ using System.Diagnostics;
 using kOS.Safe.Encapsulation;
 using kOS.Safe.Encapsulation.Suffixes;
 using kOS.Safe.Execution;
+// The guidance core's environment and conversions (EntryCoproc.cs) under the names used here.
+using TjEnv = TelviRia.TdEnv;
+using Tjm = TelviRia.Tdm;
 
 namespace TelviRia
 {

@@ -1,5 +1,6 @@
 // Stand-in for the game's celestial body: its name and atmosphere, with the pressure
-// (kPa) against altitude as an exponential fall-off from sea level to the top of the atmosphere.
+// (kPa) against altitude as an exponential fall-off from sea level to the top of the atmosphere;
+// the vessel's main body.
 using System;
 using UnityEngine;
 
@@ -23,4 +24,10 @@ public class CelestialBody : MonoBehaviour
         if (!atmosphere || altitude >= atmosphereDepth) return 0;
         return atmospherePressureSeaLevel * Math.Exp(-Math.Max(0, altitude) / scaleHeight);
     }
+}
+
+public partial class Vessel
+{
+    /// <summary>The body the vessel flies around (set by whoever puts it in flight).</summary>
+    public CelestialBody mainBody;
 }
