@@ -26,7 +26,8 @@ public class BaseField
     public readonly string name;
     public readonly FieldInfo FieldInfo;
     public bool guiActive, guiActiveEditor;
-    public BaseField(FieldInfo f, KSPField a) { name = f.Name; FieldInfo = f; guiActive = a.guiActive; guiActiveEditor = a.guiActiveEditor; }
+    public UI_Control uiControlFlight;      // the field's own copy of its [UI_...] control
+    public BaseField(FieldInfo f, KSPField a) { name = f.Name; FieldInfo = f; guiActive = a.guiActive; guiActiveEditor = a.guiActiveEditor; uiControlFlight = (UI_Control)Attribute.GetCustomAttribute(f, typeof(UI_Control)); }
 }
 
 public class BaseEvent

@@ -1,5 +1,5 @@
 // Stand-in for Unity's immediate-mode GUI: GUI, GUIStyle, GUIContent, RectOffset, Event,
-// GUILayoutUtility, textures and key codes. Nothing is drawn; calls keep what they are given.
+// GUILayoutUtility, textures and key codes, GUI.matrix (the transform GUI calls are drawn under). Nothing is drawn; calls keep what they are given.
 using System;
 using System.Collections.Generic;
 
@@ -56,6 +56,7 @@ namespace UnityEngine
     {
         public static int depth;
         public static Color color = Color.white;
+        public static Matrix4x4 matrix = Matrix4x4.identity;
         /// <summary>What each Label call drew, for the host to read.</summary>
         public static int LabelCount;
         public static void Label(Rect r, GUIContent c, GUIStyle s) { LabelCount++; }

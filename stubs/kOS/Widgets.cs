@@ -1,5 +1,6 @@
 // Stand-in for kOS's GUI widgets (kOS.Suffixed.Widget): Widget, Box and Label, with the members
-// the parts call (parent, style, show/hide, the texture loader, a label's drawing).
+// the parts call (parent, style, show/hide, the texture loader, a box's and a label's drawing; both
+// kept from inlining for the Harmony patches).
 using System.Runtime.CompilerServices;
 using kOS.Safe.Encapsulation;
 using UnityEngine;
@@ -39,6 +40,7 @@ namespace kOS.Suffixed.Widget
     {
         public readonly System.Collections.Generic.List<Widget> Children = new System.Collections.Generic.List<Widget>();
         public Box(Box parent) : base(parent) { }
+        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void DoGUI() { if (!Shown) return; foreach (var c in Children) c.DoGUI(); }
     }
 
