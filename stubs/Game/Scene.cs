@@ -1,5 +1,5 @@
 // Stand-in for the game's scene side: the flight camera, the bodies and their terrain (PQS),
-// the game's events, input locks, key bindings, pause and time warp (its fixed step and rate requests). Values held;
+// the game's events (warp rate change, going on and off rails: for the host to fire), input locks, key bindings, pause and time warp (its fixed step and rate requests). Values held;
 // the host creates the flight camera and fires what the game would.
 using System;
 using System.Collections.Generic;
@@ -33,10 +33,20 @@ public class EventData<T>
     public void Fire(T x) { foreach (var h in handlers.ToArray()) h(x); }
 }
 
+public class EventVoid
+{
+    readonly List<Action> handlers = new List<Action>();
+    public void Add(Action h) { handlers.Add(h); }
+    public void Remove(Action h) { handlers.Remove(h); }
+    public void Fire() { foreach (var h in handlers.ToArray()) h(); }
+}
+
 public static class GameEvents
 {
     public static readonly EventData<Vessel> onVesselChange = new EventData<Vessel>();
     public static readonly EventData<GameScenes> onGameSceneLoadRequested = new EventData<GameScenes>();
+    public static readonly EventVoid onTimeWarpRateChanged = new EventVoid();
+    public static readonly EventData<Vessel> onVesselGoOnRails = new EventData<Vessel>(), onVesselGoOffRails = new EventData<Vessel>();
 }
 
 [Flags]
