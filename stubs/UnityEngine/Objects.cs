@@ -1,4 +1,4 @@
-// Stand-in for Unity's object model: Object, GameObject, Component, MonoBehaviour, Transform,
+// Stand-in for Unity's object model: Object (and its search for a live behaviour), GameObject, Component, MonoBehaviour, Transform,
 // coroutines, Debug and Time. The engine itself is not rebuilt; Loop is the stand-in's own
 // frame driver that the host calls, running the message methods in Unity's order.
 using System;
@@ -19,6 +19,8 @@ namespace UnityEngine
         public static void DontDestroyOnLoad(Object o) { }
         internal virtual void DestroyNow() { destroyed = true; }
         public int GetInstanceID() { return System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this); }
+        /// <summary>The first live behaviour of that type, or null.</summary>
+        public static Object FindObjectOfType(Type t) { foreach (var mb in Loop.Live) if (t.IsInstanceOfType(mb) && mb) return mb; return null; }
         public override string ToString() { return name; }
     }
 
