@@ -15,7 +15,7 @@ namespace TelviRia
 
         // The ascent DAP: its core, gains [7], mass polynomial [12], inertia buffers, target and
         // feed-forwards, its clocks and its CSV log.
-        static readonly AscDapCore asd = new AscDapCore();
+        static readonly AscDap asd = new AscDap();
         static readonly double[] asdPar = new double[7], asdPoly = new double[12], asdI = new double[6], asdIk = new double[6];
         static Quaternion asdTgt = Quaternion.identity;
         static V3 asdWff, asdEff, asdAff, asdD;
@@ -28,7 +28,7 @@ namespace TelviRia
         HoloHud.HudHost ascHudHost;
 
         // The manual MECO and its acceleration limiter.
-        static readonly AccelLimiter amc = new AccelLimiter();
+        static readonly AscMeco amc = new AscMeco();
         static int amcMode, amcPress, amcEarly, amcLimitedTicks;
         static bool amcHaveBase, amcAg, amcWasLimiting;
         static double amcFinal, amcRefreshT;

@@ -27,7 +27,7 @@ namespace TelviRia
         // One HUD frame: checks that the host, vessel and time budget still hold, paces
         // itself at hhHz, then hands state and world points to the host and applies what
         // it renders.
-        static void HhFrame()
+        internal static void HhFrame()
         {
             if (!hhOn) return;
             try {

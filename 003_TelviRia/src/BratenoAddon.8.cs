@@ -212,7 +212,7 @@ public partial class BratenoAddon : kOS.Suffixed.Addon {
     static bool RlRails() { return TimeWarp.WarpMode == TimeWarp.Modes.HIGH && TimeWarp.CurrentRateIndex > 0; }
 
     // Every change of rate: armed and going on rails, the hold is applied.
-    static void RlOnRate()
+    internal static void RlOnRate()
     {
         try {
             // The settle stops before the hold is applied, and the next 14 settle ticks are
@@ -221,7 +221,7 @@ public partial class BratenoAddon : kOS.Suffixed.Addon {
         } catch (Exception e) { RlNote("RAILS warp request handler: " + e.GetType().Name + ": " + e.Message); }
     }
 
-    static void RlOnPack(Vessel v)
+    internal static void RlOnPack(Vessel v)
     {
         try {
             // Only the active vessel is handled.
@@ -250,7 +250,7 @@ public partial class BratenoAddon : kOS.Suffixed.Addon {
         } catch (Exception e) { RlNote("RAILS pack handler: " + e.GetType().Name + ": " + e.Message); }
     }
 
-    static void RlOnUnpack(Vessel v)
+    internal static void RlOnUnpack(Vessel v)
     {
         try {
             // An unpack is reported only after a recorded pack. Clearing rlHavePack reports each

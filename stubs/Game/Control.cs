@@ -76,7 +76,6 @@ public partial class Part
 public partial class Vessel
 {
     public readonly ActionGroupList ActionGroups = new ActionGroupList();
-    public CelestialBody mainBody;
     public double pqsAltitude;
 }
 

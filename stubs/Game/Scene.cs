@@ -45,22 +45,12 @@ public class EventData<T>
     public void Fire(T x) { foreach (var h in handlers.ToArray()) h(x); }
 }
 
-public class EventVoid
-{
-    readonly List<Action> handlers = new List<Action>();
-    public void Add(Action h) { handlers.Add(h); }
-    public void Remove(Action h) { handlers.Remove(h); }
-    public void Fire() { foreach (var h in handlers.ToArray()) h(); }
-}
-
 public static class GameEvents
 {
     public static readonly EventData<Vessel> onVesselChange = new EventData<Vessel>();
     public static readonly EventData<Vessel> onVesselGoOnRails = new EventData<Vessel>(), onVesselGoOffRails = new EventData<Vessel>();
     public static readonly EventVoid onGamePause = new EventVoid(), onGameUnpause = new EventVoid(), onTimeWarpRateChanged = new EventVoid();
     public static readonly EventData<GameScenes> onGameSceneLoadRequested = new EventData<GameScenes>();
-    public static readonly EventVoid onTimeWarpRateChanged = new EventVoid();
-    public static readonly EventData<Vessel> onVesselGoOnRails = new EventData<Vessel>(), onVesselGoOffRails = new EventData<Vessel>();
 }
 
 [Flags]
