@@ -265,13 +265,18 @@ namespace Example
         /// <summary>One rendered frame.</summary>
         public void Frame() { Loop.Frame(Time.fixedDeltaTime); }
 
-        /// <summary>One physics frame: the clock, FixedUpdate, the fly-by-wire handlers; then one rendered frame.</summary>
+        /// <summary>One physics frame: the clock, FixedUpdate, the pilot's input through the fly-by-wire handlers; then one rendered frame.</summary>
         public void Physics()
         {
             Planetarium.UT += Time.fixedDeltaTime;
             if (Vessel != null) foreach (var p in Vessel.parts) { p.ForceSum = Vector3d.zero; p.TorqueSum = Vector3d.zero; }
             Loop.FixedFrame();
-            if (Vessel != null) Vessel.OnFlyByWire(Vessel.ctrlState);
+            if (Vessel != null)
+            {
+                // the pilot's input, then every fly-by-wire handler on it in turn
+                Vessel.ctrlState.CopyFrom(FlightInputHandler.state);
+                Vessel.OnFlyByWire(Vessel.ctrlState);
+            }
             Frame();
         }
 

@@ -1,7 +1,7 @@
 // A small subset of kOS's own script language, one statement a line:
 //   SET x TO expr.   PRINT expr.   WAIT n.   (n physics frames)
 // Expressions: numbers, "strings", TRUE/FALSE, variables (CPU globals), + - * / and comparisons,
-// LIST(...), LEXICON(...), V(x, y, z), suffix chains such as ADDONS:HOLO:HUDSETUP(101.325) or
+// LIST(...), LEXICON(...), V(x, y, z), R(x, y, z) (a rotation), suffix chains such as ADDONS:HOLO:HUDSETUP(101.325) or
 // h:DONE, indexing [i]. A bad line prints kOS-style error text and the run goes on.
 using System;
 using System.Collections.Generic;
@@ -154,6 +154,9 @@ namespace Example
                 case "V":
                     if (a.Count != 3) throw new KOSArgumentMismatchException(3, a.Count);
                     return new kOS.Suffixed.Vector(D(a[0]), D(a[1]), D(a[2]));
+                case "R":
+                    if (a.Count != 3) throw new KOSArgumentMismatchException(3, a.Count);
+                    return new kOS.Suffixed.Direction(UnityEngine.Quaternion.Euler((float)D(a[0]), (float)D(a[1]), (float)D(a[2])));
                 case "ABS": return ScalarValue.Create(Math.Abs(D(a[0])));
                 case "ROUND": return ScalarValue.Create(a.Count > 1 ? Math.Round(D(a[0]), (int)D(a[1])) : Math.Round(D(a[0])));
             }
