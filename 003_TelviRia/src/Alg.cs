@@ -129,10 +129,10 @@ public class Alg {
             double psi = 0;
             if (ABS(dx) > 1e-9) psi = ARCTAN(nav.N("y") / dx);
             double r_tp = (AL_X_ZERO[igi] + AL_X_AIM_PT) * COS(psi);
-            ag["h_ref"] = (r_tp - ag.N("x")) * TAN(AL_GAMMA_REF_1[igs]);
+            ag["h_ref"] = (r_tp - nav.N("x")) * TAN(AL_GAMMA_REF_1[igs]);
             ag["gamma_ref"] = AL_GAMMA_REF_1[igs];
         } else {
-            ag["h_ref"] = -ag.N("x") * TAN(AL_GAMMA_REF_2);
+            ag["h_ref"] = -nav.N("x") * TAN(AL_GAMMA_REF_2);
             ag["gamma_ref"] = AL_GAMMA_REF_2;
         }
 
@@ -169,13 +169,13 @@ public class Alg {
             ag["sgs_init"] = true;
         }
         if (nav.N("h") < AL_H_FLARE) ag["p_mode"] = 3;
-        ag["nz_c1"] = ag.N("K1G") * ag.N("h_dot_error");
-        ag["nz_c2h"] = ag.N("K2H") * alg_slimit(ag.N("h_error"), AL_H_ERROR_MAX);
+        ag["nz_c1"] = ag.N("k_c1g") * ag.N("h_dot_error");
+        ag["nz_c2h"] = ag.N("k_c2h") * alg_slimit(ag.N("h_error"), AL_H_ERROR_MAX);
         double x = ag.N("k_hint") * alg_slimit(ag.N("h_error"), AL_H_INTMX);
-        ag["nz_c2i"] = ag.N("NZC2I") + x * AL_DT;
+        ag["nz_c2i"] = ag.N("nz_c2i") + x * AL_DT;
         if (!ag.B("autop")) ag["nz_c2i"] = 0.0;
-        ag["nz_c2"] = ag.N("NZC2H") + ag.N("NZC2I");
-        ag["nz_c"] = ag.N("NZC1") + ag.N("NZC2");
+        ag["nz_c2"] = ag.N("nz_c2h") + ag.N("nz_c2i");
+        ag["nz_c"] = ag.N("nz_c1") + ag.N("nz_c2");
     }
 
     public void alg_circle(Lex ag, double x, double v_g, int i, int j) {
@@ -186,7 +186,7 @@ public class Alg {
         }
         double xk = x - AL_X_K[i][j];
         if (POW(AL_R_FLARE[i][j], 2) - xk * xk <= 0) {
-            ag["h_ref_t"] = -ag.N("x") * TAN(AL_GAMMA_REF_2);
+            ag["h_ref_t"] = -x * TAN(AL_GAMMA_REF_2);
             ag["h_ref_t_dot"] = v_g * TAN(AL_GAMMA_REF_2);
             return;
         }
@@ -236,12 +236,12 @@ public class Alg {
             ag["h_error"] = ag.N("h_ref_t") - h;
             ag["h_dot_error"] = ag.N("h_ref_t_dot") - h_dot;
             ag["nz_c2h"] = AL_K_H_FSGS * ag.N("h_error");
-            ag["nz_c2i"] = ag.N("NZC2I") + AL_K_INT_FSGS * ag.N("nz_c2h") * AL_DT;
+            ag["nz_c2i"] = ag.N("nz_c2i") + AL_K_INT_FSGS * ag.N("nz_c2h") * AL_DT;
             if (!ag.B("autop")) ag["nz_c2i"] = 0.0;
-            ag["nz_c4"] = ag.N("NZC2H") + AL_K_HDOT_FSGS * ag.N("h_dot_error") + ag.N("NZC2I");
+            ag["nz_c4"] = ag.N("nz_c2h") + AL_K_HDOT_FSGS * ag.N("h_dot_error") + ag.N("nz_c2i");
             if (AL_FSGS_C4_FADE > 0) {
                 ag["c4_fade"] = MIN(1.0, ag.N("c4_fade") + AL_DT / AL_FSGS_C4_FADE);
-                ag["nz_c4"] = ag.N("NZC4") * ag.N("c4_fade");
+                ag["nz_c4"] = ag.N("nz_c4") * ag.N("c4_fade");
             }
         }
 
@@ -251,7 +251,7 @@ public class Alg {
         ag["gamma_c3"] = ag.N("gamma_c3") + ag.N("gamma_c3_dot") * AL_DT;
         ag["nz_c3_lag"] = alg_lag(ag.N("nz_c3_lag"), AL_LAGE_A_40, ag.N("v_t_filt") * ag.N("gamma_c3_dot") / (AL_DEG_PER_RAD * AL_GO));
         ag["nz_c3"] = ag.N("nz_c3_lag");
-        ag["nz_c"] = ag.N("NZC1") + ag.N("NZC2");
+        ag["nz_c"] = ag.N("nz_c1") + ag.N("nz_c2");
     }
 
     public void alg_final_flare(Lex ag, Lex nav) {

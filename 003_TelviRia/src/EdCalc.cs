@@ -470,7 +470,7 @@ namespace TelviRia
             else
             {
                 var da2 = new ListValue(); da2.Add(Str("dbl" + nm + side)); da2.Add(Str("dbr" + nm + side));
-                da2.Add(Tdm.N(fld[0] + vV)); da2.Add(Tdm.N(fld[1] + vH)); E.S("", da2);
+                da2.Add(Tdm.N(fld[0] + vV)); da2.Add(Tdm.N(fld[1] + vH)); E.S("edDbA", da2);
             }
             if (side == "m" || dbShow) { Put(S("db0"), "dbl" + nm + side, fld[0] + vV, fld[1] + vH); Put(S("db1"), "dbr" + nm + side, fld[0] + vV, fld[1] + vH); }
             else { Off(S("db0")); Off(S("db1")); }
@@ -552,7 +552,7 @@ namespace TelviRia
             for (int i = (int)pfill + 1; !(i > pN); i++) Off(S("p" + i));
             // labels, placed in run order against what is already drawn
             lbDb = new double[] { vV, vH, Tan(dbmi * db[0]) };
-            lbOld = az2 == Tdm.D(E.G("")) ? Lx(E.G("edLbMem")) : new Lexicon();
+            lbOld = az2 == Tdm.D(E.G("edLbZm")) ? Lx(E.G("edLbMem")) : new Lexicon();
             lbNw = new Lexicon();
             rqSl.Clear(); rqS.Clear(); rqC.Clear(); rqK.Clear();
             if (rkOk)
@@ -590,7 +590,7 @@ namespace TelviRia
                 new double[] { vV + 100 * dbw + 6, vH - 100, 0, 2 } };
             LbAdd(dbs, dbt, dbc, "db");
             LbRun(fld);
-            E.S("", lbNw); E.S("edLbZm", Tdm.N(az2));
+            E.S("edLbMem", lbNw); E.S("edLbZm", Tdm.N(az2));
             // navigation data
             Put(S("bug"), "bug", fld[0] + vV, fld[1] + vH);
             double dayn = Math.Floor(met / 86400); string dayt = Tdm.Num(dayn);

@@ -62,7 +62,7 @@ namespace TelviRia
                 f.SetValue(F, c.D(g));
             }
             F.LNRHO = c.DA("ASC_ARD_LNRHO"); F.AS = c.DA("ASC_ARD_AS"); F.CDM = c.DA("ASC_ARD_CDM");
-            F.RTLS_A_MECO = c.DA("ASC_RTLS_A_MECO"); F.RTLS_THETA_PPD0 = c.D("");
+            F.RTLS_A_MECO = c.DA("ASC_RTLS_A_MECO"); F.RTLS_THETA_PPD0 = c.D("ASC_RTLS_THETA_PPD0");
 
             R = c.D("ASC_R"); MU = c.D("ASC_MU"); J2 = c.D("ASC_J2"); R_J2 = c.D("ASC_R_J2");
             PL_TO_KSP = c.D("ASC_PL_TO_KSP"); ARD_W = c.D("ASC_ARD_W"); KMAX_ABORT = c.D("ASC_KMAX_ABORT");

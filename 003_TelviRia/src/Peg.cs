@@ -29,7 +29,7 @@ namespace TelviRia
         public static double RHOMAG = 1e5;          // m: bound on the position bias rbias; 0 = no bound
         public static double PHIDOT_MAX = 10;       // deg/s: steering command turn rate; 0 = no bound
         public static double RTLS_PHIDOT_MAX = 20;  // deg/s: the same with RTLS data
-        public static double EPSTGO = 0.01;         // and when TGO moved by less than EPSTGO * TGO
+        public static double EPSTGO = 0.01;         // ... and TGO within EPSTGO * TGO of the last one aged to now
         public static double DTRD = 4;              // s: under this TGO the target and steering are held
 
         readonly double mu;
@@ -44,7 +44,13 @@ namespace TelviRia
         public Vec3 lamc, lamdc;
         public double tlamc;
 
-        // state carried between cycles
+        // State carried between cycles. TPRIME is this cycle's time, TPREV the last one's,
+        // TP the predicted cutoff time, TGOP the last TGO aged to now; PHI is the angle (deg)
+        // between the last command and the new steering, omega the steering's turn rate.
+        // S_INIT starts guidance over (and turns SALT, the cutoff radius, and SPLANE, the
+        // target plane, on); S_GDRDY lets converged steering into the command; first marks
+        // the pass that started over; low_tw a thrust acceleration under gravity; unconv
+        // counts passes since the last converged one.
         public double TGO, PHI, TPRIME, TPREV, TP, TGOP;
         public Vec3 vgo, rbias, omega, rgrav, iy, rp, vp, rd, ix;
         public bool S_INIT, S_GDRDY, SCONV, low_tw, SALT, SPLANE, first;
@@ -53,8 +59,8 @@ namespace TelviRia
         // results of a full pass
         public double S, L, J, Q, JOL, QPRIME, LAMDMAG, TLAM;
         public Vec3 lam, lamd, vd, vmiss, rthrust, vthrust;
-        public bool upd, tp_ok, mass_ok;
-        public double tal_rth, tal_cr, tal_tca;
+        public bool upd, tp_ok, mass_ok;                 // a full pass; TP valid; burnout mass over MASS_MIN
+        public double tal_rth, tal_cr, tal_tca;          // TAL: range and crossrange angle (deg) to the site, and the time it stands there
 
         // per phase: burn time, time to go at its end, tau, exhaust speed, its L, S, Q
         public readonly double[] TB = new double[3], TGOA = new double[3], TAU = new double[3],
@@ -81,14 +87,16 @@ namespace TelviRia
             if (init) Init(t, r, v, M, VEX, ATR);
             else vgo = vgo - dvs;
 
-            TGOP = TGO;
+            // the last TGO aged to now: what this cycle's TGO should be
+            double tgoOld = TGO;
+            TGOP = TGO - dt;
             Phases(VEX, ATR);
             low_tw = ATR < mu / r.SqrMag;
             mass_ok = M * Math.Exp(-vgo.Mag / VEX) >= MASS_MIN;
 
             // Near cutoff the target and the steering hold; vgo and TGO still count down.
             upd = init || TGO >= DTRD;
-            if (upd) Full(t, r, v, dt, init);
+            if (upd) Full(t, r, v, dt, tgoOld, init);
             if (Rtls != null && upd) Throttle(M, VEX);
 
             TP = t + TGO;
@@ -155,7 +163,7 @@ namespace TelviRia
 
         // The full pass: steering, thrust and gravity effects, the predicted cutoff, the
         // target there, and the velocity miss.
-        void Full(double t, Vec3 r, Vec3 v, double dt, bool init)
+        void Full(double t, Vec3 r, Vec3 v, double dt, double tgoOld, bool init)
         {
             // totals over the phases, each phase shifted by the time before it
             double l = 0, j = 0, s = 0, q = 0, ts = 0;
@@ -174,13 +182,13 @@ namespace TelviRia
             // linear-tangent steering: lam along vgo, lamd for the position to go, whose
             // downrange part is free (it takes whatever S along lam leaves)
             lam = vgo.Normalized;
-            if (!init && TGOP > 0) rgrav = rgrav * (TGO / TGOP * (TGO / TGOP));
+            if (!init && tgoOld > 0) rgrav = rgrav * (TGO / tgoOld * (TGO / tgoOld));
             Vec3 rgo = rd - (r + v * TGO + rgrav) + rbias;
             Vec3 iz = Vec3.Cross(rd.Normalized, iy);
             Vec3 rgoc = rgo - iz * Vec3.Dot(rgo, iz);
             double li = Vec3.Dot(lam, iz);
             if (Math.Abs(li) > 1e-6) rgo = rgoc + iz * ((S - Vec3.Dot(lam, rgoc)) / li);
-            lamd = QPRIME > 1e-9 ? (rgo - lam * S) * (1.0 / QPRIME) : Vec3.Zero;
+            lamd = Math.Abs(QPRIME) > 1e-9 ? (rgo - lam * S) * (1.0 / QPRIME) : Vec3.Zero;
             LAMDMAG = lamd.Mag;
             TLAM = t + JOL;
             omega = Vec3.Cross(lam, lamd);
