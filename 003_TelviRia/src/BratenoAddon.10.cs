@@ -318,8 +318,8 @@ namespace TelviRia
 			{
 				var k = new StringValue("ASC_" + f.Name);
 				// Only double fields whose "ASC_" key is present are set; absent keys keep
-				// FtsConsts defaults.
-				if (f.FieldType == typeof(double) && l.ContainsKey(k))
+				// FtsConsts defaults, and a constant (EU) is never set, as PadC skips it.
+				if (f.FieldType == typeof(double) && !f.IsLiteral && l.ContainsKey(k))
 				{
 					f.SetValue(fc, D(l, "ASC_" + f.Name));
 				}
