@@ -50,5 +50,22 @@ namespace Program.Tests
                 FlightInputHandler.state.pitch = 0;
             }
         }
+
+        [Fact]
+        public void YawJetAxesPutTheJetsOnYawAndBack()
+        {
+            using (var b = new Booted())
+            {
+                var rcs = b.Host.Vessel.FindPartModulesImplementing<ModuleRCS>().Single();
+                rcs.enableRoll = false;
+                Assert.Equal("True\n", b.Run("PRINT ADDONS:BRATENO:YAWJETAXES(TRUE)."));
+                Assert.False(rcs.enablePitch || rcs.enableRoll || rcs.enableX || rcs.enableY || rcs.enableZ);
+                Assert.True(rcs.enableYaw);
+                // a second on keeps the axes saved the first time
+                b.Run("PRINT ADDONS:BRATENO:YAWJETAXES(TRUE). PRINT ADDONS:BRATENO:YAWJETAXES(FALSE).");
+                Assert.True(rcs.enablePitch && rcs.enableX && rcs.enableY && rcs.enableZ);
+                Assert.False(rcs.enableRoll);
+            }
+        }
     }
 }
