@@ -37,6 +37,12 @@ namespace Example
             Root = Path.GetFullPath(root);
             Archive = Path.Combine(Root, "Ships", "Script");
             Directory.CreateDirectory(Archive);
+            // the example's scripts and their data on the archive, where a player's scripts live; a file already there stays
+            foreach (var f in Directory.GetFiles(AppContext.BaseDirectory, "*.ks"))
+            {
+                string to = Path.Combine(Archive, Path.GetFileName(f));
+                if (!File.Exists(to)) File.Copy(f, to);
+            }
             KSPUtil.ApplicationRootPath = Root + Path.DirectorySeparatorChar;
             kOS.Safe.Utilities.SafeHouse.ArchiveFolder = Archive;
             UnityEngine.Debug.Sink = (t, s) =>

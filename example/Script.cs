@@ -1,7 +1,8 @@
 // A small subset of kOS's own script language, one statement a line:
 //   SET x TO expr.   PRINT expr.   WAIT n.   (n physics frames)
 // Expressions: numbers, "strings", TRUE/FALSE, variables (CPU globals), + - * / and comparisons,
-// LIST(...), LEXICON(...), V(x, y, z), R(x, y, z) (a rotation), suffix chains such as ADDONS:HOLO:HUDSETUP(101.325) or
+// LIST(...), LEXICON(...), V(x, y, z), R(x, y, z) (a rotation), OPEN("0:/file") (a file on the
+// archive; :READALL:STRING is its text), suffix chains such as ADDONS:HOLO:HUDSETUP(101.325) or
 // h:DONE, indexing [i]. A bad line prints kOS-style error text and the run goes on.
 using System;
 using System.Collections.Generic;
@@ -157,6 +158,15 @@ namespace Example
                 case "R":
                     if (a.Count != 3) throw new KOSArgumentMismatchException(3, a.Count);
                     return new kOS.Suffixed.Direction(UnityEngine.Quaternion.Euler((float)D(a[0]), (float)D(a[1]), (float)D(a[2])));
+                case "OPEN":
+                    {
+                        // a file on the archive, kOS's "0:" volume
+                        string path = a[0].ToString();
+                        if (!path.StartsWith("0:")) throw new KOSException("OPEN: only the archive, 0:, is here: " + path);
+                        string f = Path.Combine(kOS.Safe.Utilities.SafeHouse.ArchiveFolder, path.Substring(2).TrimStart('/'));
+                        if (!File.Exists(f)) throw new KOSException("OPEN: no file " + path);
+                        return new kOS.Safe.Persistence.VolumeFile(f);
+                    }
                 case "ABS": return ScalarValue.Create(Math.Abs(D(a[0])));
                 case "ROUND": return ScalarValue.Create(a.Count > 1 ? Math.Round(D(a[0]), (int)D(a[1])) : Math.Round(D(a[0])));
             }
