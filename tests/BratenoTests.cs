@@ -1,5 +1,6 @@
-// BRATENO's start and its fly-by-wire channel through the booted host.
+// BRATENO's start, its TAEM guidance (example/taem.ks) and its fly-by-wire channel through the booted host.
 using System.Linq;
+using kOS.Safe.Encapsulation;
 using Xunit;
 
 namespace Program.Tests
@@ -23,6 +24,22 @@ namespace Program.Tests
                 Assert.Equal("False\n", b.Run("PRINT ADDONS:BRATENO:TGSETUP(\"GLOBAL TG_FT IS 0.3048.\", \"\")."));
                 Assert.StartsWith("KeyNotFoundException: constant ", b.Run("PRINT ADDONS:BRATENO:TGERROR.").Trim());
                 Assert.DoesNotContain(b.Host.Log, l => l.Contains("[kOS] addon BRATENO failed"));
+            }
+        }
+
+        [Fact]
+        public void TaemScriptSetsUpTheGuidanceFromTheArchiveAndCyclesIt()
+        {
+            using (var b = new Booted())
+            {
+                string o = b.RunFile("taem.ks");
+                Assert.StartsWith("TGSETUP: True\nTGREADY: True\n", o);
+                Assert.Equal(3, o.Split("TGCYCLE: []\n").Length - 1);
+                // the cycles wrote the guidance's state back into the script's tg: energy, geometry, a load command
+                var tg = (Lexicon)b.G("tg");
+                Assert.InRange(((ScalarValue)tg[new StringValue("eow")]).GetDoubleValue(), 47000, 47200);
+                Assert.True(tg.ContainsKey(new StringValue("g")));
+                Assert.NotEqual(0, ((ScalarValue)tg[new StringValue("nzc")]).GetDoubleValue());
             }
         }
 
