@@ -57,22 +57,7 @@ namespace TelviRia
             if (Bodies != null && Bodies.Mu.Length > 0)
             {
                 P.BodyMu = Bodies.Mu;
-                NbBodies bb = Bodies;
-                // The table read as ShootJob reads it: a single sample holds the body fixed,
-                // and times past either end extrapolate from the end segments.
-                P.BodyPos = (t, i) =>
-                {
-                    double[][] p = bb.Pos[i];
-                    if (p.Length == 1) return p[0];
-                    double u = (t - bb.T0) / bb.Step;
-                    int s = (int)Math.Floor(u);
-                    if (s < 0) s = 0;
-                    if (s > p.Length - 2) s = p.Length - 2;
-                    double f = u - s;
-                    return new[] { p[s][0] + (p[s+1][0]-p[s][0]) * f,
-                                   p[s][1] + (p[s+1][1]-p[s][1]) * f,
-                                   p[s][2] + (p[s+1][2]-p[s][2]) * f };
-                };
+                P.BodyPos = Bodies.At;
             }
         }
 

@@ -145,24 +145,8 @@ namespace TelviRia
             if (Bodies != null && Bodies.Mu.Length > 0)
             {
                 P.BodyMu = Bodies.Mu;
-                NbBodies bb = Bodies;
-                // Captures bb, so the table in use stays fixed for this job.
-                P.BodyPos = (t, i) =>
-                {
-                    double[][] p = bb.Pos[i];
-                    // A single sample means a body held fixed.
-                    if (p.Length == 1) return p[0];
-                    double u = (t - bb.T0) / bb.Step;
-                    int s = (int)Math.Floor(u);
-                    if (s < 0) s = 0;
-                    // The segment index is clamped but f is not, so times outside the table
-                    // extrapolate linearly from the end segments.
-                    if (s > p.Length - 2) s = p.Length - 2;
-                    double f = u - s;
-                    return new[] { p[s][0] + (p[s+1][0]-p[s][0]) * f,
-                                   p[s][1] + (p[s+1][1]-p[s][1]) * f,
-                                   p[s][2] + (p[s+1][2]-p[s][2]) * f };
-                };
+                // Bound to this table, so the table in use stays fixed for this job.
+                P.BodyPos = Bodies.At;
             }
         }
 
