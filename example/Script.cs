@@ -26,12 +26,7 @@ namespace Example
         public void Run(string text)
         {
             host.Cpu.PushContext(new kOS.Safe.Execution.ProgramContext("program"));
-            int n = 0;
-            foreach (var line in Statements(text))
-            {
-                n++;
-                Line(line);
-            }
+            foreach (var line in Statements(text)) Line(line);
             host.Cpu.PopContext();
         }
 
