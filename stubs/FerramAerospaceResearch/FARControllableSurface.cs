@@ -1,6 +1,7 @@
 // Stand-in for the FAR mod's control surface: a wing model with a deflection offset, flap and
-// control angles, its axes' authority, and the movable section FAR turns (a child transform made
-// at start, its rest rotation kept). Values are what the part config, the craft or a test sets.
+// control angles, its axes' authority, the pilot's flap setting (a level), and the movable
+// section FAR turns (a child transform made at start, its rest rotation kept). Values are what
+// the part config, the craft or a test sets.
 using UnityEngine;
 
 namespace ferram4
@@ -11,7 +12,7 @@ namespace ferram4
         [KSPField] public double ctrlSurfFrac = 1, maxdeflect = 15;
         [KSPField] public double pitchaxis, rollaxis, yawaxis;
         [KSPField] public bool isSpoiler, flipAxis;
-        [KSPField] public int flapLocation;
+        [KSPField] public int flapLocation, flapDeflectionLevel;
         public Transform movableSection;
         public Quaternion MovableOrig = Quaternion.identity;
         public bool MovableOrigReady;
