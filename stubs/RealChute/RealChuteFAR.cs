@@ -1,9 +1,9 @@
 // Stand-in for the RealChute mod's chute module under FAR. Its canopy diameters are the sizes
 // FAR's calculator gives (fixed here), not the part config's: the config can't set them. Its
 // module info, listed under "RealChute", names the current sizes. In flight it reads the vessel's
-// altitude each physics frame (above sea level, and above the terrain where the terrain is above
-// the sea) and steps its canopy: stowed until staged, then armed (still stowed) above its deploy
-// altitude; at or below it, predeployed (reefed, the predeployed diameter) for
+// altitude at start and each physics frame (above sea level, and above the terrain where the
+// terrain is above the sea) and steps its canopy: stowed until staged, then armed (still stowed)
+// above its deploy altitude; at or below it, predeployed (reefed, the predeployed diameter) for
 // 1 / semiDeploymentSpeed seconds, then deployed (the deployed diameter). dragTimer times the
 // present stage on the game's clock.
 using System;
@@ -42,6 +42,8 @@ namespace RealChute
             return "Predeployed diameter: " + preDeployedDiameter.ToString("0.00", CultureInfo.InvariantCulture)
                 + " m\nDeployed diameter: " + deployedDiameter.ToString("0.00", CultureInfo.InvariantCulture) + " m";
         }
+
+        public override void OnStart(StartState state) { FixedUpdate(); }
 
         public void FixedUpdate()
         {
