@@ -162,6 +162,10 @@ namespace Example
                         if (!File.Exists(f)) throw new KOSException("OPEN: no file " + path);
                         return new kOS.Safe.Persistence.VolumeFile(f);
                     }
+                case "GUI":
+                    // a window of that width (and height, 0 or none to fit), hidden until its SHOW
+                    if (a.Count < 1 || a.Count > 2) throw new KOSArgumentMismatchException(2, a.Count);
+                    return new kOS.Suffixed.Widget.Window((float)D(a[0]), a.Count > 1 ? (float)D(a[1]) : 0f);
                 case "ABS": return ScalarValue.Create(Math.Abs(D(a[0])));
                 case "ROUND": return ScalarValue.Create(a.Count > 1 ? Math.Round(D(a[0]), (int)D(a[1])) : Math.Round(D(a[0])));
             }

@@ -389,6 +389,7 @@ namespace UnityEngine
             var cull = Camera.onPreCull;
             if (cull != null && Camera.main) cull(Camera.main);
             Event.current = new Event { type = EventType.Repaint };
+            GUI.Drawn.Clear();
             Each("OnGUI");
             Event.current = null;
         }
