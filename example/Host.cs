@@ -271,7 +271,7 @@ namespace Example
         /// <summary>One rendered frame.</summary>
         public void Frame() { Loop.Frame(Time.fixedDeltaTime); }
 
-        /// <summary>One physics frame: the clock, FixedUpdate, the pilot's input through the fly-by-wire handlers; then one rendered frame.</summary>
+        /// <summary>One physics frame: the clock, FixedUpdate, the pilot's input through the autopilot pass and the fly-by-wire handlers; then one rendered frame.</summary>
         public void Physics()
         {
             Planetarium.UT += Time.fixedDeltaTime;
@@ -279,8 +279,11 @@ namespace Example
             Loop.FixedFrame();
             if (Vessel != null)
             {
-                // the pilot's input, then every fly-by-wire handler on it in turn
+                // the pilot's input, then the autopilot pass (pre, autopilot, post) and every fly-by-wire handler on it in turn
                 Vessel.ctrlState.CopyFrom(FlightInputHandler.state);
+                Vessel.OnPreAutopilotUpdate(Vessel.ctrlState);
+                Vessel.OnAutopilotUpdate(Vessel.ctrlState);
+                Vessel.OnPostAutopilotUpdate(Vessel.ctrlState);
                 Vessel.OnFlyByWire(Vessel.ctrlState);
             }
             Frame();

@@ -1,8 +1,8 @@
 // A small subset of kOS's own script language, one statement a line:
-//   SET x TO expr.   PRINT expr.   WAIT n.   (n physics frames)
+//   SET x TO expr.   PRINT expr.   WAIT n.   (n physics frames)   LOCK THROTTLE TO expr.
 // Expressions: numbers, "strings", TRUE/FALSE, variables (CPU globals), + - * / and comparisons,
 // LIST(...), LEXICON(...), V(x, y, z), R(x, y, z) (a rotation), OPEN("0:/file") (a file on the
-// archive; :READALL:STRING is its text), suffix chains such as ADDONS:HOLO:HUDSETUP(101.325) or
+// archive; :READALL:STRING is its text), SHIP (the vessel: NAME, PARTS), suffix chains such as ADDONS:HOLO:HUDSETUP(101.325) or
 // h:DONE, indexing [i]. A bad line prints kOS-style error text and the run goes on.
 using System;
 using System.Collections.Generic;
@@ -130,6 +130,7 @@ namespace Example
                 case "FALSE": return BooleanValue.False;
                 case "ADDONS": return host.Shared.AddonManager;
                 case "TIME": return ScalarValue.Create(Planetarium.GetUniversalTime());
+                case "SHIP": return new kOS.Suffixed.VesselTarget(host.Vessel);
             }
             return Structure.FromPrimitiveWithAssert(host.Cpu.GetValue("$" + name));
         }
@@ -173,6 +174,17 @@ namespace Example
         internal void Wait(Structure n) { host.Wait((int)Math.Round(D(n))); }
         internal void Print(Structure v) { output.WriteLine(v == null ? "" : v.ToString()); }
         internal void Set(string name, Structure v) { host.Cpu.SetGlobal("$" + name, v); }
+
+        /// <summary>LOCK THROTTLE TO x: kOS's throttle control on, at the value x has now (kept, not re-read each frame).</summary>
+        internal void Lock(string name, Structure v)
+        {
+            if (!string.Equals(name, "THROTTLE", StringComparison.OrdinalIgnoreCase)) throw new KOSException("LOCK: only THROTTLE is here, not " + name);
+            var m = host.Vessel.FindVesselModuleImplementing<kOS.Module.kOSVesselModule>();
+            if (m == null) throw new KOSException("LOCK: no kOS vessel module");
+            var c = m.GetFlightControlParameter("throttle");
+            c.Value = D(v);
+            c.Enabled = true;
+        }
 
         internal static Structure Suffix(Structure on, string name, List<Structure> args)
         {
@@ -254,6 +266,17 @@ namespace Example
                 }
                 if (Is("PRINT")) { i++; var v = Expr(); End(); sc.Print(v); return; }
                 if (Is("WAIT")) { i++; var v = Expr(); End(); sc.Wait(v); return; }
+                if (Is("LOCK"))
+                {
+                    i++;
+                    if (Peek.k != K.Id) throw new KOSException("LOCK needs a name");
+                    string name = Next().s;
+                    Expect("TO");
+                    var v = Expr();
+                    End();
+                    sc.Lock(name, v);
+                    return;
+                }
                 // a bare expression, such as a suffix call made for its effect
                 Expr();
                 End();

@@ -1,5 +1,6 @@
-// Stand-in for kOS's flight-side values that wrap the game's objects: Direction (a rotation)
-// and PartValue (a part of the vessel).
+// Stand-in for kOS's flight-side values that wrap the game's objects: Direction (a rotation),
+// PartValue (a part of the vessel) and VesselTarget (a vessel, a script's SHIP); and kOS's
+// per-vessel module, whose locked throttle it writes in the vessel's autopilot pass.
 using kOS.Safe.Encapsulation;
 using kOS.Safe.Encapsulation.Suffixes;
 using UnityEngine;
@@ -46,6 +47,25 @@ namespace kOS.Suffixed.Part
 
 namespace kOS.Suffixed
 {
+    [kOS.Safe.Utilities.KOSNomenclature("Vessel")]
+    public class VesselTarget : Structure
+    {
+        public global::Vessel Vessel { get; private set; }
+        public VesselTarget(global::Vessel v)
+        {
+            Vessel = v;
+            AddSuffix("NAME", new Suffix<StringValue>(() => v.vesselName));
+            // the vessel's parts in its order, the root first
+            AddSuffix("PARTS", new Suffix<ListValue>(() =>
+            {
+                var l = new ListValue();
+                foreach (var p in v.parts) l.Add(new kOS.Suffixed.Part.PartValue(p));
+                return l;
+            }));
+        }
+        public override string ToString() { return "VESSEL(\"" + Vessel.vesselName + "\")"; }
+    }
+
     [kOS.Safe.Utilities.KOSNomenclature("GeoCoordinates")]
     public class GeoCoordinates : Structure
     {
@@ -62,13 +82,23 @@ namespace kOS.Suffixed
 
 namespace kOS.Module
 {
-    /// <summary>kOS's per-vessel module: which of its flight controls (steering, throttle ...) a script has locked.</summary>
+    /// <summary>kOS's per-vessel module: which of its flight controls (steering, throttle ...) a script has locked,
+    /// and the value locked; the throttle goes onto the vessel's controls in its autopilot pass.</summary>
     public class kOSVesselModule : VesselModule
     {
-        public class FlightControl { public bool Enabled; }
+        public class FlightControl { public bool Enabled; public double Value; }
         static readonly System.Collections.Generic.Dictionary<Vessel, kOSVesselModule> byVessel = new System.Collections.Generic.Dictionary<Vessel, kOSVesselModule>();
         readonly System.Collections.Generic.Dictionary<string, FlightControl> controls = new System.Collections.Generic.Dictionary<string, FlightControl>(System.StringComparer.OrdinalIgnoreCase);
-        protected override void OnStart() { byVessel[vessel] = this; }
+        protected override void OnStart()
+        {
+            byVessel[vessel] = this;
+            vessel.OnAutopilotUpdate += Autopilot;
+        }
+        void Autopilot(FlightCtrlState s)
+        {
+            var t = GetFlightControlParameter("throttle");
+            if (t.Enabled) s.mainThrottle = Mathf.Clamp01((float)t.Value);
+        }
         public static kOSVesselModule GetInstance(Vessel v) { kOSVesselModule m; return v != null && byVessel.TryGetValue(v, out m) ? m : null; }
         public FlightControl GetFlightControlParameter(string name)
         {
