@@ -201,6 +201,26 @@ public partial class Vessel : MonoBehaviour
     public State state = State.ACTIVE;
     public Vector3d velocityD { get { return obt_velocity; } }
     public Vector3d GetWorldPos3D() { return CoMD; }
+
+    /// <summary>Each physics frame, MOI: the parts as point masses about their centre of mass, about the
+    /// reference transform's axes (x pitch, y roll, z yaw), t m^2.</summary>
+    void FixedUpdate()
+    {
+        double m = 0;
+        Vector3d c = Vector3d.zero;
+        foreach (var p in parts) { m += p.mass; c += (Vector3d)p.transform.position * p.mass; }
+        if (m <= 0) return;
+        c = c / m;
+        Transform rt = ReferenceTransform;
+        Vector3d[] ax = { (Vector3d)rt.right, (Vector3d)rt.up, (Vector3d)rt.forward };
+        var moi = new double[3];
+        foreach (var p in parts)
+        {
+            Vector3d d = (Vector3d)p.transform.position - c;
+            for (int i = 0; i < 3; i++) moi[i] += p.mass * Vector3d.Cross(d, ax[i]).sqrMagnitude;
+        }
+        MOI = new Vector3((float)moi[0], (float)moi[1], (float)moi[2]);
+    }
 }
 
 public partial class VesselModule : MonoBehaviour
