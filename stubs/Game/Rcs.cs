@@ -1,7 +1,8 @@
 // Stand-in for the game's RCS thruster modules (ModuleRCS, ModuleRCSFX), their effect groups
 // (FXGroup) and the pooled audio of effects (AudioMultiPooledFX). The module's tick turns the
 // vessel's translation and rotation commands into jet forces on its part, summed where they can
-// be read; the FX calls just hold their state. The FX and tick methods are ones the project's
+// be read; the FX calls hold their state, and a jet's running sound starts from the pooled audio
+// when its FX comes on. The FX and tick methods are ones the project's
 // Harmony patches target, so they are kept out of inlining.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -29,6 +30,8 @@ public partial class ModuleRCS : PartModule
     public List<Transform> thrusterTransforms = new List<Transform>();
     public float[] thrustForces = new float[0];
     public List<FXGroup> thrusterFX = new List<FXGroup>();
+    /// <summary>The running sound, one pooled source per jet.</summary>
+    public readonly AudioMultiPooledFX runningSound = new AudioMultiPooledFX();
 
     /// <summary>The part's jets: one transform each, spread round the part's up axis, thrusting outward.</summary>
     public override void OnStart(StartState state)
@@ -85,6 +88,9 @@ public partial class ModuleRCS : PartModule
     public virtual void UpdatePowerFX(bool running, int nozzle, float power)
     {
         if (nozzle < 0 || nozzle >= thrusterFX.Count || thrusterFX[nozzle] == null) return;
+        var src = runningSound.Source(nozzle);
+        if (running && !thrusterFX[nozzle].Active) src.BorrowAndPlay(power);
+        else if (!running) src.Playing = false;
         thrusterFX[nozzle].setActive(running);
         thrusterFX[nozzle].Power = running ? power : 0f;
     }
@@ -115,5 +121,12 @@ public class AudioMultiPooledFX
         public bool Playing;
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void BorrowAndPlay(float volume) { Playing = volume > 0f; }
+    }
+    readonly List<PooledAudioSource> pool = new List<PooledAudioSource>();
+    /// <summary>The effect's i-th source, borrowed from the pool on first use.</summary>
+    public PooledAudioSource Source(int i)
+    {
+        while (pool.Count <= i) pool.Add(new PooledAudioSource());
+        return pool[i];
     }
 }

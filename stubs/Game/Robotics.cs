@@ -1,6 +1,9 @@
 // Stand-in for the game's robotic parts (Expansions.Serenity): the servo base and the hinge and
 // rotation servos, with the fields the parts read, some by name. A servo builds its moving part
-// and its servo joint when the part is started, before the part's own joint, as the game does.
+// and its servo joint when the part is started, before the part's own joint, as the game does;
+// each physics frame its drive angle steps toward the target at the traverse speed and the
+// moving part takes that angle (the joint is held stiff; its drive's spring and damper come
+// from the servo's fields when it is built or modified).
 using UnityEngine;
 
 namespace Expansions.Serenity
@@ -37,26 +40,47 @@ namespace Expansions.Serenity
             movingPartRB = movingPartObject.AddComponent<Rigidbody>();
             servoJoint = movingPartObject.AddComponent<ConfigurableJoint>();
             servoJoint.connectedBody = part.rb;
-            driveTargetAngle = targetAngle;
+            OnModifyServo();
         }
 
-        /// <summary>The servo's drive set from its fields.</summary>
+        /// <summary>The servo's drive set from its fields: the spring its motor's output at its limit, the damper its damping.</summary>
         protected virtual void OnModifyServo()
         {
-            driveTargetAngle = targetAngle;
+            driveTargetAngle = DriveOfField(targetAngle);
             if (servoJoint == null) return;
             JointDrive d = servoJoint.angularXDrive;
+            d.positionSpring = maxMotorOutput * servoMotorLimit / 100f;
             d.positionDamper = hingeDamping * driveDampingMutliplier;
             servoJoint.angularXDrive = d;
+        }
+
+        /// <summary>The drive angle a target (field) angle stands for.</summary>
+        protected virtual float DriveOfField(float f) { return f; }
+
+        /// <summary>Unlocked, the drive steps toward the target by at most the traverse speed; the joint's
+        /// target rotation and the moving part follow the drive angle.</summary>
+        void FixedUpdate()
+        {
+            if (servoJoint == null || movingPartObject == null) return;
+            if (!servoIsLocked)
+            {
+                float step = traverseVelocity * Time.fixedDeltaTime;
+                driveTargetAngle += Mathf.Clamp(Mathf.DeltaAngle(driveTargetAngle, DriveOfField(targetAngle)), -step, step);
+            }
+            targetRotation = Quaternion.AngleAxis(driveTargetAngle, servoJoint.axis);
+            servoJoint.SetTargetRotationLocal(targetRotation, cachedStartingRotation);
+            movingPartObject.transform.localRotation = targetRotation;
         }
     }
 
     public class ModuleRoboticServoHinge : BaseServo
     {
+        protected override float DriveOfField(float f) { return (mirrorRotation ? -f : f) - modelInitialAngle; }
     }
 
     public class ModuleRoboticRotationServo : BaseServo
     {
         [KSPField] public bool inverted;
+        protected override float DriveOfField(float f) { return (mirrorRotation ? -f : f) * (inverted ? -1f : 1f); }
     }
 }
