@@ -30,6 +30,7 @@ namespace Example
         public readonly List<string> Log = new List<string>();
         public TextWriter LogEcho;          // where log lines are echoed as they come, if anywhere
 
+        ConfigNode craft;                   // the craft as loaded, for the save
         readonly HashSet<Type> onceRun = new HashSet<Type>();   // once=true addons: once per boot, a game session
 
         public Host(string root)
@@ -57,6 +58,7 @@ namespace Example
         /// <summary>Runs the game up to a loaded flight with a booted processor.</summary>
         public Host Boot(string craftPath)
         {
+            Loop.Clear(true);   // a new session: nothing kept from another
             LoadAssemblies();
             ReadConfigs();
             Scene(GameScenes.LOADING, KSPAddon.Startup.Instantly, 1);
@@ -171,8 +173,9 @@ namespace Example
         {
             HighLogic.LoadedScene = GameScenes.FLIGHT;
             Loop.Clear();
-            var craftNode = ConfigNode.Load(craftPath);
+            var craftNode = craft = ConfigNode.Load(craftPath);
             Vessel = MakeVessel(craftNode);
+            World.Build(Vessel);
             FlightGlobals.Vessels.Clear();
             FlightGlobals.Vessels.Add(Vessel);
             FlightGlobals.ActiveVessel = Vessel;
@@ -197,7 +200,29 @@ namespace Example
             foreach (var p in Vessel.parts)
                 foreach (PartModule pm in p.Modules) pm.OnStart(state);
             Addons(KSPAddon.Startup.Flight);   // the flight scene's addons, beside its vessel (not a new scene)
+            World.FlightPlans(Vessel, craftNode);
             BootProcessor();
+            Frame();   // the addons' Start, before the script's first line
+        }
+
+        /// <summary>The game's save at the end of a run: the craft as loaded, its VESSELMODULES node
+        /// written anew by each vessel module's Save, into the root folder (a craft --craft loads).</summary>
+        public string Save()
+        {
+            var vm = new ConfigNode("VESSELMODULES");
+            foreach (var m in Vessel.GetComponents<VesselModule>())
+            {
+                var n = new ConfigNode(m.GetType().Name);
+                m.Save(n);
+                if (n.CountValues + n.CountNodes > 0) vm.AddNode(n);
+            }
+            var sb = new System.Text.StringBuilder();
+            foreach (var v in craft.values) sb.Append(v.name).Append(" = ").Append(v.value).Append('\n');
+            foreach (var n in craft.nodes) if (n.name != "VESSELMODULES") sb.Append(n);
+            sb.Append(vm);
+            string path = Path.Combine(Root, "saved.craft");
+            File.WriteAllText(path, sb.ToString());
+            return path;
         }
 
         /// <summary>The craft's PART nodes in order (the first is the root), and its STATE values onto the vessel.</summary>

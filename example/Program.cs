@@ -1,6 +1,6 @@
 // The start: dotnet run --project example -- <script file> [--root DIR] [--craft FILE] [--log]
 // Boots the game stand-in with the parts loaded, puts the craft in flight with one kOS
-// processor on it, and runs the script there.
+// processor on it, runs the script there, then saves the vessel's modules (saved.craft in the root folder).
 using System;
 using System.IO;
 
@@ -33,6 +33,7 @@ namespace Example
             if (log) host.LogEcho = Console.Out;
             host.Boot(craft);
             new Script(host, Console.Out).Run(File.ReadAllText(script));
+            host.Save();
             Console.Out.Flush();
             return 0;
         }

@@ -1,7 +1,7 @@
 // Stand-in for the Principia mod's adapter, as TelviRia's flight-plan reader reaches it by
 // reflection: the live behaviour in flight, its handle to the running plugin (plugin_, zero
 // while none runs) and the plotting frame it displays (plotting_frame_selector_). The frame
-// starts centred on the first body, non-rotating; a test may change it.
+// starts centred on the active vessel's main body (else the first body), non-rotating; a test may change it.
 using System;
 using UnityEngine;
 
@@ -16,7 +16,9 @@ namespace Principia
         void Start()
         {
             plugin_ = FlightPlans.Open();
-            if (FlightGlobals.Bodies.Count > 0) plotting_frame_selector_.selected_celestial = FlightGlobals.Bodies[0];
+            var v = FlightGlobals.ActiveVessel;
+            if (v != null && v.mainBody != null) plotting_frame_selector_.selected_celestial = v.mainBody;
+            else if (FlightGlobals.Bodies.Count > 0) plotting_frame_selector_.selected_celestial = FlightGlobals.Bodies[0];
         }
 
         void OnDestroy()

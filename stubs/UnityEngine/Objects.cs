@@ -16,7 +16,9 @@ namespace UnityEngine
         public static void Destroy(Object o) { if (o) o.DestroyNow(); }
         public static void Destroy(Object o, float t) { Destroy(o); }
         public static void DestroyImmediate(Object o) { Destroy(o); }
-        public static void DontDestroyOnLoad(Object o) { }
+        /// <summary>Kept across scene changes: the object's GameObject, with all on it (Loop.Clear spares it).</summary>
+        public static void DontDestroyOnLoad(Object o) { var c = o as Component; (c != null ? c.gameObject : o).kept = true; }
+        internal bool kept;
         internal virtual void DestroyNow() { destroyed = true; }
         public int GetInstanceID() { return System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this); }
         /// <summary>The first live behaviour of that type, or null.</summary>
@@ -393,11 +395,12 @@ namespace UnityEngine
             Event.current = null;
         }
 
-        /// <summary>Destroys every live behaviour (a scene change or the end of a run).</summary>
-        public static void Clear()
+        /// <summary>Destroys every live behaviour (a scene change, or with all a new session), but on a scene
+        /// change those on a GameObject kept by DontDestroyOnLoad.</summary>
+        public static void Clear(bool all = false)
         {
-            foreach (var mb in live.ToArray()) Object.Destroy(mb);
-            live.Clear();
+            foreach (var mb in live.ToArray()) if (all || !mb.gameObject.kept) Object.Destroy(mb);
+            live.RemoveAll(mb => all || !mb.gameObject.kept);
         }
     }
 }
