@@ -1,0 +1,116 @@
+// The world the host builds (the Sun, Earth with its terrain and launch site, the Moon) and the jobs
+// that read it, through the booted host: example/ship.craft flying near KSC, example/orbiter.craft
+// in orbit with a Principia flight plan.
+using System.IO;
+using System.Linq;
+using kOS.Safe.Encapsulation;
+using Xunit;
+
+namespace Program.Tests
+{
+    public class WorldTests
+    {
+        [Fact]
+        public void LaunchSiteIsFoundAndItsTerrainGetsTheNearField()
+        {
+            using (var b = new Booted())
+            {
+                Assert.Equal("28.6083 -80.6041\n", b.Run("SET g TO ADDONS:BRATENO:CAPEGEO. PRINT g[0] + \" \" + g[1]."));
+                // the Instantly addon outlived the main menu; a second later in flight, 61 km from KSC, it switches on
+                var m = Planetarium.fetch.Home.pqsController.surfaceMaterial;
+                Assert.Equal(30000f, m.GetFloat("_NearFieldEnd"));
+                b.Run("WAIT 60.");
+                Assert.Contains(b.Host.Log, l => l.StartsWith("[BratenoCapeNearField] ON KSC: camera 61.2 km from the centre, 1 material(s)"));
+                Assert.Equal(60000f, m.GetFloat("_NearFieldEnd"));
+                Assert.Equal(20000f, m.GetFloat("_BlendWidth"));
+            }
+        }
+
+        [Fact]
+        public void FlightPlanOfTheCraftIsReadBack()
+        {
+            using (var b = new Booted("orbiter.craft"))
+            {
+                b.Run("SET p TO ADDONS:BRATENO:PRFPLN(TRUE). SET s TO p[\"plans\"][0][1].");
+                Assert.Equal("True 1 0 2\n", b.Run("PRINT p[\"ok\"] + \" \" + p[\"n\"] + \" \" + p[\"sel\"] + \" \" + p[\"plans\"][0]:LENGTH."));
+                Assert.Equal("6346 6358.6 V(0, 0, 24.8)\n", b.Run("PRINT s[\"ig\"] + \" \" + s[\"tc\"] + \" \" + s[\"dv\"]."));
+                var r = ((kOS.Suffixed.Vector)((Lexicon)b.G("s"))[new StringValue("r")]).ToVector3D();
+                Assert.True((r - new Vector3d(0, -6871000, 0)).magnitude < 0.1);
+            }
+        }
+
+        [Fact]
+        public void NodeSolveFeelsTheSunAndMoon()
+        {
+            using (var b = new Booted("orbiter.craft"))
+            {
+                // a day on: the periapsis of the near-circular 400 km orbit, circularised there
+                const string solve = "SET h TO ADDONS:BRATENO:NBSOLVE(LEXICON(\"mu\", 3.986004418e14, \"pole\", LIST(0.8788, 0.4772, 0), "
+                    + "\"t0\", 1000, \"r\", LIST(0, 6771000, 0), \"v\", LIST(0, 0, 7672.6), \"ut\", 87400, \"type\", 1, \"when\", 2)). "
+                    + "WAIT 1.";
+                b.Run(solve);
+                Done(b);
+                var with = (Lexicon)b.G("w");
+                // the same with the home body alone: no third bodies
+                var bodies = FlightGlobals.Bodies;
+                FlightGlobals.Bodies = bodies.Where(x => x == Planetarium.fetch.Home).ToList();
+                b.Run(solve);
+                Done(b);
+                FlightGlobals.Bodies = bodies;
+                var without = (Lexicon)b.G("w");
+                Assert.Equal(2, ((ScalarValue)with[new StringValue("ev")]).GetDoubleValue());
+                Assert.InRange(((ScalarValue)with[new StringValue("rp")]).GetDoubleValue(), 6770000, 6772000);
+                // a day of the Sun's and Moon's pull moves the node by some kilometres
+                Assert.InRange(Dist(with, without), 1000, 50000);
+            }
+        }
+
+        /// <summary>Waits for the job h on its thread, a frame at a time, and keeps its result as w.</summary>
+        static void Done(Booted b)
+        {
+            for (int i = 0; i < 3000 && b.Run("PRINT h:DONE.") != "True\n"; i++) b.Run("WAIT 1.");
+            Assert.Equal("\n", b.Run("PRINT h:ERROR. SET w TO h:RESULT."));
+        }
+
+        static double Dist(Lexicon a, Lexicon b)
+        {
+            var x = (ListValue)a[new StringValue("r")]; var y = (ListValue)b[new StringValue("r")];
+            double s = 0;
+            for (int i = 0; i < 3; i++) { double d = ((ScalarValue)x[i]).GetDoubleValue() - ((ScalarValue)y[i]).GetDoubleValue(); s += d * d; }
+            return System.Math.Sqrt(s);
+        }
+
+        [Fact]
+        public void OrbitalDapCommandsTheVessel()
+        {
+            using (var b = new Booted("orbiter.craft"))
+            {
+                // a maneuver to a hold 120 degrees off in the LVLH frame, 1 deg deadband, 0.5 deg/s
+                Assert.Equal("\n", b.Run("PRINT ADDONS:BRATENO:O2DAPSET(LIST(\"AUTO\", \"ATT\", \"LVLH\", \"MNVR\", V(1, 0, 0), V(0, 1, 0), "
+                    + "V(0, 0, 1), 1, 0.5, FALSE)). WAIT 10."));
+                Assert.Equal("True MNVR 10 120\n", b.Run("SET c TO ADDONS:BRATENO:O2DAPCYC(LIST(FALSE, 0)). PRINT c[0] + \" \" + c[3] + \" \" + c[13] + \" \" + ROUND(c[5])."));
+                var c = b.Host.Vessel.ctrlState;
+                Assert.True(System.Math.Abs(c.pitch) > 0.01 && System.Math.Abs(c.roll) > 0.01 && System.Math.Abs(c.yaw) > 0.01);
+            }
+        }
+
+        [Fact]
+        public void FailuresSavedAtTheEndLoadBack()
+        {
+            string saved;
+            using (var b = new Booted())
+            {
+                Assert.Equal("OK\n", b.Run("PRINT ADDONS:BRATENO:FAILSET(\"RCS 01\", \"FWD\", \"0\", \"T\")."));
+                saved = Path.Combine(Path.GetTempPath(), "saved-" + System.Guid.NewGuid().ToString("N") + ".craft");
+                File.Copy(b.Host.Save(), saved);
+                Assert.Contains("KALSFAIL", File.ReadAllText(saved));
+            }
+            using (var b = new Booted(saved))
+            {
+                Assert.Contains(b.Host.Log, l => l.StartsWith("[BratenoFail] restored 1 failure(s)"));
+                Assert.Equal("RCS 01 FWD T\n", b.Run("SET f TO ADDONS:BRATENO:FAILLIST[0]. PRINT f[0] + \" \" + f[1] + \" \" + f[3]."));
+            }
+            File.Delete(saved);
+        }
+    }
+}
