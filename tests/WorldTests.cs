@@ -49,13 +49,15 @@ namespace Program.Tests
                     + "\"t0\", 1000, \"r\", LIST(0, 6771000, 0), \"v\", LIST(0, 0, 7672.6), \"ut\", 87400, \"type\", 1, \"when\", 2)). "
                     + "WAIT 1.";
                 b.Run(solve);
-                Done(b);
+                Assert.Equal("", Done(b, "h"));
+                b.Run("SET w TO h:RESULT.");
                 var with = (Lexicon)b.G("w");
                 // the same with the home body alone: no third bodies
                 var bodies = FlightGlobals.Bodies;
                 FlightGlobals.Bodies = bodies.Where(x => x == Planetarium.fetch.Home).ToList();
                 b.Run(solve);
-                Done(b);
+                Assert.Equal("", Done(b, "h"));
+                b.Run("SET w TO h:RESULT.");
                 FlightGlobals.Bodies = bodies;
                 var without = (Lexicon)b.G("w");
                 Assert.Equal(2, ((ScalarValue)with[new StringValue("ev")]).GetDoubleValue());
@@ -65,11 +67,11 @@ namespace Program.Tests
             }
         }
 
-        /// <summary>Waits for the job h on its thread, a frame at a time, and keeps its result as w.</summary>
-        static void Done(Booted b)
+        /// <summary>Waits for the job h on its thread, a frame at a time; returns its ERROR.</summary>
+        static string Done(Booted b, string h)
         {
-            for (int i = 0; i < 3000 && b.Run("PRINT h:DONE.") != "True\n"; i++) b.Run("WAIT 1.");
-            Assert.Equal("\n", b.Run("PRINT h:ERROR. SET w TO h:RESULT."));
+            for (int i = 0; i < 5000 && b.Run("PRINT " + h + ":DONE.") != "True\n"; i++) b.Run("WAIT 1.");
+            return b.Run("PRINT " + h + ":ERROR.").Trim();
         }
 
         static double Dist(Lexicon a, Lexicon b)
@@ -78,6 +80,42 @@ namespace Program.Tests
             double s = 0;
             for (int i = 0; i < 3; i++) { double d = ((ScalarValue)x[i]).GetDoubleValue() - ((ScalarValue)y[i]).GetDoubleValue(); s += d * d; }
             return System.Math.Sqrt(s);
+        }
+
+        [Fact]
+        public void DeorbitPlannerFliesAnEntryAndFindsTheBurn()
+        {
+            using (var b = new Booted())
+            {
+                b.RunFile("deorbit.ks");
+                Assert.Equal("", Done(b, "arc"));
+                Assert.Equal("", Done(b, "dp"));
+                // one entry at bank 50 from the interface to TAEM: its ground arc
+                Assert.InRange(double.Parse(b.Run("PRINT arc:RES[\"arc\"].").Trim(), System.Globalization.CultureInfo.InvariantCulture), 7.0e6, 9.0e6);
+                // the burn: about 100 m/s some 17 minutes on, converged on KSC's path
+                Assert.Equal("True True\n", b.Run("SET o TO dp:RES[\"out\"]. PRINT dp:RES[\"ok\"] + \" \" + o[\"converged\"]."));
+                Assert.Equal("100 17\n", b.Run("PRINT ROUND(o[\"dv\"]) + \" \" + ROUND(o[\"tBurn\"] / 60)."));
+                // a zero integration step is refused, on the handle
+                b.Run("SET c[\"EPR_IDT\"] TO 0. SET arc TO ADDONS:BRATENO:DPARC(LEXICON(\"c\", c, \"g\", g, \"rei\", V(6491000, 0, 0), "
+                    + "\"vei\", V(-163.3, 7798.3, 0), \"tRot\", 0, \"bank\", 50, \"aimLat\", 28.6, \"aimLng\", -80.6)).");
+                Assert.Equal("ArgumentException: a step is not positive", Done(b, "arc"));
+            }
+        }
+
+        [Fact]
+        public void EntryFamilyUsesTheHomeBodysPressure()
+        {
+            using (var b = new Booted())
+            {
+                b.RunFile("fam.ks");
+                Assert.Equal("", Done(b, "h"));
+                // three banks flown to TAEM: the steeper the bank, the shorter the arc
+                Assert.Equal("True 1433\ntaemvel 5873\ntaemalt 4484\ntaemalt 3217\n", b.Run("PRINT h:OK + \" \" + ROUND(h:TCOAST). "
+                    + "PRINT h:END(0)[\"TERM_WHY\"] + \" \" + ROUND(h:END(0)[\"IARC\"] / 1000). PRINT h:END(1)[\"TERM_WHY\"] + \" \" + ROUND(h:END(1)[\"IARC\"] / 1000). "
+                    + "PRINT h:END(2)[\"TERM_WHY\"] + \" \" + ROUND(h:END(2)[\"IARC\"] / 1000)."));
+                // a lexicon without the constants: FAMSTART's own message names the first missing
+                Assert.StartsWith("KeyNotFoundException: FAMSTART: no key", b.Run("SET x TO ADDONS:BRATENO:FAMSTART(LEXICON()). PRINT ADDONS:BRATENO:FAMERROR.").Trim());
+            }
         }
 
         [Fact]
