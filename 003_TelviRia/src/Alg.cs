@@ -129,10 +129,10 @@ public class Alg {
             double psi = 0;
             if (ABS(dx) > 1e-9) psi = ARCTAN(nav.N("y") / dx);
             double r_tp = (AL_X_ZERO[igi] + AL_X_AIM_PT) * COS(psi);
-            ag["h_ref"] = (r_tp - nav.N("x")) * TAN(AL_GAMMA_REF_1[igs]);
+            ag["h_ref"] = (r_tp + nav.N("x")) * TAN(AL_GAMMA_REF_1[igs]);
             ag["gamma_ref"] = AL_GAMMA_REF_1[igs];
         } else {
-            ag["h_ref"] = -nav.N("x") * TAN(AL_GAMMA_REF_2);
+            ag["h_ref"] = nav.N("x") * TAN(AL_GAMMA_REF_2);
             ag["gamma_ref"] = AL_GAMMA_REF_2;
         }
 
@@ -186,7 +186,7 @@ public class Alg {
         }
         double xk = x - AL_X_K[i][j];
         if (POW(AL_R_FLARE[i][j], 2) - xk * xk <= 0) {
-            ag["h_ref_t"] = -x * TAN(AL_GAMMA_REF_2);
+            ag["h_ref_t"] = x * TAN(AL_GAMMA_REF_2);
             ag["h_ref_t_dot"] = v_g * TAN(AL_GAMMA_REF_2);
             return;
         }
@@ -251,7 +251,7 @@ public class Alg {
         ag["gamma_c3"] = ag.N("gamma_c3") + ag.N("gamma_c3_dot") * AL_DT;
         ag["nz_c3_lag"] = alg_lag(ag.N("nz_c3_lag"), AL_LAGE_A_40, ag.N("v_t_filt") * ag.N("gamma_c3_dot") / (AL_DEG_PER_RAD * AL_GO));
         ag["nz_c3"] = ag.N("nz_c3_lag");
-        ag["nz_c"] = ag.N("nz_c1") + ag.N("nz_c2");
+        ag["nz_c"] = ag.N("nz_c3") + ag.N("nz_c4");
     }
 
     public void alg_final_flare(Lex ag, Lex nav) {
