@@ -7,6 +7,10 @@ namespace Program.Tests
     public class GuidanceTests
     {
         static double N(Lexicon l, string k) { return ((ScalarValue)l[new StringValue(k)]).GetDoubleValue(); }
+        static double N(ListValue l, int i) { return ((ScalarValue)l[i]).GetDoubleValue(); }
+        // sets a global to an expression (after the given lines) and returns it
+        static Structure Get(Booted b, string name, string expr, string pre = "") { b.Run(pre + " SET " + name + " TO " + expr + "."); return b.G(name); }
+        static double Num(string printed) { return double.Parse(printed, System.Globalization.CultureInfo.InvariantCulture); }
 
         [Fact]
         public void AlGuidanceFollowsTheGlideslopeAndPullsUpOntoTheCircle()
@@ -33,6 +37,87 @@ namespace Program.Tests
                 Assert.InRange(N(ags, "nz_c4"), 0, 0.01);
                 Assert.NotEqual(c1, N(ags, "nz_c"), 3);
                 Assert.Equal("\n", b.Run("PRINT ADDONS:BRATENO:ALERROR."));
+            }
+        }
+        [Fact]
+        public void DapTickMovesTheSurfacesWithTheRates()
+        {
+            using (var b = new Booted())
+            {
+                // level rates: the four elevons alike (no aileron), the flap trimming, both rudder panels at the speedbrake's 10
+                b.RunFile("dap.ks");
+                var s1 = (ListValue)Get(b, "d1", "ADDONS:BRATENO:DAPTICK(dapin)");
+                Assert.Equal(N(s1, 0), N(s1, 2));
+                Assert.Equal(10, N(s1, 5));
+                // the same state, pitching up at 1.1 deg/s and rolling at 1.1 deg/s: the elevons go down and split
+                b.RunFile("dap.ks");
+                var s2 = (ListValue)Get(b, "d2", "ADDONS:BRATENO:DAPTICK(dapin)", "SET dapin[0] TO V(0.02, -0.02, 0).");
+                Assert.True(N(s2, 0) + N(s2, 2) > N(s1, 0) + N(s1, 2) + 1);
+                Assert.True(System.Math.Abs(N(s2, 0) - N(s2, 2)) > 0.5);
+                Assert.Equal("\n", b.Run("PRINT ADDONS:BRATENO:DAPERROR."));
+            }
+        }
+
+        [Fact]
+        public void EntryGuidanceBanksForTheDragItMeasures()
+        {
+            using (var b = new Booted())
+            {
+                // 64 km up at 6400 m/s, 3378 km short of the target: the family gives u 0.67, a 60 deg reference
+                b.RunFile("epr.ks");
+                string step = "SET bk TO ADDONS:BRATENO:EGSTEP(LIST(FALSE, V(6441000, 0, 0), V(-45, 6400, 600), 5, 30, 0, 1, {0}, 40, -1, 100, 5)).";
+                Assert.Equal("\n", b.RunFile("eg.ks"));
+                b.Run(string.Format(step, 9));
+                double high = b.D("bk");
+                Assert.InRange(b.D("EPR_GS_RNG"), 3.37e6, 3.385e6);
+                Assert.InRange(b.D("EPR_GS_U"), 0.66, 0.68);
+                // less drag than the reference asks (6 against 8.3 m/s^2): a steeper bank, alpha modulated up
+                b.RunFile("eg.ks");
+                b.Run(string.Format(step, 6));
+                Assert.InRange(high, 55.5, 59.9);
+                Assert.True(b.D("bk") > high + 1);
+                Assert.True(b.D("EPR_GS_ACMD") > 40);
+            }
+        }
+
+        [Fact]
+        public void GlideGuidanceGivesNzAndAlpha()
+        {
+            using (var b = new Booted())
+            {
+                b.RunFile("epr.ks");
+                Assert.Equal("\n", b.RunFile("gr.ks"));
+                // 30 km, 1200 m/s, 1197 Pa (Mach 4): the load rises with alpha, and alpha for a load inverts it
+                double nz10 = Num(b.Run("PRINT ADDONS:BRATENO:GRNZ(LIST(10, 30000, 1200, 1197))."));
+                double nz20 = Num(b.Run("PRINT ADDONS:BRATENO:GRNZ(LIST(20, 30000, 1200, 1197))."));
+                Assert.True(nz20 > 2 * nz10 && nz10 > 0.5);
+                double a = Num(b.Run("PRINT ADDONS:BRATENO:GRAFN(LIST(" + nz20.ToString("R", System.Globalization.CultureInfo.InvariantCulture) + ", 30000, 1200, 0, 40, 1197))."));
+                Assert.InRange(a, 19.9, 20.1);
+                // the pull-out (iphase 5) asks nzc 0.5 over a 10 deg glide: alpha 16.8 wanted, 2 deg/s toward it
+                Assert.Equal(11, Num(b.Run("PRINT ADDONS:BRATENO:GRFCS(LIST(0.5, 30000, 1200, -10, 0, 0, 0, 1197)).")));
+                Assert.Equal(11, N((Lexicon)b.G("GR"), "acmd"));
+                Assert.Equal(12, Num(b.Run("PRINT ADDONS:BRATENO:GRFCS(LIST(0.5, 30000, 1200, -10, 0, 0, 0, 1197)).")));
+            }
+        }
+
+        [Fact]
+        public void Rtm2PitchesForTheClimbAndReachesTheSite()
+        {
+            using (var b = new Booted())
+            {
+                b.RunFile("rt.ks");
+                var r1 = (ListValue)Get(b, "m", "ADDONS:BRATENO:RTM2(m2)");
+                // climbing at 150 m/s: 26.2 deg above the 10 deg cant; the site 333.6 km back, 87.7 km inside reach
+                Assert.InRange(N(r1, 0), 26.1, 26.4);
+                Assert.Equal(N(r1, 0) + 10, N(r1, 1), 9);
+                Assert.Equal("True", r1[3].ToString());
+                Assert.InRange(N(r1, 4), -88, -87.4);
+                Assert.InRange(N(r1, 5), 333.5, 333.7);
+                Assert.Equal("True", r1[7].ToString());
+                // climbing at 60 m/s and 100 m/s slower: pitch up further, less reach to spare
+                var r2 = (ListValue)Get(b, "m", "ADDONS:BRATENO:RTM2(m2)", "SET m2[1] TO V(60, 0, 1700).");
+                Assert.InRange(N(r2, 0), 48, 48.5);
+                Assert.True(N(r2, 4) > N(r1, 4) + 40);
             }
         }
     }
