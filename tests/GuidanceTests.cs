@@ -120,5 +120,30 @@ namespace Program.Tests
                 Assert.True(N(r2, 4) > N(r1, 4) + 40);
             }
         }
+        // starts PADSEARCH on the lexicon given and waits for its handle
+        static Lexicon Pad(Booted b, string stage, string input)
+        {
+            b.Run("SET h TO ADDONS:BRATENO:PADSEARCH(" + input + ").");
+            for (int i = 0; i < 200 && b.Run("PRINT h:DONE.") != "True\n"; i++) b.Run("WAIT 5.");
+            Assert.Equal("\n", b.Run("PRINT h:ERROR."));
+            return (Lexicon)Get(b, "r", "h:" + stage);
+        }
+
+        [Fact]
+        public void PadSearchFindsTheEarliestTalEngineOut()
+        {
+            using (var b = new Booted())
+            {
+                b.RunFile("pad.ks");
+                // one engine out at 29 s (449 m/s) or later still reaches the site's cutoff speed
+                var e = Pad(b, "ETL", "LEXICON(\"c\", c, \"etl\", etl)");
+                Assert.Equal("True", e[new StringValue("done")].ToString());
+                Assert.InRange(N(e, "etal"), 28, 31);
+                Assert.InRange(N(e, "vi"), 430, 470);
+                // a site asking 150 m/s more: later
+                b.Run("SET etl[\"tls\"][\"ZZA\"][\"A\"] TO LIST(5950, 28, 0, 0).");
+                Assert.InRange(N(Pad(b, "ETL", "LEXICON(\"c\", c, \"etl\", etl)"), "etal"), 44, 47);
+            }
+        }
     }
 }
