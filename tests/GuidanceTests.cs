@@ -120,11 +120,13 @@ namespace Program.Tests
                 Assert.True(N(r2, 4) > N(r1, 4) + 40);
             }
         }
-        // starts PADSEARCH on the lexicon given and waits for its handle
+
+        // starts PADSEARCH on the lexicon given, waits for its handle and returns the stage's result
         static Lexicon Pad(Booted b, string stage, string input)
         {
             b.Run("SET h TO ADDONS:BRATENO:PADSEARCH(" + input + ").");
-            for (int i = 0; i < 200 && b.Run("PRINT h:DONE.") != "True\n"; i++) b.Run("WAIT 5.");
+            // the search runs on its own threads: wait in real time, up to a minute
+            for (int i = 0; i < 3000 && b.Run("PRINT h:DONE.") != "True\n"; i++) System.Threading.Thread.Sleep(20);
             Assert.Equal("\n", b.Run("PRINT h:ERROR."));
             return (Lexicon)Get(b, "r", "h:" + stage);
         }
