@@ -121,30 +121,42 @@ namespace Program.Tests
             }
         }
 
-        // starts PADSEARCH on the lexicon given, waits for its handle and returns the stage's result
-        static Lexicon Pad(Booted b, string stage, string input)
+        // starts PADSEARCH on the stages' input and waits for its handle h
+        static void Pad(Booted b)
         {
-            b.Run("SET h TO ADDONS:BRATENO:PADSEARCH(" + input + ").");
+            b.Run("SET h TO ADDONS:BRATENO:PADSEARCH(LEXICON(\"c\", c, \"etl\", etl, \"ard\", ard, \"bgl\", TRUE)).");
             // the search runs on its own threads: wait in real time, up to a minute
             for (int i = 0; i < 3000 && b.Run("PRINT h:DONE.") != "True\n"; i++) System.Threading.Thread.Sleep(20);
             Assert.Equal("\n", b.Run("PRINT h:ERROR."));
-            return (Lexicon)Get(b, "r", "h:" + stage);
         }
 
         [Fact]
-        public void PadSearchFindsTheEarliestTalEngineOut()
+        public void PadSearchFindsTheAbortBoundariesAndTheGlideWindows()
         {
             using (var b = new Booted())
             {
                 b.RunFile("pad.ks");
-                // one engine out at 29 s (449 m/s) or later still reaches the site's cutoff speed
-                var e = Pad(b, "ETL", "LEXICON(\"c\", c, \"etl\", etl)");
+                Pad(b);
+                // ETL: one engine out at 29 s (449 m/s) or later still reaches the TAL site's cutoff speed
+                var e = (Lexicon)Get(b, "r", "h:ETL");
                 Assert.Equal("True", e[new StringValue("done")].ToString());
                 Assert.InRange(N(e, "etal"), 28, 31);
                 Assert.InRange(N(e, "vi"), 430, 470);
-                // a site asking 150 m/s more: later
-                b.Run("SET etl[\"tls\"][\"ZZA\"][\"A\"] TO LIST(5950, 28, 0, 0).");
-                Assert.InRange(N(Pad(b, "ETL", "LEXICON(\"c\", c, \"etl\", etl)"), "etal"), 44, 47);
+                // ARD from separation at 155.6 s: TAL open from there, press to cutoff from 212 s (2390 m/s)
+                var lv = (ListValue)((Lexicon)Get(b, "r", "h:ARD"))[new StringValue("lv")];
+                Assert.Equal("open", ((Lexicon)lv[0])[new StringValue("note")].ToString());
+                Assert.InRange(N((Lexicon)lv[0], "tb"), 155, 156);
+                Assert.InRange(N((Lexicon)lv[1], "tb"), 205, 220);
+                Assert.InRange(N((Lexicon)lv[1], "vb"), 2300, 2500);
+                // BGL: the east-coast site is in gliding reach between 3440 and 3610 m/s
+                var w = (ListValue)((Lexicon)Get(b, "r", "h:BGL"))[new StringValue("cont0")];
+                Assert.Equal("ECS", w[2].ToString());
+                Assert.InRange(N(w, 0), 3400, 3480);
+                // a TAL site asking 150 m/s more, an east-coast site 170 km further: both later
+                b.Run("SET etl[\"tls\"][\"ZZA\"][\"A\"] TO LIST(5950, 28, 0, 0). SET c[\"ASC_BGL_SITES\"][1] TO LIST(\"ECS\", 27.7, 13).");
+                Pad(b);
+                Assert.InRange(N((Lexicon)Get(b, "r", "h:ETL"), "etal"), 44, 47);
+                Assert.True(N((ListValue)((Lexicon)Get(b, "r", "h:BGL"))[new StringValue("cont0")], 0) > N(w, 0) + 100);
             }
         }
     }
