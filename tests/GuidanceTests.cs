@@ -19,11 +19,11 @@ namespace Program.Tests
             {
                 Assert.Equal("True\n", b.RunFile("al.ks"));
                 // on the outer glideslope, x negative before the threshold: h_ref 6 km out is (6000 - 2286) tan 20
-                double n1 = double.Parse(b.Run("PRINT ADDONS:BRATENO:ALSTEP(ags, nav, fc)."));
+                double n1 = Num(b.Run("PRINT ADDONS:BRATENO:ALSTEP(ags, nav, fc)."));
                 var ags = (Lexicon)b.G("ags");
                 Assert.InRange(N(ags, "h_ref"), 1351, 1353);
                 // 52 m low: the load command rises
-                double n2 = double.Parse(b.Run("SET nav[\"h\"] TO 1300. PRINT ADDONS:BRATENO:ALSTEP(ags, nav, fc)."));
+                double n2 = Num(b.Run("SET nav[\"h\"] TO 1300. PRINT ADDONS:BRATENO:ALSTEP(ags, nav, fc)."));
                 Assert.InRange(n1, 0.93, 0.95);
                 Assert.True(n2 > n1 + 0.1);
                 // the pull-up (FSGS) on the circle: commanded from its own terms, and they follow the height
@@ -39,6 +39,7 @@ namespace Program.Tests
                 Assert.Equal("\n", b.Run("PRINT ADDONS:BRATENO:ALERROR."));
             }
         }
+
         [Fact]
         public void DapTickMovesTheSurfacesWithTheRates()
         {
