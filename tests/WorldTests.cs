@@ -67,10 +67,10 @@ namespace Program.Tests
             }
         }
 
-        /// <summary>Waits for the job h on its thread, a frame at a time; returns its ERROR.</summary>
+        /// <summary>Waits for the job h on its thread, a frame each 10 ms of real time, up to a minute; returns its ERROR.</summary>
         static string Done(Booted b, string h)
         {
-            for (int i = 0; i < 5000 && b.Run("PRINT " + h + ":DONE.") != "True\n"; i++) b.Run("WAIT 1.");
+            for (int i = 0; i < 6000 && b.Run("PRINT " + h + ":DONE.") != "True\n"; i++) { b.Run("WAIT 1."); System.Threading.Thread.Sleep(10); }
             return b.Run("PRINT " + h + ":ERROR.").Trim();
         }
 
