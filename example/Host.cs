@@ -290,5 +290,14 @@ namespace Example
         }
 
         public void Wait(int frames) { for (int i = 0; i < frames; i++) Physics(); }
+
+        /// <summary>The player's keyboard: the key held and pressed for one rendered frame.</summary>
+        public void Press(KeyCode k)
+        {
+            Input.Down.Add(k);
+            Input.Held.Add(k);
+            try { Frame(); }
+            finally { Input.Down.Remove(k); Input.Held.Remove(k); }
+        }
     }
 }

@@ -1,5 +1,7 @@
 // A small subset of kOS's own script language, one statement a line:
 //   SET x TO expr.   PRINT expr.   WAIT n.   (n physics frames)   LOCK THROTTLE TO expr.
+//   SET WARP TO n. (time warp's rate index)   AG4 ON.  AG4 OFF.  TOGGLE AG4. (action groups 1-10)
+//   PRESS "key". (the player's keyboard: a Unity key name held down for one rendered frame)
 // Expressions: numbers, "strings", TRUE/FALSE, variables (CPU globals), + - * / and comparisons,
 // LIST(...), LEXICON(...), V(x, y, z), R(x, y, z) (a rotation), OPEN("0:/file") (a file on the
 // archive; :READALL:STRING is its text), SHIP (the vessel: NAME, PARTS), suffix chains such as ADDONS:HOLO:HUDSETUP(101.325) or
@@ -131,7 +133,9 @@ namespace Example
                 case "ADDONS": return host.Shared.AddonManager;
                 case "TIME": return ScalarValue.Create(Planetarium.GetUniversalTime());
                 case "SHIP": return new kOS.Suffixed.VesselTarget(host.Vessel);
+                case "WARP": return ScalarValue.Create(TimeWarp.CurrentRateIndex);
             }
+            if (Group(name) != KSPActionGroup.None) return new BooleanValue(host.Vessel.ActionGroups[Group(name)]);
             return Structure.FromPrimitiveWithAssert(host.Cpu.GetValue("$" + name));
         }
 
@@ -177,7 +181,36 @@ namespace Example
 
         internal void Wait(Structure n) { host.Wait((int)Math.Round(D(n))); }
         internal void Print(Structure v) { output.WriteLine(v == null ? "" : v.ToString()); }
-        internal void Set(string name, Structure v) { host.Cpu.SetGlobal("$" + name, v); }
+        internal void Set(string name, Structure v)
+        {
+            if (string.Equals(name, "WARP", StringComparison.OrdinalIgnoreCase)) TimeWarp.SetRate((int)Math.Round(D(v)), false);
+            else if (Group(name) != KSPActionGroup.None) host.Vessel.ActionGroups.SetGroup(Group(name), SuffixBase.Arg<BooleanValue>(v).Value);
+            else host.Cpu.SetGlobal("$" + name, v);
+        }
+
+        /// <summary>AG1 .. AG10: the vessel's custom action groups; None for any other name.</summary>
+        internal static KSPActionGroup Group(string name)
+        {
+            int n;
+            if (name.Length < 3 || !name.StartsWith("AG", StringComparison.OrdinalIgnoreCase)
+                || !int.TryParse(name.Substring(2), NumberStyles.None, CultureInfo.InvariantCulture, out n) || n < 1 || n > 10) return KSPActionGroup.None;
+            return (KSPActionGroup)((int)KSPActionGroup.Custom01 << (n - 1));
+        }
+
+        /// <summary>TOGGLE AGn: the group flipped.</summary>
+        internal void Toggle(string name)
+        {
+            if (Group(name) == KSPActionGroup.None) throw new KOSException("TOGGLE: only AG1 .. AG10 are here, not " + name);
+            host.Vessel.ActionGroups.ToggleGroup(Group(name));
+        }
+
+        /// <summary>PRESS "key": the player presses that key (a Unity KeyCode name) for one rendered frame.</summary>
+        internal void Press(Structure key)
+        {
+            UnityEngine.KeyCode k;
+            if (!Enum.TryParse(key.ToString(), true, out k) || k == UnityEngine.KeyCode.None) throw new KOSException("PRESS: no key '" + key + "'");
+            host.Press(k);
+        }
 
         /// <summary>LOCK THROTTLE TO x: kOS's throttle control on, at the value x has now (kept, not re-read each frame).</summary>
         internal void Lock(string name, Structure v)
@@ -270,6 +303,18 @@ namespace Example
                 }
                 if (Is("PRINT")) { i++; var v = Expr(); End(); sc.Print(v); return; }
                 if (Is("WAIT")) { i++; var v = Expr(); End(); sc.Wait(v); return; }
+                if (Is("PRESS")) { i++; var v = Expr(); End(); sc.Press(v); return; }
+                if (Is("TOGGLE")) { i++; string g = Next().s; End(); sc.Toggle(g); return; }
+                if (Peek.k == K.Id && Group(Peek.s) != KSPActionGroup.None && t.Count == 3 && t[1].k == K.Id)
+                {
+                    // AGn ON. / AGn OFF.
+                    string g = Next().s;
+                    bool on = Is("ON");
+                    if (!on && !Is("OFF")) throw new KOSException("expected ON or OFF but found '" + Peek.s + "'");
+                    i++;
+                    sc.Set(g, new BooleanValue(on));
+                    return;
+                }
                 if (Is("LOCK"))
                 {
                     i++;

@@ -1,5 +1,5 @@
 // Stand-in for the game's scene side: the flight camera, the bodies and their terrain (PQS),
-// the game's events (warp rate change, going on and off rails: for the host to fire), input locks, key bindings, pause and time warp (its fixed step and rate requests). Values held;
+// the game's events (warp rate change, going on and off rails, which time warp fires), input locks, key bindings (the stage key on Space), pause and time warp (its fixed step and rate requests). Values held;
 // the host creates the flight camera and fires what the game would.
 using System;
 using System.Collections.Generic;
@@ -74,7 +74,7 @@ public class KeyBinding
 
 public static class GameSettings
 {
-    public static KeyBinding LAUNCH_STAGES = new KeyBinding(KeyCode.None);
+    public static KeyBinding LAUNCH_STAGES = new KeyBinding(KeyCode.Space);   // the stage key as bound in the settings
     public static float MASTER_VOLUME = 1f, UI_VOLUME = 1f, UI_SCALE = 1f;
 }
 
@@ -90,7 +90,27 @@ public static class TimeWarp
     public static float fixedDeltaTime { get { return Time.fixedDeltaTime; } }
     public static int CurrentRateIndex;
     public static float CurrentRate = 1f;
-    /// <summary>A warp request; BRATENO's rails gate patches it (parameters bound by name).</summary>
+    /// <summary>The rate of each index: rails warp (HIGH), physics warp (LOW).</summary>
+    public static float[] warpRates = { 1, 5, 10, 50, 100, 1000, 10000, 100000 }, physicsWarpRates = { 1, 2, 3, 4 };
+    /// <summary>A warp request; BRATENO's rails gate patches it (parameters bound by name). A new rate
+    /// fires onTimeWarpRateChanged; past the physics limit (any rails rate) the loaded vessels go on
+    /// rails (the event while their bodies are live, then packed), back at 1x they come off (unpacked, then the event).</summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-    public static void SetRate(int rate_index, bool instant, bool postScreenMessage = true) { CurrentRateIndex = rate_index; }
+    public static void SetRate(int rate_index, bool instant, bool postScreenMessage = true)
+    {
+        float[] rates = WarpMode == Modes.HIGH ? warpRates : physicsWarpRates;
+        int i = Math.Max(0, Math.Min(rate_index, rates.Length - 1));
+        if (i == CurrentRateIndex) return;
+        CurrentRateIndex = i;
+        CurrentRate = rates[i];
+        Planetarium.TimeScale = CurrentRate;
+        GameEvents.onTimeWarpRateChanged.Fire();
+        bool rails = WarpMode == Modes.HIGH && i > 0;
+        foreach (var v in FlightGlobals.VesselsLoaded)
+        {
+            if (v.packed == rails) continue;
+            if (rails) { GameEvents.onVesselGoOnRails.Fire(v); v.packed = true; }
+            else { v.packed = false; GameEvents.onVesselGoOffRails.Fire(v); }
+        }
+    }
 }

@@ -29,7 +29,7 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None = 0, Backspace = 8, Return = 13, Escape = 27, Plus = 43, Minus = 45, Period = 46,
+        None = 0, Backspace = 8, Return = 13, Escape = 27, Space = 32, Plus = 43, Minus = 45, Period = 46,
         Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
         Equals = 61,
         Keypad0 = 256, Keypad1, Keypad2, Keypad3, Keypad4, Keypad5, Keypad6, Keypad7, Keypad8, Keypad9,
