@@ -1,5 +1,6 @@
 // Time warp, action groups and the player's keys from the script: SET WARP TO n through the
 // rails gate, AG4 into the manual MECO latch, PRESS into the key queue; run from the start.
+using System.Linq;
 using UnityEngine;
 using kOS.Safe.Encapsulation;
 using Xunit;
@@ -49,6 +50,49 @@ namespace Program.Tests
                     Assert.Equal(1, ((ScalarValue)((Lexicon)b.G("i"))[new StringValue("unpacks")]).GetDoubleValue());
                 }
                 finally { b.Run("SET WARP TO 0. SET a TO ADDONS:BRATENO:RAILSARM(\"OFF\", 0)."); }
+            }
+        }
+
+        [Fact]
+        public void Ag4LatchesTheManualMeco()
+        {
+            using (var b = new Booted("orbiter.craft"))
+            {
+                try
+                {
+                    // idle: a press counts as early (-1), once; armed with the main engine lit: latched (1), once
+                    b.Run("LOCK THROTTLE TO 1. SET r TO ADDONS:BRATENO:ASCMECO(LIST(3)). WAIT 2. AG4 ON. WAIT 1."
+                        + " SET e TO ADDONS:BRATENO:ASCMECOTAKE. SET e2 TO ADDONS:BRATENO:ASCMECOTAKE."
+                        + " SET a TO ADDONS:BRATENO:ASCMECO(LIST(1)). WAIT 1. SET n TO ADDONS:BRATENO:ASCMECOTAKE. TOGGLE AG4. WAIT 1."
+                        + " SET t TO ADDONS:BRATENO:ASCMECOTAKE. SET t2 TO ADDONS:BRATENO:ASCMECOTAKE.");
+                    Assert.Equal(-1, b.D("e"));
+                    Assert.Equal(0, b.D("e2"));
+                    Assert.Equal(0, b.D("n"));
+                    Assert.Equal(1, b.D("t"));
+                    Assert.Equal(0, b.D("t2"));
+                    Assert.False(b.Host.Vessel.ActionGroups[KSPActionGroup.Custom04]);
+                }
+                finally { b.Run("SET a TO ADDONS:BRATENO:ASCMECO(LIST(3))."); }
+            }
+        }
+
+        [Fact]
+        public void TypedKeysComeBackInOrder()
+        {
+            using (var b = new Booted())
+            {
+                // the key pad starts on the first frame; each PRESS is a frame of its own
+                b.Run("WAIT 1. SET m TO ADDONS:BRATENO:KEYLOCK(\"TYPE\"). PRESS \"Alpha1\". PRESS \"KeypadPeriod\". PRESS \"Keypad5\"."
+                    + " PRESS \"Space\". PRESS \"Backspace\". SET k TO ADDONS:BRATENO:KEYS. SET k2 TO ADDONS:BRATENO:KEYS."
+                    + " SET s TO ADDONS:BRATENO:KEYLOCK(\"STAGE\"). PRESS \"Alpha2\". PRESS \"Space\". SET k3 TO ADDONS:BRATENO:KEYS."
+                    + " SET o TO ADDONS:BRATENO:KEYLOCK(\"OFF\"). PRESS \"Space\". SET k4 TO ADDONS:BRATENO:KEYS. SET x TO ADDONS:BRATENO:KEYLOCK(\"ENTER\").");
+                Assert.Equal("TYPE", b.G("m").ToString());
+                // the stage key (Space, as bound) types ENT
+                Assert.Equal(new[] { "1", ".", "5", "ENT", "BKSP" }, ((ListValue)b.G("k")).Select(x => x.ToString()));
+                Assert.Empty((ListValue)b.G("k2"));
+                Assert.Equal(new[] { "ENT" }, ((ListValue)b.G("k3")).Select(x => x.ToString()));
+                Assert.Empty((ListValue)b.G("k4"));
+                Assert.Equal("ERROR: NO KEY MODE 'ENTER' (STAGE / TYPE / OFF)", b.G("x").ToString());
             }
         }
     }
