@@ -37,8 +37,11 @@ namespace Example
             Root = Path.GetFullPath(root);
             Archive = Path.Combine(Root, "Ships", "Script");
             Directory.CreateDirectory(Archive);
-            // the example's scripts and their data on the archive, where a player's scripts live; a file already there stays
-            foreach (var f in Directory.GetFiles(AppContext.BaseDirectory, "*.ks"))
+            // the example's scripts and their data on the archive, where a player's scripts live, and the templates
+            // the parts ship (GameData/**/*.bin), which a script names there; a file already there stays
+            string gameData = Path.Combine(AppContext.BaseDirectory, "GameData");
+            var bins = Directory.Exists(gameData) ? Directory.GetFiles(gameData, "*.bin", SearchOption.AllDirectories) : new string[0];
+            foreach (var f in Directory.GetFiles(AppContext.BaseDirectory, "*.ks").Concat(bins))
             {
                 string to = Path.Combine(Archive, Path.GetFileName(f));
                 if (!File.Exists(to)) File.Copy(f, to);
