@@ -66,5 +66,30 @@ namespace Program.Tests
                 Assert.Equal("error Exception: the draw has 1 arguments, not 22 or 23\n", b.Run("PRINT ADDONS:BRATENO:TJDRAW(LIST(LIST(1), 0, 0, FALSE, TRUE))."));
             }
         }
+
+        // the entry map's reads: az error, deadband, range to go, position, body radius, target, track, speed, bank, drag, lift,
+        // MET, alpha, yaw, pitch, the commands, rate errors and commands, DB shown, HAC, runway heading and name, family, no prediction
+        static string Ed(double daz, double rtg, double lon, double trk, double v, double bank, double met)
+        {
+            return FormattableString.Invariant($"ADDONS:BRATENO:EDDRAW(LIST(0, {daz}, 10, {rtg}, 0, {lon}, 600000, 0, 0, {trk}, {v}, {bank}, 12, 10, {met}, 40, 0.5, 1, {bank}, 40, ")
+                + "0.1, 0.2, 0.3, LIST(0.1, 0, 0), FALSE, FALSE, 0, 0, 1, 90, \"RW09\", FALSE, FALSE))";
+        }
+
+        [Fact]
+        public void EdDrawFollowsTheSiteOnTheMap()
+        {
+            using (var b = new Booted())
+            {
+                Assert.EndsWith("EDSETUP: []\n", b.RunFile("data/ed.ks"));
+                const string Read = "PRINT edS[\"met\"][0]:TEXT + \" \" + edS[\"trk\"][0]:TEXT + \" \" + edS[\"zm\"][0]:TEXT + \" \" + edS[\"l2\"][0]:TEXT + \" \" + edS[\"l4\"][0]:TEXT"
+                    + " + \" \" + edS[\"p1\"][0]:STYLE:MARGIN:H + \",\" + edS[\"p1\"][0]:STYLE:MARGIN:V + \" [\" + edS[\"lrw\"][0]:TEXT + \"]\".";
+                // the site 17 nm ahead (100 nm zoom), 162 nm to go; the runway's label finds no room beside the DB bug
+                Assert.Equal("0\n000/00:16:40 TRK 090 100 NM 162 +2.0 141,96 []\n", b.Run("PRINT " + Ed(2, 300000, -3, 90, 3000, 20, 1000) + ":LENGTH. " + Read));
+                // 8 nm out on a track of 80: the runway turned, its label placed; the prediction moved
+                Assert.Equal("0\n000/00:18:20 TRK 080 100 NM 81 -6.0 156,97 [RW09]\n", b.Run("PRINT " + Ed(-6, 150000, -1.5, 80, 2500, -30, 1100) + ":LENGTH. " + Read));
+                Assert.Equal("2 bug.png", b.Run("PRINT ADDONS:BRATENO:EDN + \" \" + edS[\"bug\"][0]:IMAGE.").Trim());
+                Assert.Equal("error Exception: EDDRAW: 1 reads, not 33 or 34\n", b.Run("PRINT ADDONS:BRATENO:EDDRAW(LIST(0))."));
+            }
+        }
     }
 }
