@@ -91,5 +91,34 @@ namespace Program.Tests
                 Assert.Equal("error Exception: EDDRAW: 1 reads, not 33 or 34\n", b.Run("PRINT ADDONS:BRATENO:EDDRAW(LIST(0))."));
             }
         }
+
+        // the ascent's reads on a trajectory tick: time, speeds, altitude, hdot, mass, q, g0, ..., thrusts, no RTLS, the axes,
+        // no attitude target, the sites, then the trajectory's list (its ET propellant at [3])
+        static string Ad(double now, double vi, double h, double et)
+        {
+            return FormattableString.Invariant($"ADDONS:BRATENO:ADDRAW(asc, LIST({now}, 3000, {vi}, {h}, 100, 100000, 0.5, 9.81, 10, 0, 1, 2000000, FALSE, 0, LIST(), ")
+                + FormattableString.Invariant($"V(1,0,0), V(0,1,0), V(0,0,1), FALSE, V(1,0,0), V(0,1,0), \"KSC\", \"KSC\", \"KSC\", LIST(0, 0, V(0,0,0), {et}, 0)))");
+        }
+
+        [Fact]
+        public void AdDrawMovesTheVehicleUpTheSecondStagePage()
+        {
+            using (var b = new Booted())
+            {
+                Assert.EndsWith("ADSETUP: []\n", b.RunFile("data/ad.ks"));
+                b.Run("SET asc TO LEXICON(\"t_lo\", 0, \"phase\", \"STAGE2\", \"t_meco\", -1, \"kcmd\", 100, \"et_full\", 700000, \"s2_on\", TRUE, \"t_roll\", -1, "
+                    + "\"fc\", FALSE, \"ssme\", LIST(1, 2, 3), \"g\", LEXICON(\"S_MECO\", FALSE, \"peg\", LEXICON(\"VDMAG\", 7800, \"RDMAG\", 6481000, \"GAMD\", 0.4, "
+                    + "\"TGO\", 320, \"SCONV\", TRUE))).");
+                const string Read = "PRINT adS[\"veh\"][0]:STYLE:MARGIN:H + \",\" + adS[\"veh\"][0]:STYLE:MARGIN:V + \" \" + adS[\"met\"][0]:TEXT + \" \" + adS[\"c3\"][0]:TEXT"
+                    + " + \" \" + adS[\"c4\"][0]:TEXT + \" \" + adS[\"lr1\"][0]:TEXT + \" \" + adS[\"ab0\"][0]:TEXT.";
+                // 13123 ft/s on the 10000..26000 field: the vehicle at 20 + 260 * 0.195 - 5, held inside the top; ET at 71 %; TAL reached
+                Assert.Equal("0\n66,42 000/00:03:20 4000 80.0K 71 TAL\n", b.Run("SET adCyc TO 1. PRINT " + Ad(200, 4000, 80000, 500000) + ":LENGTH. " + Read));
+                Assert.Equal("ad/t2_ascent.png veh.png", b.Run("PRINT adBox:STYLE:BG + \" \" + adS[\"veh\"][0]:IMAGE.").Trim());
+                Assert.Equal("0\n119,42 000/00:04:20 5000 95.0K 57 TAL\n", b.Run("SET adCyc TO 3. PRINT " + Ad(260, 5000, 95000, 400000) + ":LENGTH. " + Read));
+                Assert.Equal("2", b.Run("PRINT ADDONS:BRATENO:ADN.").Trim());
+                // a short read list is refused, nothing drawn
+                Assert.StartsWith("error ArgumentOutOfRangeException", b.Run("PRINT ADDONS:BRATENO:ADDRAW(LEXICON(), LIST(0)).").Trim());
+            }
+        }
     }
 }
