@@ -120,5 +120,37 @@ namespace Program.Tests
                 Assert.StartsWith("error ArgumentOutOfRangeException", b.Run("PRINT ADDONS:BRATENO:ADDRAW(LEXICON(), LIST(0)).").Trim());
             }
         }
+
+        // one TAEM draw: the vehicle's height, sink rate, position and heading; the reads (mode 0, time, a guidance cycle,
+        // no DM, the runway, speedbrake at [9], its name and length, both heads)
+        static string Td(double now, double h, double hdot, double x, double y, double psd, double sb)
+        {
+            return FormattableString.Invariant($"SET st TO LEXICON(\"h\", {h}, \"hdot\", {hdot}, \"surfv\", 300, \"vh\", 300, \"psd\", {psd}, \"x\", {x}, \"y\", {y}, \"mach\", 1.5). ")
+                + FormattableString.Invariant($"PRINT ADDONS:BRATENO:TDDRAW(tg, st, LIST(0, {now}, TRUE, FALSE, \"\", TRUE, 0, 0, 0, {sb}, FALSE, 0, FALSE, 0, 0, 0, 0, 0, 0, 0, \"RW09\", 3000, FALSE, TRUE, TRUE)):LENGTH.");
+        }
+
+        [Fact]
+        public void TdDrawMovesBothSituationDisplays()
+        {
+            using (var b = new Booted())
+            {
+                Assert.EndsWith("TDSETUP: []\n", b.RunFile("data/td.ks"));
+                b.Run("SET tg TO LEXICON(\"g\", LEXICON(\"psha\", 150, \"dpsac\", 10), \"iphase\", 1, \"dm_msg\", \"\", \"drpred\", 60000, \"en\", 20000, "
+                    + "\"en_of_dr\", 22000, \"href\", 6000, \"eow\", 18000, \"rf\", 5000, \"r2\", 0, \"rerrc\", 0, \"ysgn\", 1, \"nep\", TRUE, \"mep_avail\", FALSE, "
+                    + "\"t_to_hac\", 100, \"strt_avail\", FALSE, \"dsbc\", 0.5, \"nz_total\", 1.2, \"qbarf\", 12000, \"qbref\", 11000, \"probe_valid\", FALSE, "
+                    + "\"herror\", 300, \"strt\", FALSE).");
+                const string Read = "PRINT tdSV[\"bug\"][0]:STYLE:MARGIN:H + \",\" + tdSV[\"bug\"][0]:STYLE:MARGIN:V + \" \" + tdSH[\"bug\"][0]:STYLE:MARGIN:H + \",\""
+                    + " + tdSH[\"bug\"][0]:STYLE:MARGIN:V + \" \" + tdSV[\"r0\"][0]:TEXT + \" \" + tdSH[\"r4\"][0]:TEXT + \" \" + tdSV[\"met\"][0]:TEXT + \" \" + tdSH[\"log0\"][0]:TEXT.";
+                // 60 km to go at 20 km on the 100 x 30 km frame: the VS bug at 20 + 160 * 0.6 - 5, 20 + 150 / 3 - 5; on the 30 km
+                // HS level 40 km out, 5 km right: 120 + 5 * 10 / 3 - 5, 120 + 20 * 10 / 3 - 5; the phase logged
+                Assert.Equal("0\n111,65 132,182 40 32.4 000/00:01:40 01:40 ACQ\n", b.Run(Td(100, 20000, -50, -40000, 5000, 90, 0.4) + Read));
+                Assert.Equal("td/hsit2.png td/vsit1.png", b.Run("PRINT tdBoxH:STYLE:BG + \" \" + tdBoxV:STYLE:BG.").Trim());
+                // lower, 5 km on and 1 km left
+                Assert.Equal("0\n111,75 128,165 30 32.4 000/00:01:45 01:40 ACQ\n", b.Run(Td(105, 18000, -30, -35000, 4000, 80, 0.3) + Read));
+                Assert.Equal("2", b.Run("PRINT ADDONS:BRATENO:TDN.").Trim());
+                Assert.Equal("error Exception: tg has no key iphase\n", b.Run("PRINT ADDONS:BRATENO:TDDRAW(LEXICON(\"g\", LEXICON()), st, LIST(0, 110, TRUE, FALSE, \"\", TRUE, "
+                    + "0, 0, 0, 0, FALSE, 0, FALSE, 0, 0, 0, 0, 0, 0, 0, \"RW09\", 3000, FALSE, TRUE, TRUE))."));
+            }
+        }
     }
 }
