@@ -36,6 +36,13 @@ namespace Program.Tests
                 Assert.Equal(5, pngs.Count);
                 foreach (var p in pngs)
                     Assert.Equal(0x89, File.ReadAllBytes(Path.Combine(b.Host.Archive, p))[0]);
+                // the same family handed over as lists
+                b.Run("SET m TO LIST(LIST(20, LIST(7000, 700), LIST(10, 10), LIST(0, 0), LIST(2000000, 100000), LIST(20, 20)), "
+                    + "LIST(40, LIST(7000, 700), LIST(20, 20), LIST(0, 0), LIST(1500000, 80000), LIST(40, 40)), "
+                    + "LIST(60, LIST(7000, 700), LIST(30, 30), LIST(0, 0), LIST(1000000, 60000), LIST(60, 60))). "
+                    + "SET f TO ADDONS:BRATENO:TJBGFAM(m, LEXICON(\"side\", \"trajf/side.txt\", \"tpl\", \"traj_tpl.bin\", \"written\", 1000.5, \"aero_ver\", 3)).");
+                Assert.Equal("True \n", Done(b, "f"));
+                Assert.Contains("P 1 7000.00 5752.40 786.055 2090.255 -1.00 traj_cs/traj1_w1000500_r14.png", File.ReadAllText(Path.Combine(b.Host.Archive, "trajf", "side.txt")));
                 // a template outside the archive is refused
                 b.Run("SET g TO ADDONS:BRATENO:TJBG(\"fam.txt\", \"traj/side.txt\", \"../traj_tpl.bin\").");
                 Assert.Equal("False a path is not under the archive\n", Done(b, "g"));
