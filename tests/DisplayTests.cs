@@ -49,7 +49,7 @@ namespace Program.Tests
             }
         }
 
-        // the entry trajectory's reads: speed, range, drag, drag ref, alpha, alpha ref, ..., qbar, altitude, speed, ..., bank, ..., MET
+        // the entry trajectory's reads: speed, range, drag, drag ref, alpha, alpha ref, ..., qbar (kPa), altitude (km), speed, ..., bank, ..., MET
         static string Tj(double v, double rng, double alt, double bank, double met)
         {
             return FormattableString.Invariant($"ADDONS:BRATENO:TJDRAW(LIST(LIST({v}, {rng}, 30, 25, 40, 41, 5, 3, 2, 100, 900, 10, 0.5, {alt}, {v}, 0.2, 1.1, {bank}, 0, {met}, 0, 4), {met}, 0, FALSE, TRUE))");
@@ -64,12 +64,15 @@ namespace Program.Tests
                 const string Read = "PRINT tjBugM:STYLE:MARGIN:H + \",\" + tjBugM:STYLE:MARGIN:V + \" \" + tjTL[0]:TEXT + \" \" + tjClk:TEXT.";
                 // 6500 m/s 1500 km out on panel 1 (7000..5752.4 m/s, 786..2090 km): the flyer at 54 + 288 * 0.547 - 8, 28.8 + 230.4 * 0.427 - 5
                 Assert.Equal("0\n204,122 <color=#00ff00>L55</color> <color=#00ff00>000/00:05:00</color>\n",
-                    b.Run("PRINT " + Tj(6500, 1500000, 70000, 55, 300) + ":LENGTH. " + Read));
+                    b.Run("PRINT " + Tj(6500, 1500000, 60, 55, 300) + ":LENGTH. " + Read));
                 Assert.Equal("traj_cs/traj1.png bug.png", b.Run("PRINT tjBox:STYLE:BG + \" \" + tjBugM:IMAGE.").Trim());
                 // 6000 m/s 1200 km out: lower and left on the same panel; unchanged texts are skipped
                 Assert.Equal("0\n137,190 <color=#00ff00>L50</color> <color=#00ff00>000/00:05:20</color>\n",
-                    b.Run("PRINT " + Tj(6000, 1200000, 65000, 50, 320) + ":LENGTH. " + Read));
+                    b.Run("PRINT " + Tj(6000, 1200000, 55, 50, 320) + ":LENGTH. " + Read));
                 Assert.Equal("2 25 / 102", b.Run("PRINT ADDONS:BRATENO:TJN + \" \" + ADDONS:BRATENO:TJSKIP.").Trim());
+                // forgotten sends: the same frame again is sent whole, nothing skipped
+                Assert.Equal("\n0\n3 25 / 123\n", b.Run("PRINT ADDONS:BRATENO:TJFORGET. PRINT " + Tj(6000, 1200000, 55, 50, 320) + ":LENGTH. "
+                    + "PRINT ADDONS:BRATENO:TJN + \" \" + ADDONS:BRATENO:TJSKIP."));
                 Assert.Equal("error Exception: the draw has 1 arguments, not 22 or 23\n", b.Run("PRINT ADDONS:BRATENO:TJDRAW(LIST(LIST(1), 0, 0, FALSE, TRUE))."));
             }
         }
