@@ -61,17 +61,18 @@ namespace Program.Tests
             using (var b = new Booted())
             {
                 Assert.EndsWith("TJSETUP: []\n", b.RunFile("data/tj.ks"));
-                const string Read = "PRINT tjBugM:STYLE:MARGIN:H + \",\" + tjBugM:STYLE:MARGIN:V + \" \" + tjTL[0]:TEXT + \" \" + tjClk:TEXT.";
-                // 6500 m/s 1500 km out on panel 1 (7000..5752.4 m/s, 786..2090 km): the flyer at 54 + 288 * 0.547 - 8, 28.8 + 230.4 * 0.427 - 5
-                Assert.Equal("0\n204,122 <color=#00ff00>L55</color> <color=#00ff00>000/00:05:00</color>\n",
+                const string Read = "PRINT tjBugM:STYLE:MARGIN:H + \",\" + tjBugM:STYLE:MARGIN:V + \" \" + tjTL[0]:TEXT + \" \" + tjBR[4]:TEXT + \" \" + tjClk:TEXT.";
+                // 6500 m/s 1500 km out on panel 1 (7000..5752.4 m/s, 786..2090 km): the flyer at 54 + 288 * 0.547 - 8, 28.8 + 230.4 * 0.427 - 5;
+                // Mach from 0.5 kPa against the home body's 2.25 Pa at 60 km (5.5 Pa at 55 km below)
+                Assert.Equal("0\n204,122 <color=#00ff00>L55</color> <color=#00ff00>17.81</color> <color=#00ff00>000/00:05:00</color>\n",
                     b.Run("PRINT " + Tj(6500, 1500000, 60, 55, 300) + ":LENGTH. " + Read));
                 Assert.Equal("traj_cs/traj1.png bug.png", b.Run("PRINT tjBox:STYLE:BG + \" \" + tjBugM:IMAGE.").Trim());
                 // 6000 m/s 1200 km out: lower and left on the same panel; unchanged texts are skipped
-                Assert.Equal("0\n137,190 <color=#00ff00>L50</color> <color=#00ff00>000/00:05:20</color>\n",
+                Assert.Equal("0\n137,190 <color=#00ff00>L50</color> <color=#00ff00>11.40</color> <color=#00ff00>000/00:05:20</color>\n",
                     b.Run("PRINT " + Tj(6000, 1200000, 55, 50, 320) + ":LENGTH. " + Read));
-                Assert.Equal("2 25 / 102", b.Run("PRINT ADDONS:BRATENO:TJN + \" \" + ADDONS:BRATENO:TJSKIP.").Trim());
+                Assert.Equal("2 25 / 103", b.Run("PRINT ADDONS:BRATENO:TJN + \" \" + ADDONS:BRATENO:TJSKIP.").Trim());
                 // forgotten sends: the same frame again is sent whole, nothing skipped
-                Assert.Equal("\n0\n3 25 / 123\n", b.Run("PRINT ADDONS:BRATENO:TJFORGET. PRINT " + Tj(6000, 1200000, 55, 50, 320) + ":LENGTH. "
+                Assert.Equal("\n0\n3 25 / 124\n", b.Run("PRINT ADDONS:BRATENO:TJFORGET. PRINT " + Tj(6000, 1200000, 55, 50, 320) + ":LENGTH. "
                     + "PRINT ADDONS:BRATENO:TJN + \" \" + ADDONS:BRATENO:TJSKIP."));
                 Assert.Equal("error Exception: the draw has 1 arguments, not 22 or 23\n", b.Run("PRINT ADDONS:BRATENO:TJDRAW(LIST(LIST(1), 0, 0, FALSE, TRUE))."));
             }
