@@ -1,7 +1,7 @@
 // The host's part of the game, kOS and Unity, and no more: it loads the parts' assemblies into
 // the game stand-in, reads the config files that ship with them, runs the [KSPAddon] classes of
-// each scene, puts one vessel in flight from a craft file, boots one kOS processor on it and
-// steps physics and rendered frames. Tests boot this same class.
+// each scene, puts one vessel in flight from a craft file (and further vessels beside it), boots one
+// kOS processor on it and steps physics and rendered frames. Tests boot this same class.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -31,6 +31,7 @@ namespace Example
         public TextWriter LogEcho;          // where log lines are echoed as they come, if anywhere
 
         ConfigNode craft;                   // the craft as loaded, for the save
+        uint partIds;                       // the flight ids given so far, over every vessel
         readonly HashSet<Type> onceRun = new HashSet<Type>();   // once=true addons: once per boot, a game session
 
         public Host(string root)
@@ -184,6 +185,7 @@ namespace Example
             var cam = new GameObject("FlightCamera");
             Camera.main = cam.AddComponent<Camera>();
             cam.AddComponent<FlightCamera>().mainCamera = Camera.main;
+            new GameObject("Krakensbane").AddComponent<Krakensbane>();   // the floating origin's keeper, asked each physics frame
             // each vessel module, with its saved node from the craft's VESSELMODULES, if any
             var saved = craftNode.GetNode("VESSELMODULES");
             foreach (var t in Types())
@@ -203,6 +205,22 @@ namespace Example
             World.FlightPlans(Vessel, craftNode);
             BootProcessor();
             Frame();   // the addons' Start, before the script's first line
+        }
+
+        /// <summary>A further vessel from a craft file, loaded beside the active one (World.Place), packed or
+        /// not as its STATE says; its part modules start, the active vessel stays active.</summary>
+        public Vessel AddVessel(string craftPath)
+        {
+            var v = MakeVessel(ConfigNode.Load(craftPath));
+            v.isActiveVessel = false;
+            World.Place(v, Vessel);
+            FlightGlobals.Vessels.Add(v);
+            var state = v.situation == Vessel.Situations.PRELAUNCH ? PartModule.StartState.PreLaunch : PartModule.StartState.Flying;
+            foreach (var p in v.parts)
+                foreach (PartModule pm in p.Modules) pm.OnStartBeforePartAttachJoint(state);
+            foreach (var p in v.parts)
+                foreach (PartModule pm in p.Modules) pm.OnStart(state);
+            return v;
         }
 
         /// <summary>The game's save at the end of a run: the craft as loaded, its VESSELMODULES node
@@ -238,8 +256,10 @@ namespace Example
                 if (ap == null) { UnityEngine.Debug.LogError("[Host] the craft names an unknown part: " + pname); continue; }
                 var p = MakePart(ap, pn);
                 p.vessel = v;
-                p.flightID = (uint)(v.parts.Count + 1);
-                p.persistentId = p.flightID;
+                p.flightID = ++partIds;
+                // the id the part keeps for the game's life, as the craft gives it (a part split off keeps it)
+                uint pid;
+                p.persistentId = uint.TryParse(pn.GetValue("persistentId") ?? "", out pid) ? pid : p.flightID;
                 var pos = pn.GetValue("pos");
                 if (pos != null) p.transform.position = Vec(pos);
                 var rot = pn.GetValue("rot");

@@ -1,8 +1,9 @@
 // A small subset of kOS's own script language, one statement a line:
 //   SET x TO expr.   PRINT expr.   WAIT n.   (n physics frames)   LOCK THROTTLE TO expr.
+//   SET TARGET TO "name". (or a vessel, or a docking port part: the flight's vessel target)
 // Expressions: numbers, "strings", TRUE/FALSE, variables (CPU globals), + - * / and comparisons,
 // LIST(...), LEXICON(...), V(x, y, z), R(x, y, z) (a rotation), OPEN("0:/file") (a file on the
-// archive; :READALL:STRING is its text), SHIP (the vessel: NAME, PARTS), suffix chains such as ADDONS:HOLO:HUDSETUP(101.325) or
+// archive; :READALL:STRING is its text), SHIP (the vessel: NAME, PARTS), VESSEL("name") another, suffix chains such as ADDONS:HOLO:HUDSETUP(101.325) or
 // h:DONE, indexing [i]. A bad line prints kOS-style error text and the run goes on.
 using System;
 using System.Collections.Generic;
@@ -167,6 +168,12 @@ namespace Example
                     // a window of that width (and height, 0 or none to fit), hidden until its SHOW
                     if (a.Count < 1 || a.Count > 2) throw new KOSArgumentMismatchException(2, a.Count);
                     return new kOS.Suffixed.Widget.Window((float)D(a[0]), a.Count > 1 ? (float)D(a[1]) : 0f);
+                case "VESSEL":
+                    {
+                        var v = OtherVessel(a[0].ToString());
+                        if (v == null) throw new KOSException("Vessel '" + a[0] + "' not found");
+                        return new kOS.Suffixed.VesselTarget(v);
+                    }
                 case "ABS": return ScalarValue.Create(Math.Abs(D(a[0])));
                 case "ROUND": return ScalarValue.Create(a.Count > 1 ? Math.Round(D(a[0]), (int)D(a[1])) : Math.Round(D(a[0])));
             }
@@ -177,7 +184,28 @@ namespace Example
 
         internal void Wait(Structure n) { host.Wait((int)Math.Round(D(n))); }
         internal void Print(Structure v) { output.WriteLine(v == null ? "" : v.ToString()); }
-        internal void Set(string name, Structure v) { host.Cpu.SetGlobal("$" + name, v); }
+        internal void Set(string name, Structure v)
+        {
+            if (string.Equals(name, "TARGET", StringComparison.OrdinalIgnoreCase)) { Target(v); return; }
+            host.Cpu.SetGlobal("$" + name, v);
+        }
+
+        /// <summary>Another vessel in flight by its name (any case); the ship itself is not one.</summary>
+        Vessel OtherVessel(string name)
+        {
+            return FlightGlobals.Vessels.Find(x => x != host.Vessel && string.Equals(x.vesselName, name, StringComparison.OrdinalIgnoreCase));
+        }
+
+        /// <summary>SET TARGET TO x: the flight's vessel target, a vessel by its name or itself, or a docking port part.</summary>
+        void Target(Structure v)
+        {
+            ITargetable t = null;
+            if (v is StringValue) t = OtherVessel(v.ToString());
+            else if (v is kOS.Suffixed.VesselTarget) t = ((kOS.Suffixed.VesselTarget)v).Vessel;
+            else if (v is kOS.Suffixed.Part.PartValue) t = ((kOS.Suffixed.Part.PartValue)v).Part.FindModuleImplementing<ModuleDockingNode>();
+            if (t == null || t.GetVessel() == host.Vessel) throw new KOSException("SET TARGET: no other vessel or docking port " + v);
+            FlightGlobals.fetch.VesselTarget = t;
+        }
 
         /// <summary>LOCK THROTTLE TO x: kOS's throttle control on, at the value x has now (kept, not re-read each frame).</summary>
         internal void Lock(string name, Structure v)

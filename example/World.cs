@@ -1,7 +1,8 @@
 // The world the host puts the craft in: the Sun, the home body (Earth: its size, gravity, spin,
 // the atmosphere of the body stand-in, its terrain with the launch site KSC and a terrain material)
 // and its Moon; the vessel placed from its STATE (latitude, longitude, altitude; it sits at the
-// origin, the world's x north, y up and z east there), and Principia flight plans read from the craft.
+// origin, the world's x north, y up and z east there), further vessels placed from theirs beside it,
+// and Principia flight plans read from the craft.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -45,6 +46,21 @@ namespace Example
             home.angularVelocity = home.transform.rotation * new Vector3d(0, HomeSpin, 0);
             v.mainBody = home;
             // the orbital velocity: the surface velocity plus the ground's, unless the craft gives it
+            if (v.obt_velocity == Vector3d.zero) v.obt_velocity = v.srf_velocity + Vector3d.Cross(home.angularVelocity, v.CoMD - home.position);
+        }
+
+        /// <summary>A further vessel near the active one: where its STATE's latitude, longitude and altitude
+        /// lie from the active vessel's (both points on the home body now, so the body's own place drops
+        /// out), its parts moved there with it; its orbital velocity as for the active one.</summary>
+        public static void Place(Vessel v, Vessel active)
+        {
+            var home = active.mainBody;
+            Vector3d d = home.GetWorldSurfacePosition(v.latitude, v.longitude, v.altitude)
+                - home.GetWorldSurfacePosition(active.latitude, active.longitude, active.altitude);
+            v.CoMD = active.CoMD + d;
+            v.transform.position = v.CoMD;
+            foreach (var p in v.parts) p.transform.position += (Vector3)d;
+            v.mainBody = home;
             if (v.obt_velocity == Vector3d.zero) v.obt_velocity = v.srf_velocity + Vector3d.Cross(home.angularVelocity, v.CoMD - home.position);
         }
 

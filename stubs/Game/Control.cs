@@ -1,5 +1,5 @@
 // Stand-in for the game's flight-control side: action groups, the flight input state, the
-// torque and target interfaces, reaction wheels, docking ports, autostrut, the launch site's
+// torque and target interfaces (a vessel is a target), reaction wheels, docking ports (the node built at start), autostrut, the launch site's
 // PQS city, and the members of the engine, gimbal and RCS modules that flight code reads and sets.
 // Values held as the craft or a test sets them.
 using System;
@@ -38,8 +38,27 @@ public interface ITargetable
 public class ModuleDockingNode : PartModule, ITargetable
 {
     public Transform nodeTransform;
+    [KSPField] public string nodeTransformName = "dockingNode";
     public Vessel GetVessel() { return vessel; }
     public Transform GetTransform() { return nodeTransform != null ? nodeTransform : transform; }
+
+    /// <summary>The node: a transform at the part's origin, facing out along the part's up axis.</summary>
+    public override void OnStart(StartState state)
+    {
+        if (nodeTransform != null || part == null) return;
+        var go = new GameObject(nodeTransformName);
+        go.transform.parent = part.transform;
+        go.transform.position = part.transform.position;
+        go.transform.rotation = part.transform.rotation * Quaternion.AngleAxis(-90f, Vector3.right);
+        nodeTransform = go.transform;
+    }
+}
+
+/// <summary>A vessel is a target as a whole: itself, seen from its reference transform.</summary>
+public partial class Vessel : ITargetable
+{
+    public Vessel GetVessel() { return this; }
+    public Transform GetTransform() { return ReferenceTransform; }
 }
 
 public class ModuleReactionWheel : PartModule, ITorqueProvider
