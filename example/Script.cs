@@ -167,6 +167,10 @@ namespace Example
                     // a window of that width (and height, 0 or none to fit), hidden until its SHOW
                     if (a.Count < 1 || a.Count > 2) throw new KOSArgumentMismatchException(2, a.Count);
                     return new kOS.Suffixed.Widget.Window((float)D(a[0]), a.Count > 1 ? (float)D(a[1]) : 0f);
+                case "LATLNG":
+                    // a point on the body by latitude and longitude (degrees)
+                    if (a.Count != 2) throw new KOSArgumentMismatchException(2, a.Count);
+                    return new kOS.Suffixed.GeoCoordinates(D(a[0]), D(a[1]));
                 case "ABS": return ScalarValue.Create(Math.Abs(D(a[0])));
                 case "ROUND": return ScalarValue.Create(a.Count > 1 ? Math.Round(D(a[0]), (int)D(a[1])) : Math.Round(D(a[0])));
             }

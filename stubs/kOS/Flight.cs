@@ -1,5 +1,5 @@
 // Stand-in for kOS's flight-side values that wrap the game's objects: Direction (a rotation),
-// PartValue (a part of the vessel) and VesselTarget (a vessel, a script's SHIP); and kOS's
+// PartValue (a part of the vessel, where it is and looks) and VesselTarget (a vessel, a script's SHIP); and kOS's
 // per-vessel module, whose locked throttle it writes in the vessel's autopilot pass.
 using kOS.Safe.Encapsulation;
 using kOS.Safe.Encapsulation.Suffixes;
@@ -40,6 +40,10 @@ namespace kOS.Suffixed.Part
             AddSuffix("NAME", new Suffix<StringValue>(() => p.partInfo != null ? p.partInfo.name : p.name));
             AddSuffix("TITLE", new Suffix<StringValue>(() => p.partInfo != null ? p.partInfo.title : p.name));
             AddSuffix("UID", new Suffix<StringValue>(() => p.flightID.ToString()));
+            // where it looks: its nose (the transform's up) forward, its top (the transform's back) up
+            AddSuffix("FACING", new Suffix<Direction>(() => new Direction(p.transform.rotation * Quaternion.Euler(-90f, 0f, 0f))));
+            // where it is from the vessel's centre of mass
+            AddSuffix("POSITION", new Suffix<Vector>(() => new Vector((Vector3d)p.transform.position - p.vessel.CoMD)));
         }
         public override string ToString() { return "PART(" + (Part.partInfo != null ? Part.partInfo.name : Part.name) + ",uid=" + Part.flightID + ")"; }
     }
