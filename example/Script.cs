@@ -178,6 +178,10 @@ namespace Example
                         if (v == null) throw new KOSException("Vessel '" + a[0] + "' not found");
                         return new kOS.Suffixed.VesselTarget(v);
                     }
+                case "LATLNG":
+                    // a point on the body by latitude and longitude (degrees)
+                    if (a.Count != 2) throw new KOSArgumentMismatchException(2, a.Count);
+                    return new kOS.Suffixed.GeoCoordinates(D(a[0]), D(a[1]));
                 case "ABS": return ScalarValue.Create(Math.Abs(D(a[0])));
                 case "ROUND": return ScalarValue.Create(a.Count > 1 ? Math.Round(D(a[0]), (int)D(a[1])) : Math.Round(D(a[0])));
             }
