@@ -1,0 +1,96 @@
+// BRATENO's vessel-side jobs through the booted host, on the tests' rig (tests/data/rig.craft):
+// wheels, drains, the screen, the near clip, the elbow, the plume meshes, the OPS-2 wake gate,
+// the GPC kick and sounds.
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using Xunit;
+
+namespace Program.Tests
+{
+    public class JobTests
+    {
+        [Fact]
+        public void WheelsDrainsScreenAndNearClipAnswerFromTheCraft()
+        {
+            using (var b = new Booted("rig.craft"))
+            {
+                var v = b.Host.Vessel;
+                // both wheels switch off, then a second off finds none to switch
+                Assert.Equal("2\n0\n", b.Run("PRINT ADDONS:BRATENO:RWHEELS(FALSE). PRINT ADDONS:BRATENO:RWHEELS(FALSE)."));
+                Assert.All(v.FindPartModulesImplementing<ModuleReactionWheel>(), w => Assert.Equal(ModuleReactionWheel.WheelState.Disabled, w.State));
+                // both drains written, the rate held to the slider's 1..50; a packed vessel is refused
+                Assert.Equal("2\n", b.Run("PRINT ADDONS:BRATENO:SETDRAINRATE(80)."));
+                Assert.All(v.FindPartModulesImplementing<ModuleResourceDrain>(), d => Assert.Equal(50f, d.drainRate));
+                v.packed = true;
+                Assert.Equal("-1\n", b.Run("PRINT ADDONS:BRATENO:SETDRAINRATE(5)."));
+                v.packed = false;
+                UnityEngine.Screen.width = 1280;
+                Assert.Equal("1280 1080 0 1", string.Join(" ", (kOS.Safe.Encapsulation.ListValue)Get(b, "ADDONS:BRATENO:SCREEN")));
+                UnityEngine.Screen.width = 1920;
+                // the near clip asked is clamped to 0.005..1 m and set on the main camera at its cull,
+                // while the script that asked runs; once it has ended the next cull gives the clip back
+                Assert.Equal("1\n0.005\n", b.Run("PRINT ADDONS:BRATENO:EENEAR(3). PRINT ROUND(ADDONS:BRATENO:EENEAR(0.001), 6). WAIT 1."));
+                Assert.Equal(0.005f, UnityEngine.Camera.main.nearClipPlane);
+                b.Host.Frame();
+                Assert.Equal(0.3f, UnityEngine.Camera.main.nearClipPlane);
+                // the elbow's joint zeroed at -90 deg, the limits about it, the drive target 200 unwrapped into the
+                // travel at start and a later 250 on the next physics tick
+                Assert.Contains(b.Host.Log, l => l.Contains("elbow: exampleElbow joint zero at -90.0 deg, twist -270.0 to 90.0"));
+                var hinge = v.FindPartModulesImplementing<Expansions.Serenity.ModuleRoboticServoHinge>().Single();
+                Assert.Equal(-160f, hinge.driveTargetAngle);
+                hinge.driveTargetAngle = 250;
+                b.Host.Wait(1);
+                Assert.Equal(-110f, hinge.driveTargetAngle);
+                // the plume trails' cube meshes were filled at the main menu
+                foreach (var t in new[] { typeof(RaymarchedPlumeTrails.CapsuleTrail), typeof(RaymarchedPlumeTrails.FluidBlast) })
+                    Assert.NotNull(t.GetField("cubeMesh", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
+            }
+        }
+
+        [Fact]
+        public void WakeGateKickAndSoundsFollowTheClockAndTheGroups()
+        {
+            using (var b = new Booted())
+            {
+                var v = b.Host.Vessel;
+                // the wake gate: asleep while the groups match, awake on a change and once 10 s have passed
+                Assert.Equal("True\nFalse\nTrue\n", b.Run("PRINT ADDONS:BRATENO:O2WAKESET(TIME, 4, 10). "
+                    + "PRINT ADDONS:BRATENO:O2WAKE(FALSE, FALSE, FALSE). PRINT ADDONS:BRATENO:O2WAKE(FALSE, TRUE, FALSE)."));
+                b.Host.Wait(510);
+                Assert.Equal("True\nFalse\n", b.Run("PRINT ADDONS:BRATENO:O2WAKE(FALSE, FALSE, FALSE). PRINT ADDONS:BRATENO:O2TICK(TRUE, TRUE)."));
+                // a yaw kick asked for 9 s is held to 3; halfway it is the half-sine's top, cut by q = 20 kPa
+                Assert.Equal("REFUSE: BAD AXIS UP\nOK\n", b.Run("PRINT ADDONS:BRATENO:GPCKICK(\"UP\", 1, 2). PRINT ADDONS:BRATENO:GPCKICK(\"yaw\", -1, 9)."));
+                b.Host.Wait(75);
+                Assert.Equal(-0.22 / (1 + 20 / 12.0), v.ctrlState.yaw, 1e-5);
+                Assert.Equal(0f, v.ctrlState.pitch);
+                b.Host.Wait(80);
+                Assert.Equal(0f, v.ctrlState.yaw);
+                Assert.DoesNotContain(v.OnFlyByWire.GetInvocationList(), d => d.Method.Name == "GkFbw");
+                // a 16-bit wav under the root's GameData plays, at the level set; a missing one does not
+                string dir = Path.Combine(b.Root, "GameData", "BRATENO_CW", "Sounds");
+                Directory.CreateDirectory(dir);
+                var w = new MemoryStream();
+                var bw = new BinaryWriter(w);
+                bw.Write("RIFF".ToCharArray()); bw.Write(36 + 8000); bw.Write("WAVEfmt ".ToCharArray());
+                bw.Write(16); bw.Write((short)1); bw.Write((short)1); bw.Write(8000); bw.Write(16000); bw.Write((short)2); bw.Write((short)16);
+                bw.Write("data".ToCharArray()); bw.Write(8000); bw.Write(new byte[8000]);
+                File.WriteAllBytes(Path.Combine(dir, "beep.wav"), w.ToArray());
+                Assert.Equal("False\nTrue\nTrue\nTrue\nFalse\n", b.Run("PRINT ADDONS:BRATENO:SNDPLAY(\"none\", FALSE). "
+                    + "PRINT ADDONS:BRATENO:SNDVOL(0.3). PRINT ADDONS:BRATENO:SNDPLAY(\"beep\", TRUE). "
+                    + "PRINT ADDONS:BRATENO:SNDSTOP(\"beep\"). PRINT ADDONS:BRATENO:SNDSTOP(\"beep\")."));
+                var src = ((TelviRia.BratenoSndTick)UnityEngine.Object.FindObjectOfType(typeof(TelviRia.BratenoSndTick))).GetComponent<UnityEngine.AudioSource>();
+                Assert.Equal(0.5f, src.clip.length);
+                Assert.Equal(0.3f, src.volume, 4);
+                Assert.True(src.loop && !src.isPlaying);
+            }
+        }
+
+        static kOS.Safe.Encapsulation.Structure Get(Booted b, string expr)
+        {
+            b.Run("SET t_ TO " + expr + ".");
+            return b.G("t_");
+        }
+    }
+}
