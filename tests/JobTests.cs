@@ -87,6 +87,84 @@ namespace Program.Tests
             }
         }
 
+        [Fact]
+        public void RcsMapFailuresDutyCapAndTallyOnTheRig()
+        {
+            using (var b = new Booted("rig.craft"))
+            {
+                var v = b.Host.Vessel;
+                Func<int, ModuleRCS> rcs = id => v.parts.Single(p => p.flightID == id).FindModuleImplementing<ModuleRCS>();
+                // the payload's RCS is held off on the orbiter; the fuselage jets are named by pod, manifold and direction
+                Assert.Equal("1 testPayload\n", b.Run("WAIT 1. SET p TO ADDONS:BRATENO:PAYLOADRCS. PRINT p[0] + \" \" + p[1]."));
+                Assert.False(rcs(5).rcsEnabled);
+                Assert.Equal("F 4 4 L 2 2 R 6 6", Flat(Get(b, "ADDONS:BRATENO:RCSPOD")));
+                var jets = (kOS.Safe.Encapsulation.ListValue)Get(b, "ADDONS:BRATENO:RCSJETS");
+                Assert.Equal(12, jets.Count);
+                Assert.Equal("F1U F 1 U 2 0 1", jets[1].ToString());
+                // translating to +x fires the three jets pushing that way, 2 kN each on 20 t: 0.006 m/s a tick
+                FlightInputHandler.state.X = 1;
+                var dv0 = (kOS.Safe.Encapsulation.ListValue)Get(b, "ADDONS:BRATENO:RCSDV");
+                b.Host.Wait(51);
+                var dv = (kOS.Safe.Encapsulation.ListValue)Get(b, "ADDONS:BRATENO:RCSDV");
+                Assert.Equal(51, D(dv[3]) - D(dv0[3]));
+                Assert.Equal(0.3, D(dv[0]), 1e-6);
+                Assert.Equal(0, D(dv[1]), 1e-6);
+                FlightInputHandler.state.X = 0;
+                // failures on the engine and its gimbal, the L pod and a stuck-on jet; the harmless mistakes refused
+                var eng = v.FindPartModulesImplementing<ModuleEngines>().Single();
+                var gim = v.FindPartModulesImplementing<ModuleGimbal>().Single();
+                eng.EngineIgnited = true;
+                Assert.Equal("OK\nOK\nOK\nOK\nREFUSE: MODE T NOT OFFERED\nREFUSE: ALREADY BOUND\nOK\nOK\nOK\n", b.Run(
+                    "PRINT ADDONS:BRATENO:FAILSET(\"MPS 02\", \"E1\", \"40\", \"P\"). PRINT ADDONS:BRATENO:FAILBIND(\"mps 02\", \"e1\", \"6\"). "
+                    + "PRINT ADDONS:BRATENO:FAILSET(\"MPS 03\", \"E1\", \"\", \"P\"). PRINT ADDONS:BRATENO:FAILBIND(\"MPS 03\", \"E1\", \"6;6\"). "
+                    + "PRINT ADDONS:BRATENO:FAILSET(\"MPS 01\", \"E1\", \"\", \"T\"). PRINT ADDONS:BRATENO:FAILBIND(\"MPS 03\", \"E1\", \"6\"). "
+                    + "PRINT ADDONS:BRATENO:FAILSET(\"RCS 01\", \"L ALL\", \"\", \"T\"). PRINT ADDONS:BRATENO:FAILSET(\"RCS 04\", \"F1U\", \"STUCK ON\", \"P\"). "
+                    + "PRINT ADDONS:BRATENO:FAILSET(\"RCS 02\", \"R ALL\", \"40\", \"P\"). WAIT 2."));
+                Assert.Equal(40f, eng.thrustPercentage);
+                Assert.True(gim.gimbalLock);
+                Assert.Equal("F 4 4 L 2 0 R 6 6", Flat(Get(b, "ADDONS:BRATENO:RCSPOD")));
+                Assert.Equal("MPS 02 E1 1 1 1 MPS 03 E1 1 1 1 RCS 01 L ALL 0 2", Flat(Get(b, "ADDONS:BRATENO:FAILSTAT")).Substring(0, 48));
+                // the stuck-on jet fires with no command, drawing its monopropellant; the tally leaves it out
+                float mono = (float)v.parts[1].Resources[0].amount;
+                b.Host.Wait(10);
+                Assert.Equal(2f, rcs(2).thrustForces[1]);
+                Assert.True(rcs(2).thrusterFX[1].Active);
+                Assert.True(v.parts[1].Resources[0].amount < mono);
+                Assert.Equal(0, D(((kOS.Safe.Encapsulation.ListValue)Get(b, "ADDONS:BRATENO:RCSDV"))[2]), 1e-6);
+                // the R pod capped to 40 %: its jets pushing -x fire on two ticks of five
+                FlightInputHandler.state.X = -1;
+                b.Host.Wait(1);
+                int fired = 0;
+                for (int i = 0; i < 100; i++)
+                {
+                    b.Host.Wait(1);
+                    fired += (rcs(3).thrustForces[0] > 0 ? 1 : 0) + (rcs(4).thrustForces[0] > 0 ? 1 : 0);
+                }
+                FlightInputHandler.state.X = 0;
+                Assert.InRange(fired / 200.0, 0.38, 0.42);
+                // the wrong fix is refused, the right one heals the pod after its 5 s
+                Assert.Equal("REFUSE: WRONG FIX MANIFOLD CLOSE (MANIFOLD VALVES RE-OPEN)\nOK\n", b.Run(
+                    "PRINT ADDONS:BRATENO:FAILFIX(\"RCS 01\", \"L ALL\", \"MANIFOLD CLOSE\"). "
+                    + "PRINT ADDONS:BRATENO:FAILFIX(\"RCS 01\", \"L ALL\", \"MANIFOLD VALVES RE-OPEN\")."));
+                Assert.Equal("MANIFOLD VALVES RE-OPEN", ((kOS.Safe.Encapsulation.ListValue)((kOS.Safe.Encapsulation.ListValue)Get(b, "ADDONS:BRATENO:FAILLIST"))[2])[6].ToString());
+                b.Host.Wait(260);
+                Assert.Equal("F 4 4 L 2 2 R 6 6", Flat(Get(b, "ADDONS:BRATENO:RCSPOD")));
+                Assert.Equal(4, ((kOS.Safe.Encapsulation.ListValue)Get(b, "ADDONS:BRATENO:FAILLIST")).Count);
+                // the engine out last: shut down and kept from a restart
+                Assert.Equal("OK\nOK\n", b.Run("PRINT ADDONS:BRATENO:FAILSET(\"MPS 01\", \"E1\", \"\", \"P\"). "
+                    + "PRINT ADDONS:BRATENO:FAILBIND(\"MPS 01\", \"E1\", \"6\"). WAIT 2."));
+                Assert.False(eng.EngineIgnited || eng.allowRestart);
+            }
+        }
+
+        static string Flat(kOS.Safe.Encapsulation.Structure s)
+        {
+            var l = s as kOS.Safe.Encapsulation.ListValue;
+            return l == null ? s.ToString() : string.Join(" ", l.Select(Flat));
+        }
+
+        static double D(kOS.Safe.Encapsulation.Structure s) { return ((kOS.Safe.Encapsulation.ScalarValue)s).GetDoubleValue(); }
+
         static kOS.Safe.Encapsulation.Structure Get(Booted b, string expr)
         {
             b.Run("SET t_ TO " + expr + ".");
