@@ -1,0 +1,108 @@
+// BRATENO's guidance and page jobs through the booted host, each on input made for it: the RTLS
+// predictor, the GRTLS TAEM step, the PEG-8 shot and the OPS-2 orbit page.
+using System;
+using System.Linq;
+using kOS.Safe.Encapsulation;
+using Xunit;
+
+namespace Program.Tests
+{
+    public class JobTests2
+    {
+        static double D(Structure s) { return ((ScalarValue)s).GetDoubleValue(); }
+        static Structure K(Structure l, string k) { return ((Lexicon)l)[new StringValue(k)]; }
+
+        [Fact]
+        public void RtlsPredictorCoastsAndBurns()
+        {
+            using (var b = new Booted())
+            {
+                // 2000 m/s level at 50 km over a 6371 km earth: coasting 10 s it falls 2.59 deg and
+                // gains 2.2 m/s; with 1 MN on 100 t burning 100 kg/s for 20 s it gains 210 m/s
+                // (the figures from a fine-step integration of the same point-mass equations)
+                const string rest = "0, 0, 0, {1}, 2, 6371000, 3.986E14, 3.14159265358979 / 180, 180 / 3.14159265358979, 1";
+                b.Run("SET c TO ADDONS:BRATENO:RTPPD(LIST(2000, 0, 50000, 100000, 0, 0, " + rest.Replace("{1}", "10") + ")). "
+                    + "SET t TO ADDONS:BRATENO:RTPPD(LIST(2000, 0, 50000, 100000, 1000000, 100, " + rest.Replace("{1}", "20") + ")).");
+                var c = (ListValue)b.G("c");
+                var t = (ListValue)b.G("t");
+                Assert.Equal(2.185, D(c[0]), 0.01);
+                Assert.Equal(-2.589, D(c[1]), 0.005);
+                Assert.Equal(19845, D(c[2]), 5.0);
+                Assert.Equal(210.44, D(t[0]), 0.05);
+                Assert.Equal(-4.891, D(t[1]), 0.005);
+                Assert.Equal(41693, D(t[2]), 10.0);
+                Assert.Equal("error ArgumentException: RTPPD input list has 15 items, not 16\n",
+                    b.Run("PRINT ADDONS:BRATENO:RTPPD(LIST(2000, 0, 50000, 100000, 0, 0, 0, 0, 0, 10, 2, 6371000, 3.986E14, 1, 1))."));
+            }
+        }
+
+        [Fact]
+        public void GrtlsStepBuildsTheGuidanceAndCorrectsItsEnergy()
+        {
+            using (var b = new Booted())
+            {
+                b.Run("SET ok TO ADDONS:BRATENO:TGSETUP(OPEN(\"0:/taem_const.ks\"):READALL:STRING, OPEN(\"0:/taem_atm.ks\"):READALL:STRING). "
+                    + "SET st TO LEXICON(\"x\", -90000, \"y\", 15000, \"h\", 23500, \"hdot\", -96, \"gam\", -8, \"costh\", 0.9903, \"surfv\", 690, "
+                    + "\"vh\", 683.3, \"xdot\", 660, \"ydot\", -176.8, \"psd\", -15, \"mach\", 2.32, \"qbar\", 11928, \"acc_drag\", 4.9). "
+                    + "SET gl TO LIST(-2286, -10660.31, 39624, 98.6, 65, 98.6, 65, \"auto\"). "
+                    + "SET ctx TO LEXICON(\"tgon\", 0, \"ysgn\", 0). "
+                    + "SET r TO ADDONS:BRATENO:GRTG(LIST(\"pre\", ctx, st, gl, 0, 0, FALSE, 0, FALSE, 0)). "
+                    + "SET e0 TO ctx[\"tg\"][\"eow\"]. SET en0 TO ctx[\"tg\"][\"en\"]. "
+                    + "SET e5 TO ADDONS:BRATENO:GRTGE5(LIST(st, gl, 1, r[\"gp\"][\"psha\"])).");
+                // "pre" builds tg with the energy over weight h + v^2 / 2g, on the HAC side of y
+                double eow = 23500 + 690.0 * 690 / (2 * 9.80665);
+                Assert.Equal(eow, b.D("e0"), 1e-6);
+                Assert.Equal(1, D(K(b.G("ctx"), "tgon")));
+                Assert.Equal(1, D(K(K(b.G("ctx"), "tg"), "ysgn")));
+                // E5 rebuilds the same point's energy error from the step's HAC turn angle
+                Assert.Equal(b.D("e0") - b.D("en0"), b.D("e5"), 1e-6);
+                // "p4" with the correction on scales eow by 1 + 0.5 x 0.01
+                Assert.Equal("\n", b.Run("SET r TO ADDONS:BRATENO:GRTG(LIST(\"p4\", ctx, st, gl, 0, 0, TRUE, 0.01, FALSE, 0.5)). PRINT r[\"ev\"]."));
+                Assert.Equal(eow * 1.005, D(K(K(b.G("ctx"), "tg"), "eow")), 1e-6);
+                Assert.Equal("error ArgumentException: GRTG: no mode p9\nerror ArgumentException: GRTGE5: the list needs 4 items, has 2\n",
+                    b.Run("PRINT ADDONS:BRATENO:GRTG(LIST(\"p9\", ctx, st, gl, 0, 0, FALSE, 0, FALSE, 0)). PRINT ADDONS:BRATENO:GRTGE5(LIST(st, gl))."));
+            }
+        }
+
+        [Fact]
+        public void Peg8ShotFindsTheHohmannBurn()
+        {
+            using (var b = new Booted())
+            {
+                // from a 6678 km circle to the far side at 7000 km, half a transfer period later, with a
+                // plan of 85 m/s: the shot lands on the Hohmann burn, 90.41 m/s along the velocity
+                b.Run("SET a TO LEXICON(\"mu\", 3.986E14, \"pole\", LIST(0, 0, 1), \"t0\", 1000, \"r\", LIST(6678000, 0, 0), "
+                    + "\"v\", LIST(0, 7725.835, 0), \"tc\", 1000, \"ar\", LIST(-7000000, 0, 0), \"at\", 3814.3, \"dvg\", LIST(0, 85, 0)). "
+                    + "SET s TO ADDONS:BRATENO:PEG8SOLVE(a).");
+                var s = b.G("s");
+                Assert.Equal("True", K(s, "ok").ToString());
+                var dv = (ListValue)K(s, "dv");
+                Assert.Equal(90.41, D(dv[1]), 0.01);
+                Assert.Equal(0, Math.Abs(D(dv[0])) + Math.Abs(D(dv[2])), 0.01);
+                Assert.InRange(D(K(s, "resid")), 0, 0.5);
+                Assert.Equal("TIG BEFORE NOW\n", b.Run("SET a[\"tc\"] TO 900. PRINT ADDONS:BRATENO:PEG8SOLVE(a)[\"why\"]."));
+            }
+        }
+
+        [Fact]
+        public void Ops2OrbitPageShowsTheInputsValues()
+        {
+            using (var b = new Booted())
+            {
+                b.Run("SET o TO LEXICON(\"met\", 93784, \"raKm\", 350.26, \"rpKm\", 210.4, \"inc\", 51.6, \"per\", 5460, \"altKm\", 280.1, "
+                    + "\"spd\", 7712.4, \"etaA\", 1500, \"etaP\", 4230, \"dp\", TRUE, \"hold\", 1, \"tax\", 0, \"ttg\", 1, \"dmode\", 0, "
+                    + "\"taxWords\", LIST(\"+X\", \"-Z\"), \"ttgWords\", LIST(\"EARTH\", \"SUN\"), \"tom\", 0, \"tr\", 10, \"tp\", -20, \"ty\", 0, "
+                    + "\"ddb\", 1, \"drate\", 0.5, \"at\", LIST(12.5, -19, 3), \"tg\", LIST(10, -20, 0), \"ec\", LIST(2.5, 1, 3), \"rate\", 0.2, "
+                    + "\"dapAct\", \"AUTO\", \"dapEa\", 3.2, \"jets\", TRUE, \"seqOn\", FALSE, \"msgTxt\", LIST(\"OK\"), \"msgCls\", LIST(\"V\")). "
+                    + "SET p TO ADDONS:BRATENO:O2ORBIT(o).");
+                var segs = ((ListValue)K(K(b.G("p"), "page"), "seg")).Select(x => string.Join(" ", (ListValue)x)).ToList();
+                // MET 1d 2h 3m 4s, apoapsis rounded, the period and the times to apsides as minutes:seconds,
+                // the hold's choice selected, the track target from its words
+                foreach (var want in new[] { "0 64 001/02:03:04 V", "2 12 350.3 V", "3 25  7712 V", "4 12 91:00 V",
+                                             "4 26 25:00 V", "4 40 70:30 V", "6 16 LVLH S", "7 22 SUN V", "10 42   2.50 V" })
+                    Assert.Contains(want, segs);
+                Assert.Equal("error KOSException: the lexicon has no key \"raKm\"\n", b.Run("PRINT ADDONS:BRATENO:O2ORBIT(LEXICON(\"met\", 1))."));
+            }
+        }
+    }
+}
