@@ -157,6 +157,32 @@ namespace Program.Tests
             }
         }
 
+        [Fact]
+        public void SupervisorLatchesDrawsTheRigsJetsAndRulesOutImpossibleFailures()
+        {
+            using (var b = new Booted("rig.craft"))
+            {
+                // unlatched free play on orbit draws a stuck jet, named from the jets this craft has
+                string o = b.Run("PRINT ADDONS:BRATENO:SIMHOST(\"OPS2\", \"RCS 04\"). PRINT ADDONS:BRATENO:SIMTICK(TIME, \"ORBIT\", FALSE, 1). "
+                    + "PRINT ADDONS:BRATENO:SIMRAND(100000, 5, \"ORBIT\"). PRINT ADDONS:BRATENO:SIMRAND(0, 5, \"ORBIT\").");
+                var l = o.Split('\n');
+                Assert.Equal("OK", l[0]);
+                var d = l[2].Split('|');
+                Assert.Equal("RCS 04", d[0]);
+                Assert.Contains(((kOS.Safe.Encapsulation.ListValue)Get(b, "ADDONS:BRATENO:RCSJETS")), j => j.ToString().StartsWith(d[1] + " "));
+                Assert.Equal("", l[3]);
+                // on the ascent, with the centre engine out: a second failure on it, or a second engine down, is refused;
+                // the same failure again is no refusal
+                Assert.Equal("OK\nOK\nRTN IMPSBLE: THAT SSME IS OUT\n\nRTN IMPSBLE: ASCENT THRUST (ONE ABORT MODE OPEN)\n", b.Run(
+                    "PRINT ADDONS:BRATENO:SIMHOST(\"OPS1\", \"MPS 01;MPS 02\"). PRINT ADDONS:BRATENO:FAILSET(\"MPS 01\", \"C\", \"\", \"P\"). "
+                    + "PRINT ADDONS:BRATENO:SIMCHECK(\"MPS 02\", \"C\", \"P\"). PRINT ADDONS:BRATENO:SIMCHECK(\"MPS 01\", \"C\", \"P\"). "
+                    + "PRINT ADDONS:BRATENO:SIMCHECK(\"MPS 02\", \"L\", \"P\")."));
+                // the latch takes its level and seed once; free play stops under it
+                Assert.Equal("True\nFalse\nTrue 3\n\n", b.Run("PRINT ADDONS:BRATENO:SIMLATCH(3.9, 42). PRINT ADDONS:BRATENO:SIMLATCH(4, 43). "
+                    + "SET s TO ADDONS:BRATENO:SIMSTATE. PRINT s[0] + \" \" + s[1]. PRINT ADDONS:BRATENO:SIMRAND(100000, 5, \"ORBIT\")."));
+            }
+        }
+
         static string Flat(kOS.Safe.Encapsulation.Structure s)
         {
             var l = s as kOS.Safe.Encapsulation.ListValue;

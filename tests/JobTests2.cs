@@ -1,5 +1,6 @@
 // BRATENO's guidance and page jobs through the booted host, each on input made for it: the RTLS
-// predictor, the GRTLS TAEM step, the PEG-8 shot and the OPS-2 orbit page.
+// predictor, the GRTLS TAEM step, the PEG-8 shot, the OPS-2 orbit page and burn logic, and the
+// HUD registers BRATENO carries.
 using System;
 using System.Linq;
 using kOS.Safe.Encapsulation;
@@ -103,6 +104,50 @@ namespace Program.Tests
                     Assert.Contains(want, segs);
                 Assert.Equal("error KOSException: the lexicon has no key \"raKm\"\n", b.Run("PRINT ADDONS:BRATENO:O2ORBIT(LEXICON(\"met\", 1))."));
             }
+        }
+        [Fact]
+        public void OmsBurnLogicCountsVgoDownToCut()
+        {
+            using (var b = new Booted())
+            {
+                // 10 m/s to go along x, 20 kN on 10 t (2 m/s^2) sampled each second; hold at 3 m/s (1.5 s of thrust)
+                const string arm = "PRINT ADDONS:BRATENO:O2BURNARM(LIST(10, 0, 0, 10, 5, 0, 0.01, 0.25, 12, 0.97, 1, 1.5, 1.5, 5, 0.9, 3, 0, 4.5, 4, 0, 5)).";
+                Func<int, string> s = t => "LIST(" + t + ", 20000, 0, 0, 20000, 20000, 0, 0, 1, 0, 0, 20000, 10000, 0, 0, 0, 0, 1, 0, 0, 2, 0, 0)";
+                // sense alone starts the clock; vgo set by hand then aims the decision along it at full throttle
+                Assert.Equal("True\n0 0 0 10 0 0\nTrue\n 1 4 0 1 0\n", b.Run(arm + " SET q TO ADDONS:BRATENO:O2BURNSENSE(" + s(0) + "). "
+                    + "PRINT q[0] + \" \" + q[1] + \" \" + q[2] + \" \" + q[3] + \" \" + q[4] + \" \" + q[5]. "
+                    + "PRINT ADDONS:BRATENO:O2BURNSETVGO(LIST(0, 4, 0)). SET o TO ADDONS:BRATENO:O2BURNDECIDE. "
+                    + "PRINT o[0] + \" \" + o[1] + \" \" + o[2] + \" \" + o[3] + \" \" + o[4] + \" \" + o[5]."));
+                // stepped: 2 m/s off each second, the throttle tapering over the 12 s taper, held at 2, cut at 0
+                string o = b.Run(arm);
+                for (int t = 0; t < 6; t++)
+                    o += b.Run("SET o TO ADDONS:BRATENO:O2BURNSTEP(" + s(t) + "). PRINT o[0] + \" \" + ROUND(o[1], 4) + \" \" + o[2] + \" \" + o[22].");
+                Assert.Equal("True\n 1 10 0\n 0.3333 8 0\n 0.25 6 0\n 0.1667 4 0\n 0.0833 2 1\nCUT 0 0 1\n", o);
+                // the guard: armed at 0 with 5 s of burn, 0 + 1.5 x 5 + 5
+                Assert.Equal(12.5, D(((ListValue)Get(b, "ADDONS:BRATENO:O2BURNSTATE"))[9]));
+                Assert.Equal("error Exception: the list has 2 items, wants 23\nTrue\nerror not armed\n", b.Run(
+                    "PRINT ADDONS:BRATENO:O2BURNSTEP(LIST(1, 2)). PRINT ADDONS:BRATENO:O2BURNDROP. PRINT ADDONS:BRATENO:O2BURNSTATE."));
+            }
+        }
+
+        [Fact]
+        public void BratenosHudRegistersAnswerTheHudScriptsFrame()
+        {
+            using (var b = new Booted())
+            {
+                // the example's HUD frame through BRATENO's own registers: the same answers, counted on its host
+                string o = b.Run(System.IO.File.ReadAllText(System.IO.Path.Combine(AppContext.BaseDirectory, "hud.ks")).Replace("ADDONS:HOLO:", "ADDONS:BRATENO:"));
+                Assert.StartsWith("HUDSETUP: []\nHUDSTATE: []\nknots 353.57", o);
+                Assert.Contains("ops: image 21, size 0, margin 26, text 6\n", o);
+                Assert.Contains("HUDERROR: [], good calls 2\n", o);
+                Assert.Equal("3\n0\n", b.Run("PRINT ADDONS:BRATENO:HUDN. PRINT ADDONS:HOLO:HUDN."));
+            }
+        }
+
+        static Structure Get(Booted b, string expr)
+        {
+            b.Run("SET t_ TO " + expr + ".");
+            return b.G("t_");
         }
     }
 }
