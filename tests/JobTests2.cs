@@ -1,5 +1,5 @@
 // BRATENO's guidance and page jobs through the booted host, each on input made for it: the RTLS
-// predictor, the GRTLS TAEM step, the PEG-8 shot, the OPS-2 orbit page and burn logic, and the
+// predictor, the GRTLS TAEM step, PEG and the PEG-8 shot, the OPS-2 orbit page and burn logic, and the
 // HUD registers BRATENO carries.
 using System;
 using System.Linq;
@@ -82,6 +82,83 @@ namespace Program.Tests
                 Assert.Equal(0, Math.Abs(D(dv[0])) + Math.Abs(D(dv[2])), 0.01);
                 Assert.InRange(D(K(s, "resid")), 0, 0.5);
                 Assert.Equal("TIG BEFORE NOW\n", b.Run("SET a[\"tc\"] TO 900. PRINT ADDONS:BRATENO:PEG8SOLVE(a)[\"why\"]."));
+            }
+        }
+
+        [Fact]
+        public void FtsFliesAnEngineOutAtoToCutoff()
+        {
+            using (var b = new Booted())
+            {
+                Assert.Equal("False\nTrue ADDONS:BRATENO:SETUP first\n", b.Run("PRINT ADDONS:BRATENO:READY. "
+                    + "SET h TO ADDONS:BRATENO:FTS(LEXICON(\"md\", \"ATO\")). PRINT h:DONE + \" \" + h:ERROR."));
+                // a round earth without air above 100 km; ATO cutoff at 115 km and 7835 m/s, 300 m/s of OMS
+                Assert.Equal("True\n", b.Run("SET c TO LEXICON(\"ASC_R\", 6371000, \"ASC_MECO_H\", 115000, \"ASC_GAMD\", 0, \"ASC_VDMAG\", 7800, "
+                    + "\"ASC_ATO_VDMAG\", 7835, \"ASC_MU\", 3.986E14, \"ASC_J2\", 0, \"ASC_R_J2\", 6371000, \"ASC_PL_TO_KSP\", 1, \"ASC_FT_FACTOR\", 1, "
+                    + "\"ASC_AL\", 29.4, \"ASC_ARD_DT\", 1, \"ASC_ARD_H_LOW\", 50000, \"ASC_ARD_T_MAX\", 600, \"ASC_ARD_ATM_TOP\", 100000, "
+                    + "\"ASC_ARD_OMS_DV\", 300, \"ASC_ATO_H\", 115000, \"ASC_DRP_MIN_ALT\", 50000, \"ASC_ARD_LNRHO\", LIST(0, -1), "
+                    + "\"ASC_ARD_AS\", LIST(340, 300), \"ASC_ARD_CDM\", LIST(0, 0.5, 5, 0.3), \"ASC_DTMAX\", 2, \"ASC_DTMIN\", 0.1, \"ASC_NSEG\", 8, "
+                    + "\"ASC_ETB\", 1, \"ASC_KMISS\", 0.01, \"ASC_RHOMAG\", 100000, \"ASC_PHIDOT_MAX\", 10, \"ASC_EPSTGO\", 0.01, \"ASC_DTRD\", 4). "
+                    + "ADDONS:BRATENO:SETUP(c). PRINT ADDONS:BRATENO:READY."));
+                // one 1 MN engine left on 100 t (40 t of it propellant), from 110 km at 6000 m/s
+                Func<string, Structure> fts = e =>
+                {
+                    b.Run("SET a TO LEXICON(\"md\", \"ATO\", \"steer\", LIST(V(0, 1, 0), V(0, 0, 0), 0), \"o\", LIST(), "
+                        + "\"m\", LEXICON(\"f1\", 1000, \"vex\", 4400), \"e\", " + e + ", \"K\", 100, \"t\", 100, \"r\", V(6481000, 0, 0), "
+                        + "\"v\", V(100, 6000, 0), \"et\", 40, \"mc\", 60, \"res\", 2, \"iy\", V(0, 0, -1), \"ts\", -1). "
+                        + "SET h TO ADDONS:BRATENO:FTS(a).");
+                    for (int i = 0; i < 500 && b.Run("PRINT h:DONE.") != "True\n"; i++) System.Threading.Thread.Sleep(10);
+                    return b.G("h");
+                };
+                fts("1");
+                Assert.Equal("cut\n", b.Run("PRINT h:WHY."));
+                b.Run("SET vm TO h:V:MAG. SET rm TO h:R:MAG. SET m TO h:MARGIN. SET et TO h:ET. SET tc TO h:T.");
+                Assert.Equal(7835, b.D("vm"), 0.05);
+                Assert.Equal(6486000, b.D("rm"), 1.0);
+                // the ATO speed, not the nominal 7800; the burn spends the rocket equation's share of 100 t for the 1850 m/s, left over the 2 t reserve
+                Assert.InRange(40 - b.D("et"), 34, 36);
+                Assert.InRange(b.D("tc"), 245, 260);
+                // the margin: the OMS left after the little it takes to circularise
+                Assert.InRange(b.D("m"), 290, 300);
+                fts("0");
+                Assert.Equal("bad\n", b.Run("PRINT h:WHY."));
+            }
+        }
+
+        [Fact]
+        public void PegConvergesOnItsCutoffTarget()
+        {
+            using (var b = new Booted())
+            {
+                Assert.Equal("PEGSETUP first ()\nFalse\nKeyNotFoundException: ASC_DTMIN missing\nTrue\n", b.Run(
+                    "PRINT ADDONS:BRATENO:PEGCYCLE(LEXICON(), LIST()). PRINT ADDONS:BRATENO:PEGSETUP(LEXICON(\"ASC_DTMAX\", 2)). PRINT ADDONS:BRATENO:PEGERROR. "
+                    + "PRINT ADDONS:BRATENO:PEGSETUP(LEXICON(\"ASC_DTMAX\", 2, \"ASC_DTMIN\", 0.1, \"ASC_NSEG\", 8, \"ASC_AL\", 29.4, \"ASC_ETB\", 1, "
+                    + "\"ASC_KMISS\", 0.01, \"ASC_RHOMAG\", 100000, \"ASC_PHIDOT_MAX\", 10, \"ASC_RTLS_PHIDOT_MAX\", 20, \"ASC_EPSTGO\", 0.01, \"ASC_DTRD\", 4))."));
+                // at 110 km, 6000 m/s, to a 115 km cutoff at 7835 m/s level; 100 t, exhaust 4400 m/s, 20 m/s^2 of thrust:
+                // the same state cycled, the velocity miss falls each pass until converged
+                b.Run("SET p TO LEXICON(\"RDMAG\", 6486000, \"GAMD\", 0, \"VDMAG\", 7835, \"IYD\", V(0, 0, 0), \"MASS_MIN\", 1000, \"mu\", 3.986E14, "
+                    + "\"S_INIT\", TRUE, \"S_GDRDY\", FALSE, \"SCONV\", FALSE, \"low_tw\", FALSE, \"SALT\", FALSE, \"SPLANE\", FALSE, \"N\", 2, \"KPHASE\", 1, "
+                    + "\"npass\", 0, \"unconv\", 0, \"TB\", LIST(0, 0, 0), \"TGOA\", LIST(0, 0, 0), \"TAU\", LIST(0, 0, 0), \"VEXA\", LIST(0, 0, 0), "
+                    + "\"LA\", LIST(0, 0, 0), \"SA\", LIST(0, 0, 0), \"QA\", LIST(0, 0, 0), \"lamc\", V(0, 1, 0), \"lamdc\", V(0, 0, 0), \"vgo\", V(0, 0, 0), "
+                    + "\"tlamc\", 0, \"TGO\", 0, \"PHI\", 0, \"TAL\", LEXICON(), \"RTLS\", LEXICON()). "
+                    + "SET a TO LIST(100, V(6481000, 0, 0), V(100, 6000, 0), V(0, 0, 0), 100000, 4400, 20).");
+                double last = double.MaxValue;
+                for (int i = 0; i < 4; i++)
+                {
+                    Assert.Equal("\n", b.Run("PRINT ADDONS:BRATENO:PEGCYCLE(p, a). SET m TO p[\"vmiss\"]:MAG."));
+                    Assert.True(b.D("m") < last / 5);
+                    last = b.D("m");
+                }
+                Assert.True(last < 0.1);
+                b.Run("SET c TO p[\"SCONV\"]. SET rp TO p[\"rp\"]:MAG. SET vp TO p[\"vp\"]:MAG. SET tgo TO p[\"TGO\"]. SET tp TO p[\"TP\"].");
+                Assert.Equal("True", b.G("c").ToString());
+                Assert.Equal(6486000, b.D("rp"), 1.0);
+                Assert.Equal(7835, b.D("vp"), 0.1);
+                // about 1850 m/s to go on a 220 s thrust time constant: 75 s
+                Assert.InRange(b.D("tgo"), 74, 77);
+                Assert.Equal(100 + b.D("tgo"), b.D("tp"), 1e-9);
+                Assert.Equal("error ArgumentException: PEGCYCLE: the argument list needs 7 items (t, rr, vv, dvs, M, VEX, ATR), has 1\nTrue\n",
+                    b.Run("PRINT ADDONS:BRATENO:PEGCYCLE(p, LIST(1)). PRINT ADDONS:BRATENO:PEGHOLD."));
             }
         }
 
