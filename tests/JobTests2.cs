@@ -1,5 +1,5 @@
 // BRATENO's guidance and page jobs through the booted host, each on input made for it: the RTLS
-// predictor, the GRTLS TAEM step, PEG and the PEG-8 shot, the OPS-2 orbit page and burn logic, and the
+// predictor, the GRTLS TAEM step, PEG and the PEG-8 shot, the OPS-2 orbit and maneuver pages and burn logic, and the
 // HUD registers BRATENO carries.
 using System;
 using System.Linq;
@@ -163,7 +163,7 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void Ops2OrbitPageShowsTheInputsValues()
+        public void Ops2PagesShowTheInputsValues()
         {
             using (var b = new Booted())
             {
@@ -180,6 +180,20 @@ namespace Program.Tests
                                              "4 26 25:00 V", "4 40 70:30 V", "6 16 LVLH S", "7 22 SUN V", "10 42   2.50 V" })
                     Assert.Contains(want, segs);
                 Assert.Equal("error KOSException: the lexicon has no key \"raKm\"\n", b.Run("PRINT ADDONS:BRATENO:O2ORBIT(LEXICON(\"met\", 1))."));
+                // the maneuver page: a 70 m/s burn (60, 20, -30) shown with 25 m/s still to go
+                b.Run("SET m TO LEXICON(\"ld\", TRUE, \"ro\", FALSE, \"post\", FALSE, \"sh\", TRUE, \"p4\", FALSE, \"p8\", FALSE, \"met\", 93784, "
+                    + "\"now\", 1000, \"tigMet\", 94000, \"tig\", 1216, \"dv\", LIST(60, 20, -30), \"tot\", 70, \"omsSel\", 0, \"guidSel\", 1, "
+                    + "\"omsOn\", TRUE, \"omsDim\", LIST(), \"gdim\", LIST(), \"gwhy\", LIST(\"\", \"\", \"\"), \"burnTxt\", \"DEORB\", "
+                    + "\"srcNames\", LIST(\"DEORB\"), \"massT\", 95.5, \"typ\", \"PEG 7\", \"p8Ok\", FALSE, \"p8Aimt\", 0, \"p8Miss\", 0, \"tvr\", 180, "
+                    + "\"dapOn\", TRUE, \"attErr\", 2.5, \"c1\", 0, \"c2\", 0, \"ht\", 0, \"tht\", 0, \"p4NoSol\", FALSE, \"aiNext\", \"\", "
+                    + "\"p8NoSol\", FALSE, \"p8Why\", \"\", \"p8NRes\", 0, \"p8MissP\", 0, \"gt\", 25, \"tg\", 95, \"burnt\", TRUE, \"gdl\", FALSE, "
+                    + "\"gb\", LIST(20, 10, -12), \"raT\", 280, \"rpT\", -20, \"raC\", 350, \"rpC\", 300, \"rct\", FALSE, \"rb\", LIST(0, 0, 0), "
+                    + "\"armed\", TRUE, \"msgTxt\", LIST(), \"msgCls\", LIST()). SET p TO ADDONS:BRATENO:O2MNVR(m).");
+                segs = ((ListValue)K(K(b.G("p"), "page"), "seg")).Select(x => string.Join(" ", (ListValue)x)).ToList();
+                // its attitude: pitch asin(30 / 70), yaw atan(20 / 60); the bar: the total and what is done
+                foreach (var want in new[] { "8 8 + 60.0 V", "8 53  25.4 V", "8 62  18.4 V", "3 49 95500 V", "12 49 1:35 V" })
+                    Assert.Contains(want, segs);
+                Assert.Equal("70 45", string.Join(" ", (ListValue)K(b.G("p"), "dv")));
             }
         }
         [Fact]
