@@ -1,6 +1,6 @@
 // BRATENO's guidance and page jobs through the booted host, each on input made for it: the RTLS
-// predictor, the GRTLS TAEM step, PEG and the PEG-8 shot, the OPS-2 orbit and maneuver pages and burn logic, and the
-// HUD registers BRATENO carries.
+// predictor, the GRTLS TAEM step, PEG and the PEG-8 shot, the OPS-2 orbit and maneuver pages and burn logic, the
+// ascent stick loop (its constants in tests/data/asccss.ks) and the HUD registers BRATENO carries.
 using System;
 using System.Linq;
 using kOS.Safe.Encapsulation;
@@ -232,6 +232,35 @@ namespace Program.Tests
                 Assert.Contains("ops: image 21, size 0, margin 26, text 6\n", o);
                 Assert.Contains("HUDERROR: [], good calls 2\n", o);
                 Assert.Equal("3\n0\n", b.Run("PRINT ADDONS:BRATENO:HUDN. PRINT ADDONS:HOLO:HUDN."));
+            }
+        }
+
+        [Fact]
+        public void AscentStickLoopCommandsFromTheErrorAndThePilot()
+        {
+            using (var b = new Booted())
+            {
+                // one tick 0.1 s after the last: the nose level, at rest, the stick as given
+                Func<string, ListValue> tick = stick => (ListValue)Get(b, "ADDONS:BRATENO:ASCCSSTICK(LIST(10, R(0, 0, 0), V(0, 0, 0), V(0, 300, 0), "
+                    + "V(0, 300, 0), V(0, 1, 0), LIST(" + stick + "), LIST(1, 1, 1), 60, 0.2))");
+                // auto: a target 0.5 deg off in pitch asks sin(0.5 deg) x KA 0.5 in deg/s over the 0.5 s time constant,
+                // plus its integral over the 0.1 s in 5 s; nothing in roll and yaw
+                b.RunFile("asccss.ks");
+                b.Run("SET ascCss[\"t\"] TO 9.9. SET ascCss[\"tgt\"] TO R(0.5, 0, 0).");
+                var o = tick("0, 0, 0");
+                Assert.Equal(-Math.Sin(0.5 * Math.PI / 180) * 57.2958 * 1.02, D(o[0]), 1e-5);
+                Assert.Equal(0, Math.Abs(D(o[1])) + Math.Abs(D(o[2])), 1e-9);
+                // the pilot's pitch at 0.4: past the 0.1 deadband, squared to 4 x (0.3 / 0.9)^2 deg/s, asked at once
+                // through the rate profile's acceleration
+                b.RunFile("asccss.ks");
+                b.Run("SET ascCss[\"t\"] TO 9.9. SET ascCss[\"cp\"] TO TRUE.");
+                o = tick("0.4, 0, 0");
+                Assert.Equal(4 / 9.0, D(((ListValue)K(b.G("ascCss"), "stk"))[0]), 1e-9);
+                Assert.Equal(4 / 9.0 / 0.5, D(o[0]), 1e-9);
+                // inside the deadband the stick is let go and the pitch hold captures
+                o = tick("0.05, 0, 0");
+                Assert.Equal("True", K(b.G("ascCss"), "hpOn").ToString());
+                Assert.Equal("error ArgumentException: ASCCSSTICK: 1 inputs, want 10\n", b.Run("PRINT ADDONS:BRATENO:ASCCSSTICK(LIST(1))."));
             }
         }
 
