@@ -1,6 +1,6 @@
 // BRATENO's guidance and page jobs through the booted host, each on input made for it: the RTLS
 // predictor, the GRTLS TAEM step, PEG and the PEG-8 shot, the OPS-2 orbit and maneuver pages and burn logic, the
-// ascent stick loop (its constants in tests/data/asccss.ks) and the HUD registers BRATENO carries.
+// ascent stick and ground loops (their constants in tests/data/asccss.ks, grd.ks) and the HUD registers BRATENO carries.
 using System;
 using System.Linq;
 using kOS.Safe.Encapsulation;
@@ -261,6 +261,34 @@ namespace Program.Tests
                 o = tick("0.05, 0, 0");
                 Assert.Equal("True", K(b.G("ascCss"), "hpOn").ToString());
                 Assert.Equal("error ArgumentException: ASCCSSTICK: 1 inputs, want 10\n", b.Run("PRINT ADDONS:BRATENO:ASCCSSTICK(LIST(1))."));
+            }
+        }
+
+        [Fact]
+        public void GroundLoopCommandsFromTheAlphaErrorAndThePilot()
+        {
+            using (var b = new Booted())
+            {
+                // one tick 0.1 s after the last, the nose along x, the air 9 deg below it, the alpha target 10 deg
+                Func<string, ListValue> tick = stick => (ListValue)Get(b, "ADDONS:BRATENO:GRDTICK(LIST(10, V(1, 0, 0), V(0, 1, 0), V(0, 0, 1), "
+                    + "V(98.77, -15.64, 0), V(0, 0, 0), V(0, 1, 0), 1, 0.01, LIST(" + stick + "), LIST(1, 1, 1), 10, 0, 0, \"t\", V(100, 0, 0), V(0, 0, 0)))");
+                double alpha = Math.Atan2(15.64, 98.77) * 180 / Math.PI;
+                // auto: the rate KA x the alpha error over the 2 s time constant, plus its integral over 0.1 s in 5 s
+                b.RunFile("grd.ks");
+                var o = tick("0, 0, 0");
+                Assert.Equal(0.5 * (10 - alpha) / 2 * 1.02, D(o[0]), 1e-9);
+                Assert.Equal(0, Math.Abs(D(o[1])) + Math.Abs(D(o[2])), 1e-9);
+                // pitch CSS asked: the stick at half, 10 of 20 past 2, asks (0.1 + 0.01 x 8) x 8 deg/s
+                b.RunFile("grd.ks");
+                b.Run("SET dReqP TO TRUE.");
+                o = tick("0.5, 0, 0");
+                Assert.Equal(1.44 / 2 * 1.02, D(o[0]), 1e-9);
+                Assert.Equal(1, D(o[3]));
+                // the stick centred: the hold captures the alpha flown
+                tick("0, 0, 0");
+                Assert.Equal("True", b.G("grdHoldP").ToString());
+                Assert.Equal(alpha, b.D("grdAHold"), 1e-9);
+                Assert.Equal("error ArgumentException: GRDTICK wants 17 reads, got 1\n", b.Run("PRINT ADDONS:BRATENO:GRDTICK(LIST(1))."));
             }
         }
 
