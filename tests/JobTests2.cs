@@ -1,6 +1,7 @@
 // BRATENO's guidance and page jobs through the booted host, each on input made for it: the RTLS
-// predictor, the GRTLS TAEM step, PEG and the PEG-8 shot, the OPS-2 orbit and maneuver pages and burn logic, the
-// ascent stick and ground loops (their constants in tests/data/asccss.ks, grd.ks) and the HUD registers BRATENO carries.
+// predictor, the GRTLS TAEM step, the deorbit-burn search, FTS, PEG and the PEG-8 shot, the OPS-2
+// orbit and maneuver pages and burn logic, the ascent stick and ground loops, and the HUD
+// registers BRATENO carries. The larger constant sets are in tests/data (aoa.ks, asccss.ks, grd.ks).
 using System;
 using System.Linq;
 using kOS.Safe.Encapsulation;
@@ -122,6 +123,35 @@ namespace Program.Tests
                 Assert.InRange(b.D("m"), 290, 300);
                 fts("0");
                 Assert.Equal("bad\n", b.Run("PRINT h:WHY."));
+            }
+        }
+
+        [Fact]
+        public void AoaFindsTheDeorbitBurnToTheSite()
+        {
+            using (var b = new Booted())
+            {
+                Func<string, Structure> solve = args =>
+                {
+                    b.Run("SET h TO ADDONS:BRATENO:AOASOLVE(LEXICON(" + args + ")).");
+                    for (int i = 0; i < 500 && b.Run("PRINT h:DONE.") != "True\n"; i++) System.Threading.Thread.Sleep(10);
+                    return b.G("h");
+                };
+                // from a 250 km circle on the equator to a site at 160 deg west (tests/data/aoa.ks: entry at -1.5 deg,
+                // 4000 km flown from the interface)
+                b.RunFile("aoa.ks");
+                solve("\"c\", aoaC, \"rv\", V(6621000, 0, 0), \"vv\", V(0, 7759.1, 0), \"tGeo\", 0, \"slat\", 0, \"slng\", -160, "
+                    + "\"dvMax\", 300, \"spent\", 0, \"threads\", 2, \"radial\", FALSE");
+                Assert.Equal("True True\n", b.Run("PRINT h:OK + \" \" + h:RESULT[\"found\"]. SET x TO h:RESULT[\"x\"]."));
+                var x = b.G("x");
+                // the entry angle at its target, the interface 4000 km (35.97 deg) short of the site, about 100 m/s retrograde
+                Assert.Equal(-1.5, D(K(x, "fpa")), 0.01);
+                Assert.InRange(Math.Abs(D(K(x, "f"))), 0, 1000);
+                Assert.Equal(4000 / 6371.0 * 180 / Math.PI, D(K(x, "lng")) - D(K(x, "aimLng")), 0.02);
+                Assert.InRange(D(K(x, "dvt")), -120, -90);
+                Assert.InRange(D(K(x, "t")), 300, 6000);
+                solve("\"rv\", V(6621000, 0, 0)");
+                Assert.Equal("False KeyNotFoundException: key c missing\n", b.Run("PRINT h:OK + \" \" + h:ERROR."));
             }
         }
 
