@@ -178,8 +178,17 @@ namespace Program.Tests
                     + "PRINT ADDONS:BRATENO:SIMCHECK(\"MPS 02\", \"C\", \"P\"). PRINT ADDONS:BRATENO:SIMCHECK(\"MPS 01\", \"C\", \"P\"). "
                     + "PRINT ADDONS:BRATENO:SIMCHECK(\"MPS 02\", \"L\", \"P\")."));
                 // the latch takes its level and seed once; free play stops under it
-                Assert.Equal("True\nFalse\nTrue 3\n\n", b.Run("PRINT ADDONS:BRATENO:SIMLATCH(3.9, 42). PRINT ADDONS:BRATENO:SIMLATCH(4, 43). "
+                Assert.Equal("True\nFalse\nTrue 4\n\n", b.Run("PRINT ADDONS:BRATENO:SIMLATCH(4.9, 42). PRINT ADDONS:BRATENO:SIMLATCH(3, 43). "
                     + "SET s TO ADDONS:BRATENO:SIMSTATE. PRINT s[0] + \" \" + s[1]. PRINT ADDONS:BRATENO:SIMRAND(100000, 5, \"ORBIT\")."));
+                // latched on orbit, the ticks offer a failure of a hosted code within a few minutes; the answer seats it
+                b.Run("PRINT ADDONS:BRATENO:SIMHOST(\"OPS2\", \"RCS 04;RCS 01;OMS 01\").");
+                string offer = "";
+                for (int i = 0; i < 60 && offer == ""; i++, b.Host.Wait(250))
+                    offer = b.Run("PRINT ADDONS:BRATENO:SIMTICK(TIME, \"ORBIT\", TRUE, 5).").Trim();
+                var f = offer.Split('|');
+                Assert.Contains(f[0], new[] { "RCS 04", "RCS 01", "OMS 01" });
+                Assert.Equal("CONFIRMED\nNONE\n", b.Run("PRINT ADDONS:BRATENO:SIMRES(\"" + f[0] + "\", \"" + f[1] + "\", \"OK\"). "
+                    + "PRINT ADDONS:BRATENO:SIMRES(\"" + f[0] + "\", \"" + f[1] + "\", \"OK\")."));
             }
         }
 
