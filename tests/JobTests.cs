@@ -1,6 +1,6 @@
-// BRATENO's vessel-side jobs through the booted host, on the tests' rig (tests/data/rig.craft):
-// wheels, drains, the screen, the near clip, the elbow, the plume meshes, the OPS-2 wake gate,
-// the GPC kick and sounds.
+// BRATENO's vessel-side jobs through the booted host, most on the tests' rig (tests/data/rig.craft):
+// wheels, drains, the screen, the near clip, the elbow, the plume meshes, the OPS-2 wake gate, the
+// GPC kick, sounds, the RCS map and tally, failures on engines, gimbals and jets, and the supervisor.
 using System;
 using System.IO;
 using System.Linq;
@@ -12,7 +12,7 @@ namespace Program.Tests
     public class JobTests
     {
         [Fact]
-        public void WheelsDrainsScreenAndNearClipAnswerFromTheCraft()
+        public void WheelsDrainsScreenNearClipElbowAndPlumesAnswerFromTheCraft()
         {
             using (var b = new Booted("rig.craft"))
             {
