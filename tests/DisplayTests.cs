@@ -60,7 +60,7 @@ namespace Program.Tests
         {
             using (var b = new Booted())
             {
-                Assert.EndsWith("TJSETUP: []\n", b.RunFile("data/tj.ks"));
+                Assert.EndsWith("TJSETUP: []\n", b.RunFile("tj.ks"));
                 const string Read = "PRINT tjBugM:STYLE:MARGIN:H + \",\" + tjBugM:STYLE:MARGIN:V + \" \" + tjTL[0]:TEXT + \" \" + tjBR[4]:TEXT + \" \" + tjClk:TEXT.";
                 // 6500 m/s 1500 km out on panel 1 (7000..5752.4 m/s, 786..2090 km): the flyer at 54 + 288 * 0.547 - 8, 28.8 + 230.4 * 0.427 - 5;
                 // Mach from 0.5 kPa against the home body's 2.25 Pa at 60 km (5.5 Pa at 55 km below)
@@ -91,7 +91,7 @@ namespace Program.Tests
         {
             using (var b = new Booted())
             {
-                Assert.EndsWith("EDSETUP: []\n", b.RunFile("data/ed.ks"));
+                Assert.EndsWith("EDSETUP: []\n", b.RunFile("ed.ks"));
                 const string Read = "PRINT edS[\"met\"][0]:TEXT + \" \" + edS[\"trk\"][0]:TEXT + \" \" + edS[\"zm\"][0]:TEXT + \" \" + edS[\"l2\"][0]:TEXT + \" \" + edS[\"l4\"][0]:TEXT"
                     + " + \" \" + edS[\"p1\"][0]:STYLE:MARGIN:H + \",\" + edS[\"p1\"][0]:STYLE:MARGIN:V + \" [\" + edS[\"lrw\"][0]:TEXT + \"]\".";
                 // the site 17 nm ahead (100 nm zoom), 162 nm to go; the runway's label finds no room beside the DB bug
@@ -116,7 +116,7 @@ namespace Program.Tests
         {
             using (var b = new Booted())
             {
-                Assert.EndsWith("ADSETUP: []\n", b.RunFile("data/ad.ks"));
+                Assert.EndsWith("ADSETUP: []\n", b.RunFile("ad.ks"));
                 b.Run("SET asc TO LEXICON(\"t_lo\", 0, \"phase\", \"STAGE2\", \"t_meco\", -1, \"kcmd\", 100, \"et_full\", 700000, \"s2_on\", TRUE, \"t_roll\", -1, "
                     + "\"fc\", FALSE, \"ssme\", LIST(1, 2, 3), \"g\", LEXICON(\"S_MECO\", FALSE, \"peg\", LEXICON(\"VDMAG\", 7800, \"RDMAG\", 6481000, \"GAMD\", 0.4, "
                     + "\"TGO\", 320, \"SCONV\", TRUE))).");
@@ -145,7 +145,7 @@ namespace Program.Tests
         {
             using (var b = new Booted())
             {
-                Assert.EndsWith("TDSETUP: []\n", b.RunFile("data/td.ks"));
+                Assert.EndsWith("TDSETUP: []\n", b.RunFile("td.ks"));
                 b.Run("SET tg TO LEXICON(\"g\", LEXICON(\"psha\", 150, \"dpsac\", 10), \"iphase\", 1, \"dm_msg\", \"\", \"drpred\", 60000, \"en\", 20000, "
                     + "\"en_of_dr\", 22000, \"href\", 6000, \"eow\", 18000, \"rf\", 5000, \"r2\", 0, \"rerrc\", 0, \"ysgn\", 1, \"nep\", TRUE, \"mep_avail\", FALSE, "
                     + "\"t_to_hac\", 100, \"strt_avail\", FALSE, \"dsbc\", 0.5, \"nz_total\", 1.2, \"qbarf\", 12000, \"qbref\", 11000, \"probe_valid\", FALSE, "

@@ -41,7 +41,7 @@ namespace Program.Tests
                     Assert.False(b.Host.Vessel.packed);
                     Assert.Equal(1, ((ScalarValue)((Lexicon)b.G("i"))[new StringValue("unpacks")]).GetDoubleValue());
                 }
-                finally { b.Run("SET WARP TO 0. SET a TO ADDONS:BRATENO:RAILSARM(\"OFF\", 0)."); }
+                finally { b.Run("SET WARP TO 0. SET a TO ADDONS:BRATENO:RAILSARM(\"OFF\", 0)."); b.Host.Wait(101); }
             }
         }
 

@@ -129,6 +129,7 @@ namespace Program.Tests
                 Assert.Equal("True MNVR 10 120\n", b.Run("SET c TO ADDONS:BRATENO:O2DAPCYC(LIST(FALSE, 0)). PRINT c[0] + \" \" + c[3] + \" \" + c[13] + \" \" + ROUND(c[5])."));
                 var c = b.Host.Vessel.ctrlState;
                 Assert.True(c.pitch != 0 && c.roll != 0 && c.yaw != 0);
+                b.Host.Wait(101);   // no kOS call for 100 ticks: the DAP lets go, as when a flight ends
             }
         }
 
