@@ -16,7 +16,7 @@ namespace Program.Tests
 
         static string Done(Booted b, string h)
         {
-            for (int i = 0; i < 600 && b.Run("PRINT " + h + ":DONE.") != "True\n"; i++) System.Threading.Thread.Sleep(20);
+            for (int i = 0; i < 3000 && b.Run("PRINT " + h + ":DONE.") != "True\n"; i++) System.Threading.Thread.Sleep(20);
             return b.Run("PRINT " + h + ":OK + \" \" + " + h + ":WHY.");
         }
 

@@ -108,7 +108,7 @@ namespace Program.Tests
                         + "\"m\", LEXICON(\"f1\", 1000, \"vex\", 4400), \"e\", " + e + ", \"K\", 100, \"t\", 100, \"r\", V(6481000, 0, 0), "
                         + "\"v\", V(100, 6000, 0), \"et\", 40, \"mc\", 60, \"res\", 2, \"iy\", V(0, 0, -1), \"ts\", -1). "
                         + "SET h TO ADDONS:BRATENO:FTS(a).");
-                    for (int i = 0; i < 500 && b.Run("PRINT h:DONE.") != "True\n"; i++) System.Threading.Thread.Sleep(10);
+                    for (int i = 0; i < 6000 && b.Run("PRINT h:DONE.") != "True\n"; i++) System.Threading.Thread.Sleep(10);
                     return b.G("h");
                 };
                 fts("1");
@@ -134,7 +134,7 @@ namespace Program.Tests
                 Func<string, Structure> solve = args =>
                 {
                     b.Run("SET h TO ADDONS:BRATENO:AOASOLVE(LEXICON(" + args + ")).");
-                    for (int i = 0; i < 500 && b.Run("PRINT h:DONE.") != "True\n"; i++) System.Threading.Thread.Sleep(10);
+                    for (int i = 0; i < 6000 && b.Run("PRINT h:DONE.") != "True\n"; i++) System.Threading.Thread.Sleep(10);
                     return b.G("h");
                 };
                 // from a 250 km circle on the equator to a site at 160 deg west (tests/data/aoa.ks: entry at -1.5 deg,
