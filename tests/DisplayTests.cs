@@ -98,7 +98,10 @@ namespace Program.Tests
                 Assert.Equal("0\n000/00:16:40 TRK 090 100 NM 162 +2.0 141,96 []\n", b.Run("PRINT " + Ed(2, 300000, -3, 90, 3000, 20, 1000) + ":LENGTH. " + Read));
                 // 8 nm out on a track of 80: the runway turned, its label placed; the prediction moved
                 Assert.Equal("0\n000/00:18:20 TRK 080 100 NM 81 -6.0 156,97 [RW09]\n", b.Run("PRINT " + Ed(-6, 150000, -1.5, 80, 2500, -30, 1100) + ":LENGTH. " + Read));
-                Assert.Equal("2 bug.png", b.Run("PRINT ADDONS:BRATENO:EDN + \" \" + edS[\"bug\"][0]:IMAGE.").Trim());
+                // back where the label finds no room: with TDHIDE on, the label left blank is hidden
+                Assert.Equal("True\n\nFalse\n", b.Run("PRINT edS[\"lrw\"][0]:VISIBLE. PRINT ADDONS:BRATENO:TDHIDE(\"blank.png\"). SET n TO "
+                    + Ed(2, 300000, -3, 90, 3000, 20, 1200) + ". PRINT edS[\"lrw\"][0]:VISIBLE. SET n TO ADDONS:BRATENO:TDHIDE(\"\")."));
+                Assert.Equal("3 bug.png", b.Run("PRINT ADDONS:BRATENO:EDN + \" \" + edS[\"bug\"][0]:IMAGE.").Trim());
                 Assert.Equal("error Exception: EDDRAW: 1 reads, not 33 or 34\n", b.Run("PRINT ADDONS:BRATENO:EDDRAW(LIST(0))."));
             }
         }
