@@ -199,11 +199,7 @@ namespace Example
                     var n = saved != null ? saved.GetNode(t.Name) : null;
                     if (n != null) vm.Load(n);
                 }
-            var state = Vessel.situation == Vessel.Situations.PRELAUNCH ? PartModule.StartState.PreLaunch : PartModule.StartState.Flying;
-            foreach (var p in Vessel.parts)
-                foreach (PartModule pm in p.Modules) pm.OnStartBeforePartAttachJoint(state);
-            foreach (var p in Vessel.parts)
-                foreach (PartModule pm in p.Modules) pm.OnStart(state);
+            StartParts(Vessel);
             Addons(KSPAddon.Startup.Flight);   // the flight scene's addons, beside its vessel (not a new scene)
             World.FlightPlans(Vessel, craftNode);
             BootProcessor();
@@ -218,12 +214,18 @@ namespace Example
             v.isActiveVessel = false;
             World.Place(v, Vessel);
             FlightGlobals.Vessels.Add(v);
+            StartParts(v);
+            return v;
+        }
+
+        /// <summary>The vessel's part modules started as the game starts them: OnStartBeforePartAttachJoint, then OnStart.</summary>
+        static void StartParts(Vessel v)
+        {
             var state = v.situation == Vessel.Situations.PRELAUNCH ? PartModule.StartState.PreLaunch : PartModule.StartState.Flying;
             foreach (var p in v.parts)
                 foreach (PartModule pm in p.Modules) pm.OnStartBeforePartAttachJoint(state);
             foreach (var p in v.parts)
                 foreach (PartModule pm in p.Modules) pm.OnStart(state);
-            return v;
         }
 
         /// <summary>The game's save at the end of a run: the craft as loaded, its VESSELMODULES node

@@ -44,9 +44,7 @@ namespace Example
             home.transform.rotation = Quaternion.Inverse(Quaternion.LookRotation(east, u));
             home.transform.position = v.CoMD - Vector3d.up * (home.Radius + v.altitude);
             home.angularVelocity = home.transform.rotation * new Vector3d(0, HomeSpin, 0);
-            v.mainBody = home;
-            // the orbital velocity: the surface velocity plus the ground's, unless the craft gives it
-            if (v.obt_velocity == Vector3d.zero) v.obt_velocity = v.srf_velocity + Vector3d.Cross(home.angularVelocity, v.CoMD - home.position);
+            OnBody(v, home);
         }
 
         /// <summary>A further vessel near the active one: where its STATE's latitude, longitude and altitude
@@ -60,6 +58,13 @@ namespace Example
             v.CoMD = active.CoMD + d;
             v.transform.position = v.CoMD;
             foreach (var p in v.parts) p.transform.position += (Vector3)d;
+            OnBody(v, home);
+        }
+
+        /// <summary>The vessel's main body, and its orbital velocity: the surface velocity plus the ground's,
+        /// unless the craft gives it.</summary>
+        static void OnBody(Vessel v, CelestialBody home)
+        {
             v.mainBody = home;
             if (v.obt_velocity == Vector3d.zero) v.obt_velocity = v.srf_velocity + Vector3d.Cross(home.angularVelocity, v.CoMD - home.position);
         }
