@@ -79,7 +79,7 @@ namespace Example
 
         /// <summary>The craft's FLIGHTPLAN nodes into Principia's plans for the vessel, each BURN with its
         /// ignition UT, duration, delta-v, and position and velocity at ignition in the main body's
-        /// non-rotating frame (the position kept, as Principia keeps it, as an offset from the Sun's place).</summary>
+        /// non-rotating frame.</summary>
         public static void FlightPlans(Vessel v, ConfigNode craft)
         {
             string id = v.id.ToString();
@@ -88,8 +88,7 @@ namespace Example
                 int p = Principia.FlightPlans.Add(id);
                 foreach (var b in fp.GetNodes("BURN"))
                 {
-                    Vector3d r = Vec(b, "position") + v.mainBody.position - Planetarium.fetch.Sun.position;
-                    Principia.FlightPlans.AddBurn(id, p, Num(b, "initial_time"), Num(b, "duration"), Vec(b, "delta_v"), r, Vec(b, "velocity"));
+                    Principia.FlightPlans.AddBurn(id, p, Num(b, "initial_time"), Num(b, "duration"), Vec(b, "delta_v"), v.mainBody, Vec(b, "position"), Vec(b, "velocity"));
                 }
             }
         }

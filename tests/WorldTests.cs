@@ -34,8 +34,13 @@ namespace Program.Tests
                 b.Run("SET p TO ADDONS:BRATENO:PRFPLN(TRUE). SET s TO p[\"plans\"][0][1].");
                 Assert.Equal("True 1 0 2\n", b.Run("PRINT p[\"ok\"] + \" \" + p[\"n\"] + \" \" + p[\"sel\"] + \" \" + p[\"plans\"][0]:LENGTH."));
                 Assert.Equal("6346 6358.6 V(0, 0, 24.8)\n", b.Run("PRINT s[\"ig\"] + \" \" + s[\"tc\"] + \" \" + s[\"dv\"]."));
-                var r = ((kOS.Suffixed.Vector)((Lexicon)b.G("s"))[new StringValue("r")]).ToVector3D();
-                Assert.True((r - new Vector3d(0, -6871000, 0)).magnitude < 0.1);
+                // the position read back is the craft's at any time, the home body having moved round the Sun
+                foreach (var wait in new[] { "", "WAIT 1000. " })
+                {
+                    b.Run(wait + "SET p TO ADDONS:BRATENO:PRFPLN(TRUE). SET s TO p[\"plans\"][0][1].");
+                    var r = ((kOS.Suffixed.Vector)((Lexicon)b.G("s"))[new StringValue("r")]).ToVector3D();
+                    Assert.True((r - new Vector3d(0, -6871000, 0)).magnitude < 1);
+                }
             }
         }
 

@@ -1,7 +1,8 @@
 // Stand-in for the Principia mod's flight plans, held in memory per vessel (by its id), and the
-// calls that read them through the plugin handle the adapter holds. A burn's position is its
-// offset from the Sun at ignition; its velocity and delta-v are in the plotting frame. Tests
-// and the host set plans with Add, AddBurn, Select and Clear.
+// calls that read them through the plugin handle the adapter holds. A burn's position is kept in
+// its main body's non-rotating frame, with the body, and read back as an offset from the Sun's
+// place now; its velocity and delta-v are in the plotting frame. Tests and the host set plans
+// with Add, AddBurn, Select and Clear.
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
@@ -12,6 +13,7 @@ namespace Principia
     {
         public double initial_time, duration;
         public Vector3d delta_v, position, velocity;
+        internal CelestialBody body;
     }
 
     public static class FlightPlans
@@ -37,10 +39,10 @@ namespace Principia
             return ps.selected = ps.all.Count - 1;
         }
         public static void AddBurn(string vessel_guid, int plan, double initial_time, double duration,
-                                   Vector3d delta_v, Vector3d position, Vector3d velocity)
+                                   Vector3d delta_v, CelestialBody body, Vector3d position, Vector3d velocity)
         {
             byVessel[vessel_guid].all[plan].Add(new Burn { initial_time = initial_time, duration = duration,
-                delta_v = delta_v, position = position, velocity = velocity });
+                delta_v = delta_v, body = body, position = position, velocity = velocity });
         }
         public static void Select(string vessel_guid, int plan) { byVessel[vessel_guid].selected = plan; }
         public static void Clear(string vessel_guid) { byVessel.Remove(vessel_guid); }
@@ -49,7 +51,12 @@ namespace Principia
         public static int Count(IntPtr plugin, string vessel_guid) { Plans ps = Of(plugin, vessel_guid); return ps == null ? 0 : ps.all.Count; }
         public static int Selected(IntPtr plugin, string vessel_guid) { Plans ps = Of(plugin, vessel_guid); return ps == null ? -1 : ps.selected; }
         public static int BurnCount(IntPtr plugin, string vessel_guid, int plan) { return Of(plugin, vessel_guid).all[plan].Count; }
-        public static Burn GetBurn(IntPtr plugin, string vessel_guid, int plan, int index) { return Of(plugin, vessel_guid).all[plan][index]; }
+        public static Burn GetBurn(IntPtr plugin, string vessel_guid, int plan, int index)
+        {
+            Burn b = Of(plugin, vessel_guid).all[plan][index];
+            return new Burn { initial_time = b.initial_time, duration = b.duration, delta_v = b.delta_v, velocity = b.velocity,
+                position = b.position + b.body.position - Planetarium.fetch.Sun.position };
+        }
 
         static Plans Of(IntPtr p, string vessel_guid)
         {
