@@ -12,8 +12,10 @@ namespace Principia
     public class Burn
     {
         public double initial_time, duration;
-        public Vector3d delta_v, position, velocity;
+        public Vector3d delta_v, velocity;
         internal CelestialBody body;
+        internal Vector3d r;
+        public Vector3d position { get { return r + body.position - Planetarium.fetch.Sun.position; } }
     }
 
     public static class FlightPlans
@@ -42,7 +44,7 @@ namespace Principia
                                    Vector3d delta_v, CelestialBody body, Vector3d position, Vector3d velocity)
         {
             byVessel[vessel_guid].all[plan].Add(new Burn { initial_time = initial_time, duration = duration,
-                delta_v = delta_v, body = body, position = position, velocity = velocity });
+                delta_v = delta_v, body = body, r = position, velocity = velocity });
         }
         public static void Select(string vessel_guid, int plan) { byVessel[vessel_guid].selected = plan; }
         public static void Clear(string vessel_guid) { byVessel.Remove(vessel_guid); }
@@ -51,12 +53,7 @@ namespace Principia
         public static int Count(IntPtr plugin, string vessel_guid) { Plans ps = Of(plugin, vessel_guid); return ps == null ? 0 : ps.all.Count; }
         public static int Selected(IntPtr plugin, string vessel_guid) { Plans ps = Of(plugin, vessel_guid); return ps == null ? -1 : ps.selected; }
         public static int BurnCount(IntPtr plugin, string vessel_guid, int plan) { return Of(plugin, vessel_guid).all[plan].Count; }
-        public static Burn GetBurn(IntPtr plugin, string vessel_guid, int plan, int index)
-        {
-            Burn b = Of(plugin, vessel_guid).all[plan][index];
-            return new Burn { initial_time = b.initial_time, duration = b.duration, delta_v = b.delta_v, velocity = b.velocity,
-                position = b.position + b.body.position - Planetarium.fetch.Sun.position };
-        }
+        public static Burn GetBurn(IntPtr plugin, string vessel_guid, int plan, int index) { return Of(plugin, vessel_guid).all[plan][index]; }
 
         static Plans Of(IntPtr p, string vessel_guid)
         {
