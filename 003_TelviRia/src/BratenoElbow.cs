@@ -157,7 +157,7 @@ namespace TelviRia
             SoftJointLimit l = j.lowAngularXLimit, hi = j.highAngularXLimit;
             // For z -90, soft (-180, 0) and mia 0, the high limit is -90 + 180 = 90 and the low
             // limit is -90 - 0 = -90.
-            hi.limit = z + Mathf.Abs(soft0 - mia);
+            hi.limit = z - (soft0 - mia);
             l.limit = z - (soft1 - mia);
             j.highAngularXLimit = hi;
             j.lowAngularXLimit = l;
