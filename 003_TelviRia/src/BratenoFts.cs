@@ -329,7 +329,7 @@ public class FtsJob
             if (md=="PRESS") return need;
             double h0 = double.IsNaN(hfloor)? C.DRP_MIN_ALT : hfloor;
             double hm = (r.Mag-C.R-h0)/10.0;
-            if (down) hm=Math.Min(hm, (hmin-C.DRP_MIN_ALT)/10.0);
+            if (down) hm=Math.Min(hm, (hmin-h0)/10.0);
             if (md=="TAL") return Math.Min(need+C.ARD_TAL_VGO_TOL, hm);
             double tot=C.ARD_OMS_DV; if (C.OMS_DV_NOW>0) tot=C.OMS_DV_NOW;
             return Math.Min(tot-AtoNeed(r,v), hm);
@@ -490,7 +490,7 @@ public class RtJob
     /// <summary>
     /// Returns -1 if no estimate ever qualified.
     /// </summary>
-    public double Margin() { return ok? MBO-MF-C.RTLS_M_BIAS : -1; }
+    public double Margin() { return ok? MF-MBO : -1; }
 }
 
 /// <summary>
