@@ -475,8 +475,8 @@ namespace TelviRia
                 // whole RK step.
                 foreach (double o in new double[] { o0, o1 })
                     if (t + 1e-6 < o && o < t + n - 1e-6) n = o - t;
-                // Time to reach reserve at a mass flow of F1/vex.
-                double eT = (et - res) / (F1 / vex);
+                // Time to reach reserve at the step-start mass flow, with thrust capped by F.AL.
+                double eT = (et - res) / (Math.Min(F1, F.AL * mcF(t, et)) / vex);
                 bool r2e = eT <= n;               // cap the step to reach the reserve exactly
                 if (r2e) n = Math.Max(eT, 0.0);
                 if (n > 1e-9)
