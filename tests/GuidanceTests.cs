@@ -78,6 +78,11 @@ namespace Program.Tests
                 Assert.InRange(high, 55.5, 59.9);
                 Assert.True(b.D("bk") > high + 1);
                 Assert.True(b.D("EPR_GS_ACMD") > 40);
+                // the parasitic tables read half a bracket below alpha's first one: its first row
+                b.Run("SET EPR_PAR_SHIFT TO 3.5.");
+                b.RunFile("eg.ks");
+                Assert.Equal("", b.Run(string.Format(step, 9)));
+                Assert.InRange(b.D("bk"), 55.5, 59.9);
             }
         }
 

@@ -295,7 +295,7 @@ namespace TelviRia
             double ap = DpM.Sin(Math.Max(0, Math.Min(90, aoa)));
             double iA = Bracket(C.EPR_LIFT_CURVE, ap), iM = Bracket(C.EPR_LIFT_MACH, mach);
             // The parasitic curves use the bracket index shifted down by EPR_PAR_SHIFT.
-            double iPar = Math.Max(0, iA - C.EPR_PAR_SHIFT);
+            double iPar = Math.Max(0, Math.Floor(iA - C.EPR_PAR_SHIFT));
             double cl = C.EPR_K_LIFT * HermAt(C.EPR_LIFT_CURVE, ap, iA) * HermAt(C.EPR_LIFT_MACH, mach, iM);
             double cPar = C.EPR_K_PAR * (
                 C.EPR_PAR_W_WING * HermAt(C.EPR_WING_PAR_A, ap, iPar) * HermAt(C.EPR_WING_PAR_M, mach, iM)

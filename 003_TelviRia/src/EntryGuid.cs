@@ -561,7 +561,7 @@ namespace TelviRia
             int mseg = Bracket(LIFT_MACH, mach);
 
             // Parasite tables are read at the lift bracket shifted by PAR_SHIFT.
-            double vs = Max(0, seg - PAR_SHIFT);
+            double vs = Max(0, Math.Floor(seg - PAR_SHIFT));
 
             // The brackets come from LIFT_CURVE and LIFT_MACH and are reused as row indices into
             // the parasite tables. HermAt then reads x0 and x1 from those tables themselves. A

@@ -216,7 +216,7 @@ namespace TelviRia
             double ai=Bracket(c.LIFT_CURVE,sn),mi=Bracket(c.LIFT_MACH,mach);
             // The parasite tables reuse the lift-curve and lift-Mach cursors, so they must share
             // those tables' key positions.
-            double pai=Math.Max(0,ai-c.PAR_SHIFT);
+            double pai=Math.Max(0,Math.Floor(ai-c.PAR_SHIFT));
             double cl=c.K_LIFT*HermAt(c.LIFT_CURVE,sn,ai)*HermAt(c.LIFT_MACH,mach,mi);
             double cp=c.K_PAR*(
                 c.PAR_W_WING*HermAt(c.WING_PAR_A,sn,pai)*HermAt(c.WING_PAR_M,mach,mi)

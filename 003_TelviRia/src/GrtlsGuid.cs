@@ -290,7 +290,7 @@ namespace TelviRia {
             double im = Bracket(LIFT_MACH, mach);
             // The parasitic curves use the lift segment shifted down by PAR_SHIFT, and at 0 they
             // fall back to the first row.
-            double ip = Max(0, ia - PAR_SHIFT);
+            double ip = Max(0, System.Math.Floor(ia - PAR_SHIFT));
             double cl = K_LIFT * HermAt(LIFT_CURVE, s, ia) * HermAt(LIFT_MACH, mach, im);
             double par = K_PAR * (PAR_W_WING * HermAt(WING_PAR_A, s, ip) * HermAt(WING_PAR_M, mach, im)
                                 + PAR_W_FUS * HermAt(FUS_PAR_A, s, ip) * HermAt(FUS_PAR_M, mach, im)
