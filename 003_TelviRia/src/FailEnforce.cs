@@ -911,6 +911,7 @@ namespace TelviRia
                 {
                     angle = surface.deployAngle;
                     held[pm] = angle;
+                    u.Undo.Add(() => { held.Remove(pm); heldDep.Remove(pm); });
                 }
                 bool deploy;
                 if (!heldDep.TryGetValue(pm, out deploy))
@@ -958,6 +959,7 @@ namespace TelviRia
                 // Convert.ToSingle reads the field whether it is stored as int or float.
                 flap = Convert.ToSingle(fFlap.GetValue(pm), CultureInfo.InvariantCulture);
                 held[pm] = flap;
+                u.Undo.Add(() => held.Remove(pm));
             }
             bool changed = false;
             FieldInfo[] axes = new FieldInfo[] { fPitch, fYaw, fRoll };
