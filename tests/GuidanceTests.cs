@@ -37,6 +37,13 @@ namespace Program.Tests
                 Assert.InRange(N(ags, "nz_c4"), 0, 0.01);
                 Assert.NotEqual(c1, N(ags, "nz_c"), 3);
                 Assert.Equal("\n", b.Run("PRINT ADDONS:BRATENO:ALERROR."));
+                // the alpha command held to its rate once, then within it: the trim integrates again
+                b.Run("SET f TO LEXICON(\"trim\", 0, \"alpha_rl\", 0, \"nz_sat\", 0, \"alpha_ff\", 0, \"rl_bind\", 0). "
+                    + "PRINT ADDONS:BRATENO:FCALALPHA(f, 1, 14500, 0.47, 0.1, 30). PRINT ADDONS:BRATENO:FCALALPHA(f, 1, 14500, 0.47, 100, 30). "
+                    + "PRINT ADDONS:BRATENO:FCALTRIM(f, 1.2, 1, 14500, 0.1).");
+                var f = (Lexicon)b.G("f");
+                Assert.Equal(0, N(f, "rl_bind"));
+                Assert.True(N(f, "trim") > 0);
             }
         }
 

@@ -222,6 +222,7 @@ public class Fcs
             double rl = (rlim >= 0 ? rlim : TG_NZL_ALPHA_RATE) * dt;
             if (cmd > prev + rl) { cmd = prev + rl; tg["alpha_rl_bind"] = 1; }
             else if (cmd < prev - rl) { cmd = prev - rl; tg["alpha_rl_bind"] = -1; }
+            else tg["alpha_rl_bind"] = 0;
         }
         tg["alpha_rl"] = cmd;
         return cmd;
@@ -267,6 +268,7 @@ public class Fcs
         double rl = (rlim >= 0 ? rlim : TG_NZL_ALPHA_RATE) * dt;
         if (cmd > fc.N("alpha_rl") + rl) { cmd = fc.N("alpha_rl") + rl; fc["rl_bind"] = 1; }
         else if (cmd < fc.N("alpha_rl") - rl) { cmd = fc.N("alpha_rl") - rl; fc["rl_bind"] = -1; }
+        else fc["rl_bind"] = 0;
         fc["alpha_rl"] = cmd;
         return cmd;
     }
