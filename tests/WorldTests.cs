@@ -118,6 +118,10 @@ namespace Program.Tests
                 Assert.Equal("True 1433\ntaemvel 5873\ntaemalt 4484\ntaemalt 3217\n", b.Run("PRINT h:OK + \" \" + ROUND(h:TCOAST). "
                     + "PRINT h:END(0)[\"TERM_WHY\"] + \" \" + ROUND(h:END(0)[\"IARC\"] / 1000). PRINT h:END(1)[\"TERM_WHY\"] + \" \" + ROUND(h:END(1)[\"IARC\"] / 1000). "
                     + "PRINT h:END(2)[\"TERM_WHY\"] + \" \" + ROUND(h:END(2)[\"IARC\"] / 1000)."));
+                // from apoapsis with a dip of 1 km into the air, missed by the doubled probes until a later revolution: the first descent
+                b.Run("SET fam[\"vv\"] TO V(0, 7590.9 * 0.8788, 7590.9 * 0.4772). SET h TO ADDONS:BRATENO:FAMSTART(fam).");
+                Assert.Equal("", Done(b, "h"));
+                Assert.Equal("2598\n", b.Run("PRINT ROUND(h:TCOAST)."));
                 // a lexicon without the constants: FAMSTART's own message names the first missing
                 Assert.StartsWith("KeyNotFoundException: FAMSTART: no key", b.Run("SET x TO ADDONS:BRATENO:FAMSTART(LEXICON()). PRINT ADDONS:BRATENO:FAMERROR.").Trim());
             }

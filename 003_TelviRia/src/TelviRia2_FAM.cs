@@ -179,6 +179,14 @@ namespace TelviRia
 				Vec3 r, v; KepState(rv, vv, tB, out r, out v);
 				if (r.Mag > re) return -1;     //  no crossing inside the horizon
 			}
+			{
+				//  narrow to the first descent: from now, or the next apoapsis, to the next periapsis
+				double ra = rv.Mag, vm = vv.Mag, a = 1.0 / (2.0/ra - vm*vm/C.MU);
+				double c2 = Vec3.Dot(rv, vv)/Math.Sqrt(C.MU)/Math.Sqrt(a), c1 = 1.0 - ra/a;
+				double Mn = Atan2(c2, c1)*C.DEGTORAD - c2, n = Math.Sqrt(C.MU/(a*a*a));
+				tA = Mn < 0 ? 0 : (Math.PI - Mn)/n;
+				tB = Math.Min(tB, (Mn < 0 ? -Mn : 2*Math.PI - Mn)/n);
+			}
 			// 34 halvings shrink the bracket by 2^34 ≈ 1.7e10, so a 640 s bracket ends about 4e-8
 			// s wide. tB stays on the inside side.
 			for (int it = 0; it < 34; it++)
