@@ -167,6 +167,7 @@ namespace TelviRia
                 }
             int rimColor = MostCommon(rc2);
             double rimG = (rimColor >> 8) & 255;
+            if (rimG == bgG) return null;
             double[] rim = { (rimColor >> 16) & 255, rimG, rimColor & 255 };
             // Three scanlines each way. Each side of a line yields an edge and a thickness, and
             // all thicknesses are pooled in T.
