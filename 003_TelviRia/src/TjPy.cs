@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Numerics;
 
 namespace TelviRia {
 // Python-compatible float parsing and number formatting.
@@ -110,15 +111,16 @@ public static class TjPy {
         } else {
             // x * 10^nd equals num / 2^sh. q is the floor, and rem decides the half-to-even
             // rounding.
-            ulong num = mant * den;
+            BigInteger num = (BigInteger)mant * den;
             int sh = -exp;
-            ulong q, rem, half;
-            // With sh >= 64 the quotient is 0, and half is set so that rem never rounds it up.
-            if (sh >= 64) { q = 0; rem = num; half = ulong.MaxValue; }
+            BigInteger q, rem, half;
+            // With sh >= 64 and num below 2^(sh-1) the quotient is 0, and half is set so that rem
+            // never rounds it up.
+            if (sh >= 64 && num < (BigInteger.One << (sh - 1))) { q = 0; rem = num; half = BigInteger.One << (sh - 1); }
             else {
                 q = num >> sh;
                 rem = num - (q << sh);
-                half = 1UL << (sh - 1);
+                half = BigInteger.One << (sh - 1);
             }
             if (rem > half || (rem == half && (q & 1) == 1)) q++;
             d = q.ToString(CultureInfo.InvariantCulture);
