@@ -6,7 +6,7 @@ using kOS.Safe.Exceptions;
 
 namespace kOS.Safe.Encapsulation
 {
-    // the code spells it kOS.Safe.Encapsulation.ISuffix (TelviRia2_FAM.cs); the others import both namespaces
+    // the code spells it kOS.Safe.Encapsulation.ISuffix (FamJob.cs); the others import both namespaces
     public interface ISuffix
     {
         string Description { get; }

@@ -72,7 +72,7 @@ namespace TelviRia
 			ro = r1; vo = rv*gd + vv*fd;
 		}
 
-		//  eight.1  the J2 field
+		//  the J2 field
 		//
 		//  The disturbing acceleration, which is all of the J2: the Kepler step has no knowledge
 		//  of the oblateness, so the planet stays a point mass and the J2 enters only through this.
@@ -89,7 +89,7 @@ namespace TelviRia
 			return (rv * (1.0 - c2xy) + C.WAXIS * (2.0 * s)) * sc;
 		}
 
-		//  eight.2  the point-mass gravity plus the J2
+		//  the point-mass gravity plus the J2
 
 		Vec3 J2Grav(Vec3 rv)
 		{
@@ -114,7 +114,7 @@ namespace TelviRia
 			vo = vv + (a1 + a2 * 2 + a3 * 2 + a4) * (h / 6);
 		}
 
-		//  eight.3  to atmospheric entry, under the J2 field
+		//  to atmospheric entry, under the J2 field
 		//
 		//  Steps 30 s at a time, up to 20000 s, and bisects the step that crosses the top of
 		//  the atmosphere.  Returns the entry epoch and the state there, or -1 if there is no
@@ -159,7 +159,7 @@ namespace TelviRia
 
 		double KepToEI(Vec3 rv, Vec3 vv, out Vec3 ro, out Vec3 vo)
 		{
-			if (C.J2_ON) return J2ToEI(rv, vv, out ro, out vo);     //  eight.3
+			if (C.J2_ON) return J2ToEI(rv, vv, out ro, out vo);
 
 			double re = C.R + C.ATM;
 			ro = rv; vo = vv;
