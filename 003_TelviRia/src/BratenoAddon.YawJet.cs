@@ -417,7 +417,7 @@ namespace TelviRia
 			}));
 		}
 
-		static BooleanValue jz()
+		static BooleanValue LeverLive()
 		{
 			return new BooleanValue(AfbwThrottle.LeverLive);
 		}
@@ -425,7 +425,7 @@ namespace TelviRia
 		// LEVERLIVE: whether the throttle lever reports a real position.
 		void RegisterLever()
 		{
-			AddSuffix("LEVERLIVE", new Suffix<BooleanValue>(jz));
+			AddSuffix("LEVERLIVE", new Suffix<BooleanValue>(LeverLive));
 		}
 
 		// The fly-by-wire channel's suffixes: the RCS jets on yaw only, the vessel's authority per
@@ -544,22 +544,22 @@ namespace TelviRia
 			}
 		}
 
-		ListValue kg(ListValue l, ScalarValue t)
+		ListValue ArmRate(ListValue l, ScalarValue t)
 		{
 			return ArmCmd(l, t, false, null);
 		}
 
-		ListValue kh(ListValue l, ScalarValue t, ScalarValue b)
+		ListValue ArmGoto(ListValue l, ScalarValue t, ScalarValue b)
 		{
 			return ArmCmd(l, t, true, b);
 		}
 
-		static ListValue kj()
+		static ListValue ArmState()
 		{
 			return ArmStateOf(true);
 		}
 
-		static BooleanValue kl()
+		static BooleanValue ArmAlive()
 		{
 			ArmDriveKsp arm = ArmDriveKsp.Live;
 			if (arm != null)
@@ -570,7 +570,7 @@ namespace TelviRia
 			return new BooleanValue(arm != null);
 		}
 
-		static StringValue km(StringValue w)
+		static StringValue ArmFree(StringValue w)
 		{
 			ArmDriveKsp arm = ArmDriveKsp.Live;
 			if (arm != null)
@@ -581,12 +581,12 @@ namespace TelviRia
 			return new StringValue("");
 		}
 
-		StringValue lc(ListValue l)
+		StringValue AscDapArm(ListValue l)
 		{
 			return new StringValue(AsdArm(shared.Vessel, l));
 		}
 
-		static ScalarValue le(Direction d, ListValue l)
+		static ScalarValue AscDapTgt(Direction d, ListValue l)
 		{
 			asdTgt = d.Rotation;
 			asdWff = AsdV(l, 0);
@@ -597,18 +597,18 @@ namespace TelviRia
 			return ScalarValue.Create(0);
 		}
 
-		static BooleanValue lf()
+		static BooleanValue AscDapOff()
 		{
 			AsdOff("ASCDAPOFF");
 			return new BooleanValue(true);
 		}
 
-		ListValue lg(ListValue l)
+		ListValue AscIhat(ListValue l)
 		{
 			return AsdIhat(shared.Vessel, l);
 		}
 
-		static ListValue lh()
+		static ListValue AscDapState()
 		{
 			ListValue listValue4 = new ListValue();
 			((ListValue<Structure>)listValue4).Add((Structure)new BooleanValue(asdOn));
@@ -623,12 +623,12 @@ namespace TelviRia
 			return listValue4;
 		}
 
-		static StringValue lm(ListValue l)
+		static StringValue AscMecoSet(ListValue l)
 		{
 			return new StringValue(AmcSet(l));
 		}
 
-		static ScalarValue lq()
+		static ScalarValue AscMecoTake()
 		{
 			// A pending press wins and is consumed in one read; early counts then return 2 once
 			// per call, so amcEarly = 3 gives 2 three times, then 0.
@@ -645,7 +645,7 @@ namespace TelviRia
 			return ScalarValue.Create((object)0);
 		}
 
-		static ListValue lr()
+		static ListValue AscMecoState()
 		{
 			ListValue listValue4 = new ListValue();
 			((ListValue<Structure>)listValue4).Add((Structure)ScalarValue.Create((object)amcMode));
@@ -661,67 +661,67 @@ namespace TelviRia
 			return listValue4;
 		}
 
-		static Vector3d ls(Structure s)
+		static Vector3d DapVecIn(Structure s)
 		{
 			return ((Vector)s).ToVector3D();
 		}
 
-		static Structure lt(Vector3d v)
+		static Structure DapVecOut(Vector3d v)
 		{
 			return new Vector(v);
 		}
 
-		string lu()
+		string DapFtCols()
 		{
 			return FtGroundCols(shared.Vessel);
 		}
 
-		Structure lw(ListValue l)
+		Structure DapTick(ListValue l)
 		{
 			return dapHost.Tick(shared.Cpu, l);
 		}
 
-		StringValue lz()
+		StringValue DapError()
 		{
 			return new StringValue(dapHost.Error);
 		}
 
-		static BooleanValue me()
+		static BooleanValue DapReady()
 		{
 			return BooleanValue.True;
 		}
 
-		ScalarValue mf()
+		ScalarValue DapN()
 		{
 			return ScalarValue.Create((object)dapHost.Ticks);
 		}
 
-		ScalarValue mn(StringValue s, ScalarValue p)
+		ScalarValue EngInd(StringValue s, ScalarValue p)
 		{
 			return ScalarValue.Create((object)EiSet(shared.Vessel, ((object)s).ToString(), p.GetDoubleValue()));
 		}
 
-		static BooleanValue mo(BooleanValue a)
+		static BooleanValue OmsHoldSet(BooleanValue a)
 		{
 			return new BooleanValue(OmsHold.Set(a));
 		}
 
-		static BooleanValue mp()
+		static BooleanValue OmsHoldOff()
 		{
 			return new BooleanValue(OmsHold.Off());
 		}
 
-		Func<double, double> mw()
+		Func<double, double> MainBodyPres()
 		{
 			return PresTab.Of(shared.Vessel.mainBody);
 		}
 
-		static Vector3d nf(Structure s)
+		static Vector3d EntryVecIn(Structure s)
 		{
 			return ((Vector)s).ToVector3D();
 		}
 
-		static Structure ng(Vector3d v)
+		static Structure EntryVecOut(Vector3d v)
 		{
 			return new Vector(v);
 		}
