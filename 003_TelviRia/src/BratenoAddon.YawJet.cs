@@ -276,19 +276,19 @@ namespace TelviRia
 		/// </summary>
 		static double D(Lexicon l, string k)
 		{
-			return Convert.ToDouble(((ScalarValue)l[new StringValue(k)]).GetDoubleValue());
+			return ((ScalarValue)l[new StringValue(k)]).GetDoubleValue();
 		}
 
 		static double[] DL(Lexicon l, string k)
 		{
-			ListValue listValue3 = (ListValue)l[new StringValue(k)];
+			ListValue list = (ListValue)l[new StringValue(k)];
 			// An empty list gives an empty array; every element must be scalar.
-			double[] array = new double[((ListValue<Structure>)listValue3).Count];
-			for (int i = 0; i < ((ListValue<Structure>)listValue3).Count; i++)
+			double[] values = new double[list.Count];
+			for (int i = 0; i < list.Count; i++)
 			{
-				array[i] = ((ScalarValue)((ListValue<Structure>)listValue3)[i]).GetDoubleValue();
+				values[i] = ((ScalarValue)list[i]).GetDoubleValue();
 			}
-			return array;
+			return values;
 		}
 
 		static Vec3 VV(Structure s)
@@ -301,7 +301,7 @@ namespace TelviRia
 		{
 			try
 			{
-				Setup1(l);
+				ReadConsts(l);
 			}
 			catch (Exception)
 			{
@@ -311,7 +311,7 @@ namespace TelviRia
 			}
 		}
 
-		private void Setup1(Lexicon l)
+		private void ReadConsts(Lexicon l)
 		{
 			var fc = new FtsConsts();
 			foreach (var f in typeof(FtsConsts).GetFields())
@@ -364,7 +364,7 @@ namespace TelviRia
 			var h = new FtsHandle();
 			try
 			{
-				return StartFts1(a, h);
+				return QueueFts(a, h);
 			}
 			catch (Exception ex)
 			{
@@ -374,7 +374,7 @@ namespace TelviRia
 				return h;
 			}
 		}
-		private FtsHandle StartFts1(Lexicon a, FtsHandle h)
+		private FtsHandle QueueFts(Lexicon a, FtsHandle h)
 		{
 			if (consts == null) throw new InvalidOperationException("ADDONS:BRATENO:SETUP first");
 			string md = ((StringValue)a[new StringValue("md")]).ToString();
@@ -408,12 +408,12 @@ namespace TelviRia
 			// RCS ΔV tally: [dvx,dvy,dvz,ticks].
 			AddSuffix("RCSDV", new Suffix<ListValue>(delegate()
 			{
-				ListValue listValue = new ListValue();
-				((ListValue<Structure>)listValue).Add((Structure)ScalarValue.Create((object)RcsDv.Sum.x));
-				((ListValue<Structure>)listValue).Add((Structure)ScalarValue.Create((object)RcsDv.Sum.y));
-				((ListValue<Structure>)listValue).Add((Structure)ScalarValue.Create((object)RcsDv.Sum.z));
-				((ListValue<Structure>)listValue).Add((Structure)ScalarValue.Create((object)RcsDv.Ticks));
-				return listValue;
+				ListValue l = new ListValue();
+				l.Add(ScalarValue.Create(RcsDv.Sum.x));
+				l.Add(ScalarValue.Create(RcsDv.Sum.y));
+				l.Add(ScalarValue.Create(RcsDv.Sum.z));
+				l.Add(ScalarValue.Create(RcsDv.Ticks));
+				return l;
 			}));
 		}
 
@@ -610,17 +610,17 @@ namespace TelviRia
 
 		static ListValue AscDapState()
 		{
-			ListValue listValue4 = new ListValue();
-			((ListValue<Structure>)listValue4).Add((Structure)new BooleanValue(asdOn));
-			((ListValue<Structure>)listValue4).Add((Structure)ScalarValue.Create((object)asdEng));
-			((ListValue<Structure>)listValue4).Add((Structure)ScalarValue.Create((object)asd.Sat));
-			((ListValue<Structure>)listValue4).Add((Structure)new Vector(asd.E.x * 57.2958, asd.E.y * 57.2958, asd.E.z * 57.2958));
-			((ListValue<Structure>)listValue4).Add((Structure)new Vector(asd.W.x * 57.2958, asd.W.y * 57.2958, asd.W.z * 57.2958));
-			((ListValue<Structure>)listValue4).Add((Structure)new Vector(asd.U.x, asd.U.y, asd.U.z));
-			((ListValue<Structure>)listValue4).Add((Structure)ScalarValue.Create((object)asd.Ticks));
-			((ListValue<Structure>)listValue4).Add((Structure)new StringValue(asdWhy));
-			((ListValue<Structure>)listValue4).Add((Structure)ScalarValue.Create((object)asdMass));
-			return listValue4;
+			ListValue l = new ListValue();
+			l.Add(new BooleanValue(asdOn));
+			l.Add(ScalarValue.Create(asdEng));
+			l.Add(ScalarValue.Create(asd.Sat));
+			l.Add(new Vector(asd.E.x * 57.2958, asd.E.y * 57.2958, asd.E.z * 57.2958));
+			l.Add(new Vector(asd.W.x * 57.2958, asd.W.y * 57.2958, asd.W.z * 57.2958));
+			l.Add(new Vector(asd.U.x, asd.U.y, asd.U.z));
+			l.Add(ScalarValue.Create(asd.Ticks));
+			l.Add(new StringValue(asdWhy));
+			l.Add(ScalarValue.Create(asdMass));
+			return l;
 		}
 
 		static StringValue AscMecoSet(ListValue l)
@@ -635,30 +635,30 @@ namespace TelviRia
 			if (amcPress > 0)
 			{
 				amcPress = 0;
-				return ScalarValue.Create((object)1);
+				return ScalarValue.Create(1);
 			}
 			if (amcEarly > 0)
 			{
 				amcEarly--;
-				return ScalarValue.Create((object)2);
+				return ScalarValue.Create(2);
 			}
-			return ScalarValue.Create((object)0);
+			return ScalarValue.Create(0);
 		}
 
 		static ListValue AscMecoState()
 		{
-			ListValue listValue4 = new ListValue();
-			((ListValue<Structure>)listValue4).Add((Structure)ScalarValue.Create((object)amcMode));
-			((ListValue<Structure>)listValue4).Add((Structure)new BooleanValue(amc.Limiting));
-			((ListValue<Structure>)listValue4).Add((Structure)ScalarValue.Create((object)amc.Cap));
-			((ListValue<Structure>)listValue4).Add((Structure)ScalarValue.Create((object)amc.Allowed));
-			((ListValue<Structure>)listValue4).Add((Structure)ScalarValue.Create((object)amc.ANow));
-			((ListValue<Structure>)listValue4).Add((Structure)ScalarValue.Create((object)amcFinal));
-			((ListValue<Structure>)listValue4).Add((Structure)ScalarValue.Create((object)amcLimitedTicks));
-			((ListValue<Structure>)listValue4).Add((Structure)new BooleanValue(amc.AtFloor));
-			((ListValue<Structure>)listValue4).Add((Structure)ScalarValue.Create((object)amc.ALimit));
-			((ListValue<Structure>)listValue4).Add((Structure)new BooleanValue(amc.Gate));
-			return listValue4;
+			ListValue l = new ListValue();
+			l.Add(ScalarValue.Create(amcMode));
+			l.Add(new BooleanValue(amc.Limiting));
+			l.Add(ScalarValue.Create(amc.Cap));
+			l.Add(ScalarValue.Create(amc.Allowed));
+			l.Add(ScalarValue.Create(amc.ANow));
+			l.Add(ScalarValue.Create(amcFinal));
+			l.Add(ScalarValue.Create(amcLimitedTicks));
+			l.Add(new BooleanValue(amc.AtFloor));
+			l.Add(ScalarValue.Create(amc.ALimit));
+			l.Add(new BooleanValue(amc.Gate));
+			return l;
 		}
 
 		static Vector3d DapVecIn(Structure s)
@@ -693,12 +693,12 @@ namespace TelviRia
 
 		ScalarValue DapN()
 		{
-			return ScalarValue.Create((object)dapHost.Ticks);
+			return ScalarValue.Create(dapHost.Ticks);
 		}
 
 		ScalarValue EngInd(StringValue s, ScalarValue p)
 		{
-			return ScalarValue.Create((object)EiSet(shared.Vessel, ((object)s).ToString(), p.GetDoubleValue()));
+			return ScalarValue.Create(EiSet(shared.Vessel, s.ToString(), p.GetDoubleValue()));
 		}
 
 		static BooleanValue OmsHoldSet(BooleanValue a)

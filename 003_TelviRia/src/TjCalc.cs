@@ -124,7 +124,7 @@ namespace TelviRia {
                 pd[code] = v;
             }
             Ops.Add(w);
-            Ops.Add(ScalarValue.Create((object)code));
+            Ops.Add(ScalarValue.Create(code));
             Ops.Add(v);
         }
 
@@ -133,8 +133,7 @@ namespace TelviRia {
             if (a is ScalarValue && b is ScalarValue)
                 return ((ScalarValue)a).GetDoubleValue() == ((ScalarValue)b).GetDoubleValue();
             if (a is StringValue && b is StringValue)
-                return ((object)a).ToString() ==
-                    (string)((object)b).ToString();
+                return a.ToString() == b.ToString();
             return false;
         }
 
