@@ -225,17 +225,17 @@ namespace TelviRia
 
 		StringValue TgCycle(Lexicon tg, Lexicon st, ListValue gl)
 		{
-			StringValue stringValue;
+			StringValue reply;
 			try
 			{
 				if (tgm == null)
 				{
-					stringValue = new StringValue("TGSETUP first (" + tgErr + ")");
+					reply = new StringValue("TGSETUP first (" + tgErr + ")");
 				}
 				else
 				{
 					TaemgKos.Cycle(tgm, tg, st, gl);
-					stringValue = new StringValue("");
+					reply = new StringValue("");
 				}
 			}
 			catch (Exception ex)
@@ -243,9 +243,9 @@ namespace TelviRia
 				// A failed cycle keeps tgm, so later cycles still run; only the error text is
 				// replaced.
 				tgErr = ex.GetType().Name + ": " + ex.Message;
-				stringValue = new StringValue("error " + tgErr);
+				reply = new StringValue("error " + tgErr);
 			}
-			return stringValue;
+			return reply;
 		}
 
 		/// <summary>
