@@ -59,7 +59,7 @@ public class HudEye {
 		try {
 			ready = false;
 			string nm;
-			var p = Full(((object)file).ToString(), out nm);
+			var p = Full(file.ToString(), out nm);
 			if (p == null) return Fail("not an eye file: " + file);
 			path = p;
 			fileName = nm;

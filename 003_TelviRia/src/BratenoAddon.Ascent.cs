@@ -163,8 +163,8 @@ namespace TelviRia
             ListValue r = new ListValue();
             // Only the first four of the six values are returned. asdIk is a shared buffer and is
             // used only when it passed the check.
-            for (int i = 0; i < 4; i++) r.Add((Structure)ScalarValue.Create(why == null ? asdIk[i] : pi[i]));
-            r.Add((Structure)new StringValue(why ?? ""));
+            for (int i = 0; i < 4; i++) r.Add(ScalarValue.Create(why == null ? asdIk[i] : pi[i]));
+            r.Add(new StringValue(why ?? ""));
             return r;
         }
 
@@ -381,16 +381,16 @@ namespace TelviRia
             {
                 ListValue o = new ListValue();
                 // Scripts read these by position, so the order must stay fixed.
-                o.Add((Structure)ScalarValue.Create(amcMode));
-                o.Add((Structure)new BooleanValue(amc.Limiting));
-                o.Add((Structure)ScalarValue.Create(amc.Cap));
-                o.Add((Structure)ScalarValue.Create(amc.Allowed));
-                o.Add((Structure)ScalarValue.Create(amc.ANow));
-                o.Add((Structure)ScalarValue.Create(amcFinal));
-                o.Add((Structure)ScalarValue.Create(amcLimitedTicks));
-                o.Add((Structure)new BooleanValue(amc.AtFloor));
-                o.Add((Structure)ScalarValue.Create(amc.ALimit));
-                o.Add((Structure)new BooleanValue(amc.Gate));
+                o.Add(ScalarValue.Create(amcMode));
+                o.Add(new BooleanValue(amc.Limiting));
+                o.Add(ScalarValue.Create(amc.Cap));
+                o.Add(ScalarValue.Create(amc.Allowed));
+                o.Add(ScalarValue.Create(amc.ANow));
+                o.Add(ScalarValue.Create(amcFinal));
+                o.Add(ScalarValue.Create(amcLimitedTicks));
+                o.Add(new BooleanValue(amc.AtFloor));
+                o.Add(ScalarValue.Create(amc.ALimit));
+                o.Add(new BooleanValue(amc.Gate));
                 return o;
             }, ""));
         }

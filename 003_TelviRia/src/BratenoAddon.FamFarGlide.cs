@@ -479,7 +479,7 @@ namespace TelviRia
         {
             Vessel v = shared.Vessel;
             if (v == null) return new StringValue("REFUSE: NO VESSEL");
-            string ok = GpcKick.Start(((object)axis).ToString(), sign.GetDoubleValue(),
+            string ok = GpcKick.Start(axis.ToString(), sign.GetDoubleValue(),
                 secs.GetDoubleValue(), Planetarium.GetUniversalTime());
             if (ok != "OK") return new StringValue(ok);
             // Unsubscribing from the previous vessel and from this one before subscribing keeps

@@ -51,7 +51,7 @@ namespace TelviRia
                 if (p == null) return new StringValue("ERROR: no part");
                 if (shared.Vessel == null || p.vessel != shared.Vessel)
                     return new StringValue("ERROR: not this vessel's part");
-                string m = mode == null ? "" : ((object)mode).ToString().Trim();
+                string m = mode == null ? "" : mode.ToString().Trim();
                 if (m.Length > 0)
                 {
                     Part.AutoStrutMode want;

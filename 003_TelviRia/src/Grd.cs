@@ -721,12 +721,12 @@ namespace TelviRia
             CheckFinite();
             Commit(e);
             var outL = new ListValue();
-            outL.Add((Structure)ScalarValue.Create(cmdPo));
-            outL.Add((Structure)ScalarValue.Create(cmdRo));
-            outL.Add((Structure)ScalarValue.Create(cmdYo));
-            outL.Add((Structure)ScalarValue.Create(act));
-            outL.Add((Structure)new StringValue(flush));
-            outL.Add((Structure)kbMsg);
+            outL.Add(ScalarValue.Create(cmdPo));
+            outL.Add(ScalarValue.Create(cmdRo));
+            outL.Add(ScalarValue.Create(cmdYo));
+            outL.Add(ScalarValue.Create(act));
+            outL.Add(new StringValue(flush));
+            outL.Add(kbMsg);
             return outL;
         }
 
