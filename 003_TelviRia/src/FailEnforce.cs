@@ -883,7 +883,8 @@ namespace TelviRia
 
         /// <summary>
         /// mod counts only control-surface modules, stock or FAR, on the part, not all modules. The
-        /// deploy state and angle are recorded once per module and forced back every pass.
+        /// deploy state and angle are recorded once per module and forced back every pass, until the
+        /// failure is released.
         /// </summary>
         private void Freeze(FailEntry e, Part p, int mod, Slot u)
         {
