@@ -113,15 +113,10 @@ public static class TjPy {
             // rounding.
             BigInteger num = (BigInteger)mant * den;
             int sh = -exp;
-            BigInteger q, rem, half;
-            // With sh >= 64 and num below 2^(sh-1) the quotient is 0, and half is set so that rem
-            // never rounds it up.
-            if (sh >= 64 && num < (BigInteger.One << (sh - 1))) { q = 0; rem = num; half = BigInteger.One << (sh - 1); }
-            else {
-                q = num >> sh;
-                rem = num - (q << sh);
-                half = BigInteger.One << (sh - 1);
-            }
+            // BigInteger shifts by any amount, so a shift of 64 or more needs no case of its own.
+            BigInteger q = num >> sh;
+            BigInteger rem = num - (q << sh);
+            BigInteger half = BigInteger.One << (sh - 1);
             if (rem > half || (rem == half && (q & 1) == 1)) q++;
             d = q.ToString(CultureInfo.InvariantCulture);
         }
