@@ -147,6 +147,20 @@ namespace Program.Tests
                 Assert.Equal(3, h.N);
                 Assert.Null(HoloAddon.HostFor(new kOS.Safe.Execution.CPU()));
             }
+            // a CPU that is gone, its vessel unloaded, is not kept alive by the lookup
+            var gone = AddonOfAGoneCpu();
+            System.GC.Collect();
+            System.GC.WaitForPendingFinalizers();
+            Assert.False(gone.IsAlive);
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        static System.WeakReference AddonOfAGoneCpu()
+        {
+            var cpu = new kOS.Safe.Execution.CPU();
+            new HoloAddon(new kOS.SharedObjects { Cpu = cpu });
+            Assert.NotNull(HoloAddon.HostFor(cpu));
+            return new System.WeakReference(cpu);
         }
 
         [Fact]

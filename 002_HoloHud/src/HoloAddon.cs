@@ -1,4 +1,4 @@
-using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 
 namespace HoloHud
 {
@@ -9,9 +9,10 @@ namespace HoloHud
     {
         /// <summary>
         /// Static, so it is shared by every processor's addon, and guarded by a lock. A later addon
-        /// for the same CPU replaces the earlier host.
+        /// for the same CPU replaces the earlier host. The CPU is held weakly, so its entry goes
+        /// with its CPU.
         /// </summary>
-        static readonly Dictionary<kOS.Safe.Execution.ICpu, HudHost> hosts = new Dictionary<kOS.Safe.Execution.ICpu, HudHost>();
+        static readonly ConditionalWeakTable<kOS.Safe.Execution.ICpu, HudHost> hosts = new ConditionalWeakTable<kOS.Safe.Execution.ICpu, HudHost>();
         public static HudHost HostFor(kOS.Safe.Execution.ICpu cpu)
         {
             // Returns null for a CPU that has no registered host.
@@ -25,7 +26,7 @@ namespace HoloHud
                 v => new kOS.Suffixed.Vector(v), null);
             // Added to the lookup only after HudReg.Register returns, so HostFor never sees a
             // half-built host.
-            lock (hosts) { hosts[shared.Cpu] = h; }
+            lock (hosts) { hosts.Remove(shared.Cpu); hosts.Add(shared.Cpu, h); }
             // The eye reads the universal time straight from the game.
             HudEyeReg.Register(shared, AddSuffix, () => Planetarium.GetUniversalTime());
         }
